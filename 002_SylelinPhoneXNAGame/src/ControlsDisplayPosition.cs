@@ -1,0 +1,14 @@
+namespace Sylelin.Phone.XNA.Game
+{
+	/// <summary>
+	/// Position de l'affichage des contrôles dans le jeu.
+	/// </summary>
+	public enum ControlsDisplayPosition : int
+    {
+        /// <summary>
+        /// Left is the default value, with int 0.
+        /// </summary>
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,20 @@
+namespace Sylelin.Phone.XNA.Game.Modelling
+{
+    public enum TDAnimationState
+    {
+        /// <summary>
+        /// None is the default value.
+        /// </summary>
+        None,
+        Walk,
+        Attack,
+        Idle,
+        Die,
+        Suffer,
+        Run,
+        Salute,
+        Laugh,
+        Scared,
+        Interacting
+    }
+}

@@ -1,0 +1,19 @@
+namespace Sylelin.Phone.XNA.Game.NPC
+{
+    public enum ConditionType : int
+    {
+        /// <summary>
+        /// None is the default, meaning no condition. The values are stored as int.
+        /// </summary>
+        None,
+        QuestCompleted,
+        QuestNotDone,
+        ItemPossessed,
+        LevelReached,
+        MonsterKilled,
+        TalkedToActor,
+        LevelNotReached,
+        QuestCashIn,
+        QuestRunning
+    }
+}
