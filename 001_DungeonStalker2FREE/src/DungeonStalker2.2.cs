@@ -16,15 +16,12 @@ using Sylelin.Phone.XNA.Game.Audio;
 using Sylelin.Phone.XNA.Game.Display;
 using Sylelin.Phone.XNA.Game.Helpers;
 using Sylelin.Phone.XNA.Game.Maps;
-using Sylelin.Phone.XNA.Game.Maps.Generators;
 using Sylelin.Phone.XNA.Game.Modelling;
 using Sylelin.Phone.XNA.Game.RPG;
 using Sylelin.Phone.XNA.Game.Sprites;
 using Sylelin.Phone.XNA.Game.VRControl;
 
 using DungeonStalker2FREE.Core;
-using Sylelin.Phone.XNA.Game.Decals;
-using Sylelin.Phone.XNA.Game.RPG.Loot.Generators;
 
 namespace DungeonStalker2FREE
 {

@@ -23,9 +23,7 @@ namespace DungeonStalker2FREE
 	using Sylelin.Phone.XNA.Game.Maps;
 	using Sylelin.Phone.XNA.Game.Sprites;
 	using Sylelin.Phone.XNA.Game.Audio;
-	using Sylelin.Phone.XNA.Game.Rendering;
 	using Sylelin.Phone.XNA.Game.RPG;
-	using Sylelin.Phone.XNA.Game.Animation;
 	using Sylelin.Phone.XNA.Game.NPC;
 	using Sylelin.Phone.XNA.Game.Helpers;
 	using Sylelin.Phone.XNA.Game;

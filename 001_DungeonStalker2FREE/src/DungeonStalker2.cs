@@ -20,7 +20,6 @@ using Sylelin.Phone.XNA.Game.Maps;
 using Sylelin.Phone.XNA.Game.Helpers;
 using Sylelin.Phone.XNA.Game.VRControl;
 using Sylelin.Phone.XNA.Game.RPG;
-using Sylelin.Phone.XNA.Game.Media;
 using Sylelin.Phone.XNA.Game.NPC;
 
 using Microsoft.Advertising.Mobile.Xna;

@@ -13,22 +13,22 @@ namespace Sylelin.Phone.XNA.Game.Display
         public void Draw(SpriteBatch batch, IAssetsManager assets)
         {
             if (batch == null || assets == null) return;
-            if (_Visible)
+            if (Visible)
             {
                 if (!ToRectangle)
                 {
                     if (!Rotated)
                     {
-                        batch.Draw(assets.Textures[TextureKey], Position, null, _Color, 0, new Vector2(0, 0), 1f, SpriteEffects.None, Depth);
+                        batch.Draw(assets.Textures[Frames[0]], Position, null, _Tint, 0, new Vector2(0, 0), 1f, SpriteEffects.None, Depth);
                     }
                     else
                     {
                         // Rotated drawing turns around the point (TargetWidth / 2, TargetHeight /
                         // 2), placed at Position.
                         Rectangle? dr = SourceRectangle;
-                        batch.Draw(assets.Textures[TextureKey],
-                          Position, dr, _Color,
-                          TargetAngle, new Vector2(this.TargetWidth / 2, this.TargetHeight / 2), 1.0f,
+                        batch.Draw(assets.Textures[Frames[0]],
+                          Position, dr, _Tint,
+                          Angle, new Vector2(this.TargetRectangle.Width / 2, this.TargetRectangle.Height / 2), 1.0f,
                           SpriteEffects.None,
                           this.Depth);
                     }
@@ -37,16 +37,16 @@ namespace Sylelin.Phone.XNA.Game.Display
                 {
                     if (!Rotated)
                     {
-                        batch.Draw(assets.Textures[TextureKey], TargetRectangle, SourceRectangle, _Color, 0, new Vector2(0, 0), SpriteEffects.None, Depth);
+                        batch.Draw(assets.Textures[Frames[0]], TargetRectangle, SourceRectangle, _Tint, 0, new Vector2(0, 0), SpriteEffects.None, Depth);
                     }
                     else
                     {
                         // Even in rectangle mode, a rotated control is drawn at Position, not at
                         // TargetRectangle, and is flipped on both axes.
                         Rectangle? dr = SourceRectangle;
-                        batch.Draw(assets.Textures[TextureKey],
-                          Position, dr, _Color,
-                          TargetAngle, new Vector2(this.TargetWidth / 2, this.TargetHeight / 2), 1.0f,
+                        batch.Draw(assets.Textures[Frames[0]],
+                          Position, dr, _Tint,
+                          Angle, new Vector2(this.TargetRectangle.Width / 2, this.TargetRectangle.Height / 2), 1.0f,
                           SpriteEffects.FlipHorizontally | SpriteEffects.FlipVertically,
                           this.Depth);
                     }
@@ -57,17 +57,17 @@ namespace Sylelin.Phone.XNA.Game.Display
         public void DrawText(SpriteBatch batch, IAssetsManager assets)
         {
             if (batch == null || assets == null) return;
-            if (_Visible)
+            if (Visible)
             {
                 if (!ToRectangle)
                 {
-                    // Plain text ignores TargetAngle. Rectangle text starts at the rectangle's
+                    // Plain text ignores Angle. Rectangle text starts at the rectangle's
                     // corner and uses the angle. Both draw at layer 0.
-                    batch.DrawString(assets.Fonts[FontKey], Text, Position, TextColor, 0, new Vector2(0, 0), 1f, SpriteEffects.None, 0);
+                    batch.DrawString(assets.Fonts[Frames[0]], Text, Position, Tint, 0, new Vector2(0, 0), 1f, SpriteEffects.None, 0);
                 }
                 else
                 {
-                    batch.DrawString(assets.Fonts[FontKey], Text, new Vector2(TargetRectangle.X, TargetRectangle.Y), TextColor, TargetAngle, new Vector2(0, 0), 1f, SpriteEffects.None, 0); 
+                    batch.DrawString(assets.Fonts[Frames[0]], Text, new Vector2(TargetRectangle.X, TargetRectangle.Y), Tint, Angle, new Vector2(0, 0), 1f, SpriteEffects.None, 0); 
                 }
             }
         }

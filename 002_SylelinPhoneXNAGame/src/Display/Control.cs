@@ -9,7 +9,7 @@ namespace Sylelin.Phone.XNA.Game.Display
     /// A single on-screen element whose ControlType selects how Draw renders it. Frames[0] is both
     /// the font key for text controls and the base texture key for the other types.
     /// </summary>
-    public class Control
+    public partial class Control
     {
         /// <summary>
         /// Shadow opacity used for text and texture drop shadows. Progress bar shadows use a fixed
@@ -83,6 +83,9 @@ namespace Sylelin.Phone.XNA.Game.Display
         public bool ToRectangle { get; set; }
         public Rectangle TargetRectangle { get; set; }
         public Rectangle TapActiveRectangle { get; set; }
+        public Rectangle? SourceRectangle { get; set; }
+        public bool Rotated { get; set; }
+        public Screen Owner { get; set; }
 
         public string Text
         {
@@ -178,7 +181,7 @@ namespace Sylelin.Phone.XNA.Game.Display
                 }
                 Alpha = tmp;
             }
-            else if (parent.Scrolling != ScrollingStatus.NotScrolling)
+            else if (parent.Scrolling != ScrollMode.None)
             {
                 Alpha = 1;
             }

@@ -12,10 +12,9 @@ namespace Sylelin.Phone.XNA.Game.Display
     /// storyboards and drag-and-drop state; Draw is expected once per frame and advances all of
     /// these.
     /// </summary>
-    public class Screen
+    public partial class Screen
     {
         public List<Control> Controls = new List<Control>();
-        public float Alpha = 1.0f;
 
         public event EventHandler StoryboardCompleted;
         public event DropFinishedEventHandler DragDropFinished;
@@ -31,7 +30,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         /// Taps are ignored while this is None or Doing, so a screen must reach Done before
         /// ControlTapTest returns anything.
         /// </summary>
-        public CarouselStatus Carousel = CarouselStatus.None;
+        public CarouselStatus Carousel = CarouselStatus.NotDone;
         public CarouselMode CarouselType = CarouselMode.FadeIn;
         /// <summary>
         /// Defaults to the first ScrollMode member; Scroll returns at once only for
@@ -312,7 +311,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         {
             #region Optimization
 
-            if (Carousel == CarouselStatus.None || Carousel == CarouselStatus.Doing)
+            if (Carousel == CarouselStatus.NotDone || Carousel == CarouselStatus.Doing)
                 return null;
 
             #endregion
@@ -846,18 +845,6 @@ namespace Sylelin.Phone.XNA.Game.Display
             return null;
         }
 
-        public Control GetControlByKey(string key)
-        {
-            foreach (Control c in Controls)
-            {
-                if (c.Key == key)
-                {
-                    return c;
-                }
-            }
-
-            return null;
-        }
 
         /// <summary>
         /// Right-aligns the text to backwidth: Frames[0] is used as a font key, so with backwidth

@@ -5,10 +5,10 @@ using Sylelin.Phone.XNA.Game;
 
 namespace Sylelin.Phone.XNA.Game.Display
 {
-    public class Screen
+    public partial class Screen
     {
         /// <summary>
-        /// Controls is left null, so it must be assigned before AddControl or GetControlByKey.
+        /// Creates an empty screen.
         /// </summary>
         public Screen()
         {
@@ -21,7 +21,6 @@ namespace Sylelin.Phone.XNA.Game.Display
             control.Owner = this;
         }
 
-        public List<Control> Controls;
         public Storyboard Storyboard;
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Sylelin.Phone.XNA.Game.Dialogues;
 using Sylelin.Phone.XNA.Game;
 using Microsoft.Xna.Framework.Content;
 using System.Xml.Serialization;
@@ -251,7 +250,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
             }
 
 
-            for (int i = 0; i < Parent.Tiles.Count; i++)
+            for (int i = 0; i < Parent.Tiles.Length; i++)
             {
                 if (Parent.Tiles[i].TileKey.IndexOf(groupkey) != -1)
                 {

@@ -1,5 +1,4 @@
 using Sylelin.Phone.XNA.Game;
-using XNALibrary;
 
 namespace Sylelin.Phone.XNA.Game.NPC
 {

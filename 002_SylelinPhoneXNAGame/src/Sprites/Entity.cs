@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Sylelin.Phone.XNA.Game;
-using Sylelin.Phone.XNA.Game.Renderers;
 using Sylelin.Phone.XNA.Game.Display;
 using Sylelin.Phone.XNA.Game.Maps;
 using Sylelin.Phone.XNA.Game.RPG;
