@@ -261,7 +261,7 @@ namespace DungeonStalker2FREE
 
             for (int i = 0; i < _currentLevel.Tiles.Length; i++)
             {
-                if (_currentLevel.Tiles[i].TileType != TileType.Void)
+                if (_currentLevel.Tiles[i].TileType != TileBlockType.none)
                 {
                     _currentLevel.Tiles[i].Animate3D(_assetManager, gametime);
                 }
@@ -561,7 +561,7 @@ namespace DungeonStalker2FREE
 
                 if (!currsprt.Trashed && currsprt.Visible)
                 {
-                    List<Entity> result = currsprt.Animate(_viewPortManager, _randomGenerator);
+                    List<Entity> result = currsprt.Animate(_viewPortManager, _randomGenerator, null);
 
                     if (result != null && result.Count > 0)
                     {

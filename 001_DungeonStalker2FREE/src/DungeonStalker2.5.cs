@@ -283,7 +283,7 @@ namespace DungeonStalker2FREE
                                 // shadow of that weapon's icon instead of an empty slot.
                                 if (slot.Key == "LEFTHAND")
                                 {
-                                    InventorySlot handslot = InventoryHelper.GetSlot("RIGHTHAND", _Hero.Equipment);
+                                    InventorySlot handslot = InventoryHelper.GetSlot("RIGHTHAND", null, _Hero.Equipment);
                                     if (handslot.Item != null && handslot.Item.Hands == 2)
                                     {
                                         screen.SetShadowInventorySlot("LEFTHAND", handslot.Item.IconKey);
@@ -318,7 +318,7 @@ namespace DungeonStalker2FREE
 
                                 if (slot.Key == "LEFTHAND")
                                 {
-                                    InventorySlot handslot = InventoryHelper.GetSlot("RIGHTHAND", _Hero.Equipment);
+                                    InventorySlot handslot = InventoryHelper.GetSlot("RIGHTHAND", null, _Hero.Equipment);
                                     if (handslot.Item != null && handslot.Item.Hands == 2)
                                     {
                                         screen.SetShadowInventorySlot("LEFTHAND", handslot.Item.IconKey);
@@ -763,7 +763,7 @@ namespace DungeonStalker2FREE
             // bag slot by running this handler again. If the bag is full, that item is lost.
             if ((sourceitem.Hands == 2) && (destinationslot.Key == "RIGHTHAND"))
             {
-                InventorySlot leftslot = InventoryHelper.GetSlot("LEFTHAND", _Hero.Equipment);
+                InventorySlot leftslot = InventoryHelper.GetSlot("LEFTHAND", null, _Hero.Equipment);
                 if (leftslot.Item != null)
                 {
                     String freeslot = InventoryHelper.GetFirstFreeSlot(_Hero.Inventory);
@@ -779,7 +779,7 @@ namespace DungeonStalker2FREE
             }
             else if (destinationslot.Key == "LEFTHAND")
             {
-                InventorySlot rightslot = InventoryHelper.GetSlot("RIGHTHAND", _Hero.Equipment);
+                InventorySlot rightslot = InventoryHelper.GetSlot("RIGHTHAND", null, _Hero.Equipment);
                 if (rightslot.Item != null && rightslot.Item.Hands != 1)
                 {
                     String freeslot = InventoryHelper.GetFirstFreeSlot(_Hero.Inventory);

@@ -608,7 +608,7 @@ namespace DungeonStalker2FREE
 			{
 				// nickname
 				if(text.Length > 21) text = text.Substring(0, 21);
-				_Hero.NickName = text.NoStrangeChars();
+				_Hero.NickName = TrailingString.NoStrangeChars(text);
 				this._viewPortManager.ActiveScreen.SetControlText("NICKNAME", text);
 			}
 		}

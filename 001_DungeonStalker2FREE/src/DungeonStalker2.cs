@@ -19,6 +19,7 @@ using Sylelin.Phone.XNA.Game.Audio;
 using Sylelin.Phone.XNA.Game.Maps;
 using Sylelin.Phone.XNA.Game.Helpers;
 using Sylelin.Phone.XNA.Game.VRControl;
+using Joystick = Sylelin.Phone.XNA.Game.VRControl.Joystick;
 using Sylelin.Phone.XNA.Game.RPG;
 using Sylelin.Phone.XNA.Game.NPC;
 

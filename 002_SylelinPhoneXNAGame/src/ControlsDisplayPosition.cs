@@ -9,6 +9,11 @@ namespace Sylelin.Phone.XNA.Game
         /// Left is the default value, with int 0.
         /// </summary>
         Left,
-        Right
+        Right,
+        /// <summary>
+        /// The game's names: Normal has the move stick on the left, Inverted swaps the sticks.
+        /// </summary>
+        Normal = Left,
+        Inverted = Right
     }
 }

@@ -8,6 +8,11 @@ namespace Sylelin.Phone.XNA.Game.Display
         None,
         Horizontal,
         Vertical,
-        Free
+        Free,
+        /// <summary>
+        /// The game's names for Free and Vertical.
+        /// </summary>
+        Soft_FreeRoam = Free,
+        EnabledVertical = Vertical
     }
 }

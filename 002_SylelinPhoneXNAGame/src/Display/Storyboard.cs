@@ -252,7 +252,7 @@ namespace Sylelin.Phone.XNA.Game.Display
                     // LocalAlpha.
                     LocalAlpha = LocalAlpha + AlphaStep;
                     owner.Alpha = LocalAlpha;
-                    if (owner.Alpha >= EndAlpha)
+                    if (LocalAlpha >= EndAlpha)
                     {
                         owner.Alpha = EndAlpha;
                         return false;
@@ -261,7 +261,7 @@ namespace Sylelin.Phone.XNA.Game.Display
                 case ActionType.FadeFullScreenOut:
                     LocalAlpha = LocalAlpha - AlphaStep;
                     owner.Alpha = LocalAlpha;
-                    if (owner.Alpha <= EndAlpha)
+                    if (LocalAlpha <= EndAlpha)
                     {
                         owner.Alpha = EndAlpha;
                         return false;                        

@@ -278,12 +278,6 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     }
                     writer.Write(current.ShadowTexture);
 
-                    if (!string.IsNullOrEmpty(current.TileKey))
-                    {
-                        // The tile key is written untagged, so on load any field that is not B, D,
-                        // M or O becomes the key.
-                        writer.Write("|" + current.TileKey);
-                    }
                     if (current.TileType == TileBlockType.Teleport || current.TileType == TileBlockType.WallTriggerOn
                         || current.TileType == TileBlockType.WallTriggerOff || current.TileType == TileBlockType.AltarOn
                         || current.TileType == TileBlockType.AltarOff || current.TileType == TileBlockType.TriggerOn
@@ -307,6 +301,12 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     if (current.TileType == TileBlockType.Door)
                     {
                         writer.Write("|" + current.OperatorKey);
+                    }
+                    if (!string.IsNullOrEmpty(current.TileKey))
+                    {
+                        // The tile key is written untagged after the fixed fields, so on load any
+                        // later field that is not B, D, M or O becomes the key.
+                        writer.Write("|" + current.TileKey);
                     }
                     if (current.Direction != Vector3.Zero)
                     {

@@ -52,6 +52,30 @@ namespace Sylelin.Phone.XNA.Game.Maps
         /// This is the highest bit, 1 &lt;&lt; 25. New values must take further powers of two to
         /// stay distinct.
         /// </summary>
-        Empty = 33554432
+        Empty = 33554432,
+        /// <summary>
+        /// Raised walkable surfaces a dropped item rests on; no map code makes them.
+        /// </summary>
+        Slide = 67108864,
+        Stairs = 134217728,
+        /// <summary>
+        /// The game's names for the map's tile types. PathPoint, Ambient and Collectible are the
+        /// tiles the player operates with USE (a door, a wall trigger, a floor trigger); Entity
+        /// is a tile that shows its ShadowTexture message; Damage kills the player standing on
+        /// it; items on an altar (itemBelow, itemAbove) rest at its height.
+        /// </summary>
+        none = Nothing,
+        Invisible = Nothing,
+        roomInChange = LevelEntrance,
+        Exit = LevelExit,
+        Message = MessageTrigger,
+        Damage = Pit,
+        Entity = Shop,
+        PathPoint = Door,
+        Ambient = WallTriggerOff,
+        Collectible = TriggerOff,
+        Altar = AltarOff,
+        itemBelow = AltarOff,
+        itemAbove = AltarOn
     }
 }

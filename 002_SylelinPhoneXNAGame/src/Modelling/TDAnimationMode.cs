@@ -8,6 +8,12 @@ namespace Sylelin.Phone.XNA.Game.Modelling
         Skinned,
         RigidLoop,
         RidigSingle,
-        None
+        None,
+        /// <summary>
+        /// Cycle plays the skinned clip of the model (drawn as a skinned model); BonesChain plays
+        /// the rigid clip on the bones relative to their parents, chained down the skeleton.
+        /// </summary>
+        Cycle,
+        BonesChain
     }
 }

@@ -15,6 +15,13 @@ namespace Sylelin.Phone.XNA.Game.Modelling
         Salute,
         Laugh,
         Scared,
-        Interacting
+        Interacting,
+        /// <summary>
+        /// The game's names for the same states.
+        /// </summary>
+        Attacking = Attack,
+        SufferingDamage = Suffer,
+        Dying = Die,
+        Dead = Die
     }
 }

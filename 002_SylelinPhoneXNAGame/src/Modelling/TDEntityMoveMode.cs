@@ -11,6 +11,13 @@ namespace Sylelin.Phone.XNA.Game.Modelling
         ToDirection,
         TargetFixed,
         WanderToKeys,
-        None
+        None,
+        /// <summary>
+        /// FlyingUp rises until it is a tile's height above where it started, then is removed.
+        /// still does not move; SeekingTarget chases the player.
+        /// </summary>
+        FlyingUp,
+        still = None,
+        SeekingTarget = Chase
     }
 }

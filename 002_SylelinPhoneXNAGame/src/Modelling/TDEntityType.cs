@@ -13,6 +13,21 @@ namespace Sylelin.Phone.XNA.Game.Modelling
         Item,
         Player,
         Generator,
-        FiringEnemy
+        FiringEnemy,
+        /// <summary>
+        /// The game's names: Mob, Critter and Hostile (an NPC turned against the player) are the
+        /// monsters, which melee and magic both hit. Projectiles and the player's spells are their
+        /// own kinds; None is an entity of no side that melee can still hit.
+        /// </summary>
+        PlayerProjectil,
+        EnemyProjectil,
+        MagicalAttack,
+        None,
+        enemy = Enemy,
+        npc = NPC,
+        item = Item,
+        Mob = Enemy,
+        Critter = Enemy,
+        Hostile = Enemy
     }
 }

@@ -14,6 +14,14 @@ namespace Sylelin.Phone.XNA.Game.NPC
         TalkedToActor,
         LevelNotReached,
         QuestCashIn,
-        QuestRunning
+        QuestRunning,
+        User,
+        // Other names for the members above.
+        CashQuest = QuestCashIn,
+        IsLevel = LevelReached,
+        NotIsLevel = LevelNotReached,
+        EntityKilled = MonsterKilled,
+        EntityGained = ItemPossessed,
+        NPCMet = TalkedToActor
     }
 }

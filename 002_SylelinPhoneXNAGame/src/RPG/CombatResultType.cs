@@ -6,7 +6,8 @@ namespace Sylelin.Phone.XNA.Game.RPG
     public enum CombatResultType : int
     {
         /// <summary>
-        /// Stored as int, so the order fixes each value's number. None is last, not the default.
+        /// Stored as int, so the order fixes each value's number: new members go at the end.
+        /// None is not the default. Hit and Default are other names for Land, Blocked for Block.
         /// </summary>
         Land, // Touche
         Miss, // Rate
@@ -16,5 +17,10 @@ namespace Sylelin.Phone.XNA.Game.RPG
         Immune,  // Immunisé
         Absorb,  // Absorbe
         None,   // Ne rien modifier
+        Block,  // Bloque (bouclier)
+        Unarmed, // Sans arme
+        Hit = Land,
+        Default = Land,
+        Blocked = Block,
     }
 }

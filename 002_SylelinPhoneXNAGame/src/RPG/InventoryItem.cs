@@ -182,7 +182,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
         //Use it in Inventory for dropping AND in planets to generate new items (Using Level Projection)
         public InventoryItem CloneToLevel(List<InventoryItem> worlditems, int projectionlevel, Random randomgenerator)
         {
-            // The clone shares the Slots array until the random-slot branch gives it a new one.
+            // Clone shares the Slots array; both branches below give the clone its own.
             InventoryItem cloneditem = this.Clone();
 
             //If is an item that needs slots
@@ -208,6 +208,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                 //I may project initially Zero Projected items. But if I drop it, I need to calculate values also. Actualy, dropping items hold already OLD slot values. Even in equip time, need to calculate values.
                 if (cloneditem.Slots != null)
                 {
+                    cloneditem.Slots = (Slot[])cloneditem.Slots.Clone();
                     for (int cc = 0; cc < cloneditem.Slots.Length; cc++)
                     {
                         // Each slot is rebuilt from the world item with that effect key, with its
@@ -215,8 +216,6 @@ namespace Sylelin.Phone.XNA.Game.RPG
                         InventoryItem slot = InventoryHelper.GetInventoryListItemByEffect(worlditems, cloneditem.Slots[cc].Key);
 
 
-                        // A new Slot is put into the array shared with the source item, so the
-                        // source sees it too.
                         cloneditem.Slots[cc] = new Slot()
                         {
                             Key = slot.EffectKey,
