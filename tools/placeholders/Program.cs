@@ -55,7 +55,7 @@ namespace Placeholders
                         File.Copy(silentOgg, Path.Combine(Path.GetDirectoryName(file), media), true);
                         break;
                     case "model":
-                        Xnb.WriteModel(file);
+                        Xnb.WriteModel(file, fields.Length > 2 && fields[2] == "static");
                         break;
                     default:
                         throw new InvalidDataException("unknown asset kind in " + list + ": " + line);

@@ -50,15 +50,17 @@ namespace Placeholders
         }
 
         /// <summary>
-        /// A fully opaque flat colour: the given RRGGBB, or else one that stays the same for the
-        /// same asset name on every build.
+        /// A flat colour: the given RRGGBB (opaque) or RRGGBBAA, or else an opaque one that stays
+        /// the same for the same asset name on every build. Pixels are premultiplied, as MonoGame
+        /// draws them.
         /// </summary>
-        private static byte[] ColourOf(string name, string rgb)
+        private static byte[] ColourOf(string name, string rgba)
         {
-            if (rgb != null)
+            if (rgba != null)
             {
-                int value = Convert.ToInt32(rgb, 16);
-                return new byte[] { (byte)(value >> 16), (byte)(value >> 8), (byte)value, 255 };
+                uint value = Convert.ToUInt32(rgba.Length == 6 ? rgba + "FF" : rgba, 16);
+                uint a = value & 0xFF;
+                return new byte[] { (byte)((value >> 24) * a / 255), (byte)((value >> 16 & 0xFF) * a / 255), (byte)((value >> 8 & 0xFF) * a / 255), (byte)a };
             }
 
 
@@ -81,9 +83,9 @@ namespace Placeholders
             w.Write(pixels);
         }
 
-        public static void WriteTexture(string file, string name, int width, int height, string rgb)
+        public static void WriteTexture(string file, string name, int width, int height, string rgba)
         {
-            byte[] colour = ColourOf(name, rgb);
+            byte[] colour = ColourOf(name, rgba);
             var pixels = new byte[width * height * 4];
             for (int i = 0; i < pixels.Length; i += 4)
             {
@@ -191,11 +193,11 @@ namespace Placeholders
         }
 
         /// <summary>
-        /// One bone and no mesh. The Tag is a ModelData whose ModelAnimationClips holds "Take 001":
-        /// two keyframes of the only bone, at 0 and 1 second, both identity, so a tile's animation
-        /// runs for one second and completes.
+        /// One bone and no mesh. Unless static (Tag null), the Tag is a ModelData whose
+        /// ModelAnimationClips holds "Take 001": two keyframes of the only bone, at 0 and 1 second,
+        /// both identity, so a tile's animation runs for one second and completes.
         /// </summary>
-        public static void WriteModel(string file)
+        public static void WriteModel(string file, bool isStatic)
         {
             string[] readers =
             {
@@ -224,6 +226,11 @@ namespace Placeholders
                 // no meshes, root bone reference (1-based), then the Tag
                 w.Write(0);
                 w.Write((byte)1);
+                if (isStatic)
+                {
+                    w.Write7BitEncodedInt(0);
+                    return;
+                }
 
                 // ModelData: ModelAnimationClips
                 w.Write7BitEncodedInt(3);

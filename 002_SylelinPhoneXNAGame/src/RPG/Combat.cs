@@ -17,8 +17,9 @@ namespace Sylelin.Phone.XNA.Game.RPG
     ///   Spells never miss.
     /// - Magical defence: Spirit / 2 percent to Resist; what lands is cut by Wisdom
     ///   (× 100 / (100 + Wisdom)).
-    /// A dodged, parried, blocked or resisted blow keeps its rolled amount; only its Result says
-    /// that it did not land. Results that did not land on the way in are passed on unchanged.
+    /// A dodged, parried, blocked or resisted blow keeps its rolled amount but is no longer
+    /// critical; only its Result says that it did not land. A blow that had not landed on the
+    /// way in (Miss, Unarmed) is passed on unchanged.
     /// </summary>
     public class Combat
     {
@@ -62,7 +63,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
             if (damage.Result != CombatResultType.Hit)
                 return damage;
 
-            Damage result = new Damage() { Amout = damage.Amout, Critical = damage.Critical, Result = CombatResultType.Hit };
+            Damage result = new Damage() { Amout = damage.Amout, Result = CombatResultType.Hit };
 
             if (random.NextDouble() * 100 < stats.Dodge)
             {
@@ -75,6 +76,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                 return result;
             }
 
+            result.Critical = damage.Critical;
             float absorb = 0;
             if (mainweapon != null)
                 absorb += mainweapon.DamageAbsorb;
@@ -109,7 +111,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
             if (damage.Result != CombatResultType.Hit)
                 return damage;
 
-            Damage result = new Damage() { Amout = damage.Amout, Critical = damage.Critical, Result = CombatResultType.Hit };
+            Damage result = new Damage() { Amout = damage.Amout, Result = CombatResultType.Hit };
 
             if (random.NextDouble() * 100 < stats.Spirit / 2f)
             {
@@ -117,6 +119,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                 return result;
             }
 
+            result.Critical = damage.Critical;
             result.Amout = (float)Math.Round(result.Amout * (100f / (100f + stats.Wisdom)), 0);
 
             return result;

@@ -20,10 +20,5 @@ namespace Sylelin.Phone.XNA.Game.RPG
 
         public float PDamage;
         public float MDamage;
-
-        internal CombatStats Clone()
-        {
-            return (CombatStats)this.MemberwiseClone();
-        }
     }
 }

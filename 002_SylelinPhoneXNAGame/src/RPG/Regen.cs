@@ -41,11 +41,6 @@ namespace Sylelin.Phone.XNA.Game.RPG
             }
         }
 
-        internal Regen Clone()
-        {
-            return (Regen)this.MemberwiseClone();
-        }
-
         /// <summary>
         /// The HUD text, whole numbers: "52 / 64". The value is rounded up, so a pool that is
         /// not empty never shows 0.
