@@ -6,11 +6,20 @@ namespace DungeonStalker2FREE
     {
         public static void Main()
         {
-            using (DungeonStalker2 game = new DungeonStalker2())
+            using (DungeonStalker2 game = Start())
             {
-                game.Components.Add(new PhoneInput(game));
                 game.Run();
             }
+        }
+
+        /// <summary>
+        /// Creates the game with the phone input stand-in among its components.
+        /// </summary>
+        public static DungeonStalker2 Start()
+        {
+            DungeonStalker2 game = new DungeonStalker2();
+            game.Components.Add(new PhoneInput(game));
+            return game;
         }
     }
 }

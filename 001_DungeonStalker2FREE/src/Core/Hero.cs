@@ -317,6 +317,12 @@ namespace DungeonStalker2FREE.Core
             if (Equipment[5].Item != null && Equipment[5].Item.Description == "Shield")
                 _maxhealth = SkillsHelper.ApplySkillPercent("WALL", _maxhealth, Skills);
 
+            // A new hero has no maxima yet: the first call fills both pools.
+            if (Health.MaxValue == 0)
+            {
+                Health.Value = _maxhealth;
+                Mana.Value = _maxmana;
+            }
             Health.MaxValue = _maxhealth;
             Mana.MaxValue = _maxmana;
 
