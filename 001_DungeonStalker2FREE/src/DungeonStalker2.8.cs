@@ -35,8 +35,10 @@ namespace DungeonStalker2FREE
             InitCameraView();
             _playerEntity.UpdateView();
 
-            // Weapons in hand and the HUD buttons that go with them.
+            // Weapons in hand and the HUD buttons that go with them, and the HUD parts the
+            // tutorial has already revealed.
             UpdatePlayerStatus();
+            UpdateTutorial();
 
             _respawnCounter = 0;
 
@@ -104,7 +106,7 @@ namespace DungeonStalker2FREE
         }
 
         /// <summary>
-        /// Brings back killed monsters: every spawn tile of a nameless enemy gets a new one unless
+        /// Brings back killed monsters: every spawn tile of an enemy gets a new one unless
         /// enough of that kind are still alive (one per spawn tile). Only kinds already loaded for
         /// this level come back, since nothing loads during play.
         /// </summary>
@@ -129,7 +131,7 @@ namespace DungeonStalker2FREE
                     continue;
 
                 TDEntity stock = _assetManager.StockEntities[t.SpawnKey];
-                if (stock.EntityType != TDEntityType.enemy || stock.ActorName.Length != 0)
+                if (stock.EntityType != TDEntityType.enemy)
                     continue;
 
                 int living;
