@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using DungeonStalker2FREE;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
 using Xunit;
 
 namespace Tests
@@ -13,6 +16,13 @@ namespace Tests
     public class GameFixture : IDisposable
     {
         public readonly DungeonStalker2 Game = Program.Start();
+
+        // The touch entry the phone input stand-in feeds, and the key list SDL's key events fill.
+        private static readonly MethodInfo AddTouchEvent = typeof(TouchPanel).GetMethod("AddEvent",
+            BindingFlags.Static | BindingFlags.NonPublic, null,
+            new Type[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) }, null);
+        private static readonly FieldInfo KeysDown = typeof(Keyboard).GetField("_keys", BindingFlags.Static | BindingFlags.NonPublic);
+        private int _touchId = 1000;
 
         public T Field<T>(string name)
         {
@@ -31,6 +41,58 @@ namespace Tests
                 Game.RunOneFrame();
             }
             Assert.True(condition(), "condition not reached in " + frames + " frames");
+        }
+
+        /// <summary>
+        /// Runs the start until the title screen shows, or goes back to it through the game's
+        /// own GoHome (what the pause menu's main button does), so a test can begin there.
+        /// </summary>
+        public void ToTitle()
+        {
+            RunUntil(() => Field<object>("_gameState").ToString() != "Splash");
+            if (Field<object>("_gameState").ToString() != "Titles")
+                typeof(DungeonStalker2).GetMethod("GoHome", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Game, null);
+            Frames(2);
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+                Game.RunOneFrame();
+        }
+
+        /// <summary>
+        /// A finger pressed at one point, moved through the others and lifted at the last.
+        /// </summary>
+        public void Touch(params Vector2[] points)
+        {
+            _touchId++;
+            AddTouchEvent.Invoke(null, new object[] { _touchId, TouchLocationState.Pressed, points[0] });
+            Frames(2);
+            for (int i = 1; i < points.Length; i++)
+            {
+                AddTouchEvent.Invoke(null, new object[] { _touchId, TouchLocationState.Moved, points[i] });
+                Frames(2);
+            }
+            AddTouchEvent.Invoke(null, new object[] { _touchId, TouchLocationState.Released, points[points.Length - 1] });
+            Frames(2);
+        }
+
+        public void Tap(float x, float y)
+        {
+            Touch(new Vector2(x, y));
+        }
+
+        /// <summary>
+        /// A key held for the given frames; Escape is the phone's Back key through the stand-in.
+        /// </summary>
+        public void Key(Keys key, int frames = 2)
+        {
+            List<Keys> keys = (List<Keys>)KeysDown.GetValue(null);
+            keys.Add(key);
+            Frames(frames);
+            keys.Remove(key);
+            Frames(2);
         }
 
         public void Dispose()
