@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.IsolatedStorage;
 using System.Reflection;
 using DungeonStalker2FREE;
 using Microsoft.Xna.Framework;
@@ -17,12 +18,44 @@ namespace Tests
     {
         public readonly DungeonStalker2 Game = Program.Start();
 
+        public GameFixture()
+        {
+            // Each test run starts as a fresh install: no stored options, characters or maps.
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                foreach (string file in new string[] { "options.xml", "slots.xml" })
+                    if (store.FileExists(file))
+                        store.DeleteFile(file);
+                foreach (string folder in store.GetDirectoryNames("*"))
+                {
+                    int id;
+                    if (!int.TryParse(folder, out id))
+                        continue;
+                    foreach (string file in store.GetFileNames(folder + "/*"))
+                        store.DeleteFile(folder + "/" + file);
+                    store.DeleteDirectory(folder);
+                }
+            }
+        }
+
         // The touch entry the phone input stand-in feeds, and the key list SDL's key events fill.
         private static readonly MethodInfo AddTouchEvent = typeof(TouchPanel).GetMethod("AddEvent",
             BindingFlags.Static | BindingFlags.NonPublic, null,
             new Type[] { typeof(int), typeof(TouchLocationState), typeof(Vector2) }, null);
         private static readonly FieldInfo KeysDown = typeof(Keyboard).GetField("_keys", BindingFlags.Static | BindingFlags.NonPublic);
         private int _touchId = 1000;
+
+        // The platform's own event loop, which Game.Run calls before each frame and RunOneFrame
+        // does not: without it the game pad (the Back key stand-in) is never seen.
+        private static readonly MethodInfo SdlRunLoop = typeof(Game).Assembly
+            .GetType("Microsoft.Xna.Framework.SdlGamePlatform").GetMethod("SdlRunLoop", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo Platform = typeof(Game).GetField("Platform", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private void Step()
+        {
+            SdlRunLoop.Invoke(Platform.GetValue(Game), null);
+            Game.RunOneFrame();
+        }
 
         public T Field<T>(string name)
         {
@@ -38,7 +71,7 @@ namespace Tests
             {
                 if (condition())
                     return;
-                Game.RunOneFrame();
+                Step();
             }
             Assert.True(condition(), "condition not reached in " + frames + " frames");
         }
@@ -50,15 +83,19 @@ namespace Tests
         public void ToTitle()
         {
             RunUntil(() => Field<object>("_gameState").ToString() != "Splash");
-            if (Field<object>("_gameState").ToString() != "Titles")
+            FieldInfo state = typeof(DungeonStalker2).GetField("_gameState", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (state.GetValue(Game).ToString() != "Titles" || Field<Sylelin.Phone.XNA.Game.Display.ViewportManager>("_viewPortManager").ActiveScreenKey != "home")
+            {
                 typeof(DungeonStalker2).GetMethod("GoHome", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Game, null);
+                state.SetValue(Game, Enum.Parse(state.FieldType, "Titles"));
+            }
             Frames(2);
         }
 
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++)
-                Game.RunOneFrame();
+                Step();
         }
 
         /// <summary>
@@ -66,6 +103,10 @@ namespace Tests
         /// </summary>
         public void Touch(params Vector2[] points)
         {
+            // Like a player, wait until the screen has faded in: taps are ignored until then.
+            Sylelin.Phone.XNA.Game.Display.ViewportManager screens = Field<Sylelin.Phone.XNA.Game.Display.ViewportManager>("_viewPortManager");
+            for (int i = 0; i < 60 && screens.ActiveScreen != null && screens.ActiveScreen.Carousel != Sylelin.Phone.XNA.Game.Display.CarouselStatus.Done; i++)
+                Step();
             _touchId++;
             AddTouchEvent.Invoke(null, new object[] { _touchId, TouchLocationState.Pressed, points[0] });
             Frames(2);

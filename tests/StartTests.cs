@@ -18,9 +18,9 @@ namespace Tests
         [Fact]
         public void StartLoadsTheAssetsThenShowsTheTitleScreenWithItsMusic()
         {
-            ViewportManager screens = null;
-            _game.RunUntil(() => (screens = _game.Field<ViewportManager>("_viewPortManager")) != null
-                && screens.ActiveScreenKey == "home");
+            _game.ToTitle();
+
+            Assert.Equal("home", _game.Field<ViewportManager>("_viewPortManager").ActiveScreenKey);
 
             Assert.Equal("title", _game.Field<SoundManager>("_soundManager").CurrentSongKey);
             Assert.Equal(MediaState.Playing, MediaPlayer.State);

@@ -49,6 +49,10 @@ namespace DungeonStalker2FREE
                     screen.SetControlText("PERCENT", "0%");
                     screen.SetProgressBarValues("LOADPERC", 0.0f, 100.0f);
 
+                    // A game left for the titles keeps its monsters and sprites until here.
+                    _Sprites.Clear();
+                    _Entities.Clear();
+
                     // A map index of -1 marks a hero that has never entered a map: it is moved to
                     // map 0, a map is built from an empty name, and the level is saved at once so
                     // later loads can find it by name.
@@ -170,7 +174,7 @@ namespace DungeonStalker2FREE
 
                 case "options_controls":
 
-                    screen.SetControlChecked("INVERT_CONTROLS", _gameOptions.ControlsPosition == ControlsDisplayPosition.Right, "checked_check_box", "empy_check_box");
+                    screen.SetControlChecked("INVERT_CONTROLS", _gameOptions.ControlsPosition == ControlsDisplayPosition.Inverted, "checked_check_box", "empy_check_box");
                     screen.SetControlChecked("INVERT_LOOK", _gameOptions.InvertView, "checked_check_box", "empy_check_box");
                     screen.SetControlChecked("FOUR_WAY", _gameOptions.FourWayConstraint, "checked_check_box", "empy_check_box");
                     break;
@@ -230,7 +234,7 @@ namespace DungeonStalker2FREE
 
                     // The files inside the slot folder are deleted before the folder itself,
                     // because DeleteDirectory fails on a folder that is not empty.
-                    string[] fNames = storage.GetFileNames(id.ToString() + "//" + "*.*");
+                    string[] fNames = storage.GetFileNames(id.ToString() + "/" + "*.*");
 
                     foreach (string fName in fNames)
                     {
@@ -498,6 +502,7 @@ namespace DungeonStalker2FREE
                     for (int i = 0; i < _Entities.Count; i++)
                     {
                         if (_Entities.Entities[i].Trashed == false &&
+                            _Entities.Entities[i].State != TDAnimationState.Dying &&
                             _Entities.Entities[i].EntityType == TDEntityType.Mob &&
                             _Entities.Entities[i].Position.X > left &&
                             _Entities.Entities[i].Position.X < right &&

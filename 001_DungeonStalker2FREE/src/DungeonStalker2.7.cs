@@ -74,7 +74,7 @@ namespace DungeonStalker2FREE
 			if (quest.RewardItem != -1)
 				this.Pickup(_gameItems[quest.RewardItem].CloneToLevel(_gameItems, quest.Level, this._randomGenerator));
 
-			if (quest.WinCondition == ConditionType.User && quest.CashInActor.Length != 0)
+			if (quest.WinCondition == ConditionType.EntityGained && quest.CashInActor.Length != 0)
 				InventoryHelper.RemoveItemByName(this._Hero.Inventory, quest.StringValue);
 
 			this._mainHud.SetControlText("QUEST_NAME", quest.Title);
@@ -269,16 +269,15 @@ namespace DungeonStalker2FREE
 		private void UpdateTutorial()
 		{
 			// Reading this message ends tutorial step 0 and reveals the status, health and mana
-			// HUD.
-			if (_Hero.ReadMessages.Contains("prison_item.1.1"))
-			{
+			// HUD; a hero who has not read it (a new game after another) sees them hidden.
+			bool revealed = _Hero.ReadMessages.Contains("prison_item.1.1");
+			if (revealed)
 				_Hero.TutorialStep = 1;
-				_mainHud.SetControlVisibility("STATUSBOX", true);
-				_mainHud.SetControlVisibility("HEALTH", true);
-				_mainHud.SetControlVisibility("MANA", true);
-				_mainHud.SetControlVisibility("MANA_VALUE", true);
-				_mainHud.SetControlVisibility("HEALTH_VALUE", true);
-			}
+			_mainHud.SetControlVisibility("STATUSBOX", revealed);
+			_mainHud.SetControlVisibility("HEALTH", revealed);
+			_mainHud.SetControlVisibility("MANA", revealed);
+			_mainHud.SetControlVisibility("MANA_VALUE", revealed);
+			_mainHud.SetControlVisibility("HEALTH_VALUE", revealed);
 		}
 
 		/// <summary>
@@ -609,7 +608,7 @@ namespace DungeonStalker2FREE
 				// nickname
 				if(text.Length > 21) text = text.Substring(0, 21);
 				_Hero.NickName = TrailingString.NoStrangeChars(text);
-				this._viewPortManager.ActiveScreen.SetControlText("NICKNAME", text);
+				this._viewPortManager.ActiveScreen.SetControlText("NICKNAME", _Hero.NickName);
 			}
 		}
 	}

@@ -6,14 +6,9 @@ namespace Sylelin.Phone.XNA.Game
 	public enum ControlsDisplayPosition : int
     {
         /// <summary>
-        /// Left is the default value, with int 0.
+        /// Normal is the default value, with int 0: the move stick on the left. Inverted swaps the sticks.
         /// </summary>
-        Left,
-        Right,
-        /// <summary>
-        /// The game's names: Normal has the move stick on the left, Inverted swaps the sticks.
-        /// </summary>
-        Normal = Left,
-        Inverted = Right
+        Normal,
+        Inverted
     }
 }
