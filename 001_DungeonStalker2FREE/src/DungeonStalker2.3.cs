@@ -77,14 +77,14 @@ namespace DungeonStalker2FREE
 
             _currentLevel.UpdateMapState(_frontTile.TileX, _frontTile.TileY);
 
-            if (_frontTile.TileType == TileBlockType.Floor ||
-                _frontTile.TileType == TileBlockType.PathPoint ||
+            if (_frontTile.TileType == TileBlockType.PathPoint ||
                 _frontTile.TileType == TileBlockType.Ambient ||
                 _frontTile.TileType == TileBlockType.Collectible)
             {
-                // Interaction needs both distance and an empty TileKey. A tile still carrying a
-                // key stays non-interactive, even when the related item is not in the inventory.
-                _canInteract = (_frontDistance > 35 && _frontTile.TileKey.Length == 0); //There are times - for example - when the operator key
+                // Interaction needs distance, an empty TileKey and a tile at rest. A tile still
+                // carrying a key stays non-interactive, even when the related item is not in the
+                // inventory.
+                _canInteract = (_frontDistance > 35 && _frontTile.TileKey.Length == 0 && !_frontTile.Animated); //There are times - for example - when the operator key
                 //has been setted but the item is not in the player inventory
             }
             else if (_frontTile.TileType == TileBlockType.Message)
@@ -281,6 +281,7 @@ namespace DungeonStalker2FREE
                             {
                                 _currentLevel.FireSoundRequired(_frontTile);
                                 _frontTile.Animated = true;
+                                _canInteract = false;
                             }
                             else
                             {
@@ -333,6 +334,7 @@ namespace DungeonStalker2FREE
         {
             _frontTile.Animated = true;
             _currentLevel.FireSoundRequired(_frontTile);
+            _canInteract = false;
         }
 
         private void UpdateSpellCastingScreen()

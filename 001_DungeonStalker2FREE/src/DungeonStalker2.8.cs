@@ -254,7 +254,7 @@ namespace DungeonStalker2FREE
                 }
             }
 
-            TileEntity here = _currentLevel.GetTileAtPosition(_playerEntity.Position);
+            TileEntity here = _playerEntity.GetWalkingTile(_currentLevel);
             Texture2D arrow = _assetManager.Textures["map_player_direction"];
             _drawBatch.Draw(arrow,
                 origin + new Vector2(here.TileX * MINIMAP_CELL + MINIMAP_CELL / 2f, here.TileY * MINIMAP_CELL + MINIMAP_CELL / 2f),

@@ -73,6 +73,7 @@ namespace Stubs.Phone
             if (_backPressed)
             {
                 SDL_JoystickSetVirtualButton(_backJoystick, SDL_CONTROLLER_BUTTON_BACK, 0);
+                SDL_JoystickUpdate();
                 _backPressed = false;
             }
 
@@ -80,6 +81,9 @@ namespace Stubs.Phone
             if (escapeDown && !_escapeDown)
             {
                 SDL_JoystickSetVirtualButton(_backJoystick, SDL_CONTROLLER_BUTTON_BACK, 1);
+                // Applied at once, so the key is up again at the next update even when several
+                // updates run in one frame.
+                SDL_JoystickUpdate();
                 _backPressed = true;
             }
             _escapeDown = escapeDown;
@@ -159,5 +163,8 @@ namespace Stubs.Phone
 
         [DllImport("libSDL2-2.0.so.0")]
         private static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+
+        [DllImport("libSDL2-2.0.so.0")]
+        private static extern void SDL_JoystickUpdate();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace Placeholders
@@ -55,7 +56,10 @@ namespace Placeholders
                         File.Copy(silentOgg, Path.Combine(Path.GetDirectoryName(file), media), true);
                         break;
                     case "model":
-                        Xnb.WriteModel(file, fields.Length > 2 && fields[2] == "static");
+                        bool isStatic = fields[2] == "static", opens = fields[2] == "opens";
+                        int at = isStatic || opens ? 3 : 2;
+                        Xnb.WriteModel(file, fields[1], isStatic, opens, float.Parse(fields[at], CultureInfo.InvariantCulture), float.Parse(fields[at + 1], CultureInfo.InvariantCulture),
+                            float.Parse(fields[at + 2], CultureInfo.InvariantCulture), float.Parse(fields[at + 3], CultureInfo.InvariantCulture), fields.Length > at + 4 ? fields[at + 4] : null);
                         break;
                     default:
                         throw new InvalidDataException("unknown asset kind in " + list + ": " + line);

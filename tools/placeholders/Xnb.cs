@@ -24,7 +24,7 @@ namespace Placeholders
             return Content + reader + "`" + types.Length + "[[" + string.Join("],[", types) + "]]";
         }
 
-        private static void Write(string file, string[] readers, Action<BinaryWriter> body)
+        private static void Write(string file, string[] readers, Action<BinaryWriter> body, int sharedResources = 0)
         {
             using (var stream = new MemoryStream())
             using (var writer = new BinaryWriter(stream, Encoding.UTF8))
@@ -39,7 +39,7 @@ namespace Placeholders
                     writer.Write(reader);
                     writer.Write(0);
                 }
-                writer.Write7BitEncodedInt(0);
+                writer.Write7BitEncodedInt(sharedResources);
                 body(writer);
 
                 writer.Flush();
@@ -193,11 +193,16 @@ namespace Placeholders
         }
 
         /// <summary>
-        /// One bone and no mesh. Unless static (Tag null), the Tag is a ModelData whose
+        /// One bone and one mesh: a box of the given size, centred on the origin in X and Z, from
+        /// lift to lift + height in Y (only its top face when the height is 0). Each face has its
+        /// own normal, texture corners and a grey vertex colour (top brightest) so the faces stay
+        /// apart under the game's strong ambient light; the BasicEffect takes a flat diffuse colour
+        /// from the name. Unless static (Tag null), the Tag is a ModelData whose
         /// ModelAnimationClips holds "Take 001": two keyframes of the only bone, at 0 and 1 second,
-        /// both identity, so a tile's animation runs for one second and completes.
+        /// so a tile's animation runs for one second and completes; both are identity, or, when
+        /// the model opens (a door), the second sinks it by its height into the floor.
         /// </summary>
-        public static void WriteModel(string file, bool isStatic)
+        public static void WriteModel(string file, string name, bool isStatic, bool opens, float width, float height, float depth, float lift, string rgb)
         {
             string[] readers =
             {
@@ -211,7 +216,22 @@ namespace Placeholders
                 Generic("ReflectiveReader", Modelling + "ModelKeyframe" + Library),
                 Content + "Int32Reader",
                 Content + "MatrixReader",
+                Content + "VertexBufferReader",
+                Content + "VertexDeclarationReader",
+                Content + "IndexBufferReader",
+                Content + "BasicEffectReader",
             };
+
+            float[] half = { width / 2, height / 2, depth / 2 };
+            float[] centre = { 0, lift + height / 2, 0 };
+            // Faces: outward normal axis and sign, then the two in-plane axes u, v with u x v = normal.
+            int[][] faces =
+            {
+                new[] { 1, 1, 2, 0 }, new[] { 1, -1, 0, 2 },
+                new[] { 0, 1, 1, 2 }, new[] { 0, -1, 2, 1 },
+                new[] { 2, 1, 0, 1 }, new[] { 2, -1, 1, 0 },
+            };
+            int faceCount = height == 0 ? 1 : faces.Length;
 
             Write(file, readers, w =>
             {
@@ -223,42 +243,135 @@ namespace Placeholders
                 WriteIdentity(w);
                 w.Write((byte)0);
                 w.Write(0u);
-                // no meshes, root bone reference (1-based), then the Tag
+                // one mesh: name, parent bone (1-based), bounding sphere, no tag
+                w.Write(1);
+                w.Write7BitEncodedInt(2);
+                w.Write("box");
+                w.Write((byte)1);
+                w.Write(centre[0]);
+                w.Write(centre[1]);
+                w.Write(centre[2]);
+                w.Write((float)Math.Sqrt(half[0] * half[0] + half[1] * half[1] + half[2] * half[2]));
+                w.Write7BitEncodedInt(0);
+                // one part: vertex offset, vertex count, start index, triangles, no tag, then the
+                // shared vertex buffer, index buffer and effect (1-based)
+                w.Write(1);
                 w.Write(0);
+                w.Write(faceCount * 4);
+                w.Write(0);
+                w.Write(faceCount * 2);
+                w.Write7BitEncodedInt(0);
+                w.Write7BitEncodedInt(1);
+                w.Write7BitEncodedInt(2);
+                w.Write7BitEncodedInt(3);
+                // root bone reference (1-based), then the Tag
                 w.Write((byte)1);
                 if (isStatic)
                 {
                     w.Write7BitEncodedInt(0);
-                    return;
+                }
+                else
+                {
+                    // ModelData: ModelAnimationClips
+                    w.Write7BitEncodedInt(3);
+                    w.Write7BitEncodedInt(4);
+                    w.Write(1);
+                    w.Write7BitEncodedInt(2);
+                    w.Write("Take 001");
+                    // ModelAnimationClip: Duration, Keyframes
+                    w.Write7BitEncodedInt(5);
+                    w.Write(TimeSpan.FromSeconds(1).Ticks);
+                    w.Write7BitEncodedInt(7);
+                    w.Write(2);
+                    foreach (TimeSpan time in new[] { TimeSpan.Zero, TimeSpan.FromSeconds(1) })
+                    {
+                        // ModelKeyframe: Bone, Time, Transform
+                        w.Write7BitEncodedInt(8);
+                        w.Write(0);
+                        w.Write(time.Ticks);
+                        WriteIdentity(w, opens && time > TimeSpan.Zero ? -height : 0);
+                    }
                 }
 
-                // ModelData: ModelAnimationClips
-                w.Write7BitEncodedInt(3);
-                w.Write7BitEncodedInt(4);
-                w.Write(1);
-                w.Write7BitEncodedInt(2);
-                w.Write("Take 001");
-                // ModelAnimationClip: Duration, Keyframes
-                w.Write7BitEncodedInt(5);
-                w.Write(TimeSpan.FromSeconds(1).Ticks);
-                w.Write7BitEncodedInt(7);
-                w.Write(2);
-                foreach (TimeSpan time in new[] { TimeSpan.Zero, TimeSpan.FromSeconds(1) })
+                // Shared resource 1, the vertex buffer: its declaration (stride 36: position,
+                // normal, texture, colour), the vertex count, the vertices.
+                w.Write7BitEncodedInt(11);
+                w.Write(36);
+                w.Write(4);
+                foreach (int[] element in new[] { new[] { 0, 2, 0 }, new[] { 12, 2, 3 }, new[] { 24, 1, 2 }, new[] { 32, 4, 1 } })
                 {
-                    // ModelKeyframe: Bone, Time, Transform
-                    w.Write7BitEncodedInt(8);
+                    // offset, VertexElementFormat, VertexElementUsage, usage index
+                    w.Write(element[0]);
+                    w.Write(element[1]);
+                    w.Write(element[2]);
                     w.Write(0);
-                    w.Write(time.Ticks);
-                    WriteIdentity(w);
                 }
-            });
+                w.Write((uint)(faceCount * 4));
+                for (int f = 0; f < faceCount; f++)
+                {
+                    int axis = faces[f][0], sign = faces[f][1], u = faces[f][2], v = faces[f][3];
+                    byte shade = (byte)(axis == 1 ? (sign > 0 ? 255 : 128) : axis == 0 ? 205 : 166);
+                    foreach (int[] corner in new[] { new[] { -1, -1 }, new[] { 1, -1 }, new[] { 1, 1 }, new[] { -1, 1 } })
+                    {
+                        var position = new float[3];
+                        var normal = new float[3];
+                        position[axis] = sign * half[axis];
+                        position[u] = corner[0] * half[u];
+                        position[v] = corner[1] * half[v];
+                        normal[axis] = sign;
+                        for (int i = 0; i < 3; i++)
+                        {
+                            w.Write(position[i] + centre[i]);
+                        }
+                        for (int i = 0; i < 3; i++)
+                        {
+                            w.Write(normal[i]);
+                        }
+                        w.Write((corner[0] + 1) / 2f);
+                        w.Write((1 - corner[1]) / 2f);
+                        w.Write(new[] { shade, shade, shade, (byte)255 });
+                    }
+                }
+
+                // Shared resource 2, the index buffer: 16 bits, its size in bytes, then two
+                // triangles a face, clockwise seen from outside (the game culls counterclockwise).
+                w.Write7BitEncodedInt(13);
+                w.Write(true);
+                w.Write(faceCount * 6 * 2);
+                for (int f = 0; f < faceCount; f++)
+                {
+                    foreach (int i in new[] { 0, 2, 1, 0, 3, 2 })
+                    {
+                        w.Write((ushort)(f * 4 + i));
+                    }
+                }
+
+                // Shared resource 3, the BasicEffect: no texture, diffuse, emissive, specular
+                // colours, specular power, alpha, vertex colours on.
+                byte[] colour = ColourOf(name, rgb);
+                w.Write7BitEncodedInt(14);
+                w.Write(string.Empty);
+                w.Write(colour[0] / 255f);
+                w.Write(colour[1] / 255f);
+                w.Write(colour[2] / 255f);
+                for (int i = 0; i < 6; i++)
+                {
+                    w.Write(0f);
+                }
+                w.Write(16f);
+                w.Write(1f);
+                w.Write(true);
+            }, 3);
         }
 
-        private static void WriteIdentity(BinaryWriter w)
+        /// <summary>
+        /// The identity matrix, or a move along Y by the given distance.
+        /// </summary>
+        private static void WriteIdentity(BinaryWriter w, float moveY = 0)
         {
             for (int i = 0; i < 16; i++)
             {
-                w.Write(i % 5 == 0 ? 1f : 0f);
+                w.Write(i == 13 ? moveY : i % 5 == 0 ? 1f : 0f);
             }
         }
     }
