@@ -173,13 +173,19 @@ namespace Tests
             Assert.Equal(gold + 5, Hero.Gold);
             Assert.True(Hero.Health.Value < Hero.Health.MaxValue || Hud.GetControlAlpha("SUFFER_OVERLAY") > 0);
 
+            Continue();
             _game.RunUntil(() => Hud.GetProgressValue("RIGHTHAND_COOLDOWN") == 0);
             _game.Tap(740, 200);
             Assert.Equal(_game.Field<InventoryItem>("_mainHand").Frequency, Hud.GetControl("RIGHTHAND_COOLDOWN").MaxValue);
             Assert.True(Hud.GetProgressValue("RIGHTHAND_COOLDOWN") > 0);
 
             int alive = CountAlive("skeleton");
-            _game.RunUntil(() => CountAlive("skeleton") > alive, 1000);
+            for (int i = 0; i < 60 && CountAlive("skeleton") <= alive; i++)
+            {
+                Continue();
+                _game.Frames(30);
+            }
+            Assert.True(CountAlive("skeleton") > alive);
         }
 
         private int CountAlive(string key)
