@@ -192,7 +192,7 @@ namespace Tests
         {
             int count = 0;
             for (int i = 0; i < Entities.Count; i++)
-                if (!Entities.Entities[i].Trashed && Entities.Entities[i].GetSourceKey() == key && Entities.Entities[i].State != TDAnimationState.Dying)
+                if (!Entities.Entities[i].Trashed && Entities.Entities[i].GetSourceKey() == key && Entities.Entities[i].Health.Value > 0)
                     count++;
             return count;
         }
@@ -202,34 +202,38 @@ namespace Tests
         {
             ArmedInTheCellar("Looter");
             Kill(Find("skeleton"));
-            _game.Frames(5);
-            TDEntity bone = Find("item_bone");
-            Assert.NotNull(bone);
+            Continue();
+            _game.RunUntil(() => State() == "Playing" && Entities.SelectedIndex != -1);
+            Assert.NotNull(Find("item_bone"));
 
-            Face(bone.Position);
-            _game.RunUntil(() => Entities.SelectedIndex != -1);
+            // The skeleton may drop a potion too: whichever drop lies in front is picked up.
+            TDEntity drop = Entities.Entities[Entities.SelectedIndex];
             InventoryItem sword = _game.Field<InventoryItem>("_mainHand");
             foreach (InventorySlot slot in Hero.Inventory)
                 slot.Item = sword.Clone();
             _game.Tap(297, 413);
             Assert.Equal("Not enough inventory space.", Hud.GetControlText("FADEMESSAGE"));
-            Assert.False(bone.Trashed);
+            Assert.False(drop.Trashed);
 
-            InventoryItem stack = bone.GetCarriedPackage().Clone();
+            InventoryItem stack = drop.GetCarriedPackage().Clone();
             Hero.Inventory[5].Item = stack;
             _game.Tap(297, 413);
             Assert.Equal(2, stack.Count);
-            Assert.True(bone.Trashed);
+            Assert.True(drop.Trashed);
         }
 
         [Fact]
         public void DyingShowsTheDeathScreenWhereReloadContinuesTheSavedGame()
         {
             ArmedInTheCellar("Victim");
+            Hero.Health.Value = 1;
             for (int i = 0; i < 400 && ScreenKey() != "death"; i++)
             {
                 Continue();
-                _game.Frames(30);
+                TDEntity mob = Find("skeleton");
+                if (mob != null && State() == "Playing")
+                    GoTo(mob.Position, 45);
+                _game.Frames(10);
             }
             Assert.Equal("death", ScreenKey());
             Assert.True(Hero.DeathCount > 0);
