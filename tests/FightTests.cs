@@ -6,6 +6,7 @@ using Sylelin.Phone.XNA.Game.RPG;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Sylelin.Phone.XNA.Game.Display;
+using Sylelin.Phone.XNA.Game.Helpers;
 using Sylelin.Phone.XNA.Game.Maps;
 using Sylelin.Phone.XNA.Game.Modelling;
 using Xunit;
@@ -133,13 +134,16 @@ namespace Tests
 
         /// <summary>
         /// Goes to the monster and taps each hand whenever its cooldown bar is empty until the
-        /// monster dies; returns the hands that took health off it.
+        /// monster dies; returns the hands that took health off it. With heal, the hero's health is
+        /// kept full so that the fight cannot end in the hero's death.
         /// </summary>
-        private string Kill(TDEntity mob)
+        private string Kill(TDEntity mob, bool heal = false)
         {
             string hands = "";
             for (int i = 0; i < 400 && mob.Health.Value > 0; i++)
             {
+                if (heal)
+                    Hero.Health.Value = Hero.Health.MaxValue;
                 Continue();
                 GoTo(mob.Position, 45);
                 Face(mob.Position);
@@ -174,6 +178,9 @@ namespace Tests
             Assert.True(Hero.Health.Value < Hero.Health.MaxValue || Hud.GetControlAlpha("SUFFER_OVERLAY") > 0);
 
             Continue();
+            // The hit sprites fade out and are thrown away, so the fixed sprite list never fills.
+            Sylelin.Phone.XNA.Game.Sprites.EntitiesManager sprites = _game.Field<Sylelin.Phone.XNA.Game.Sprites.EntitiesManager>("_Sprites");
+            _game.RunUntil(() => { for (int i = 0; i < sprites.Count; i++) if (!sprites.Entities[i].Trashed) return false; return true; });
             _game.RunUntil(() => Hud.GetProgressValue("RIGHTHAND_COOLDOWN") == 0);
             _game.Tap(740, 200);
             Assert.Equal(_game.Field<InventoryItem>("_mainHand").Frequency, Hud.GetControl("RIGHTHAND_COOLDOWN").MaxValue);
@@ -201,10 +208,17 @@ namespace Tests
         public void AKilledMonsterDropsItsBoneWhichAFullBagRefusesAndAStackTakes()
         {
             ArmedInTheCellar("Looter");
-            Kill(Find("skeleton"));
+            Kill(Find("skeleton"), true);
             Continue();
-            _game.RunUntil(() => State() == "Playing" && Entities.SelectedIndex != -1);
-            Assert.NotNull(Find("item_bone"));
+            _game.RunUntil(() => Find("item_bone") != null);
+            TDEntity bone = Find("item_bone");
+            for (int i = 0; i < 10 && Entities.SelectedIndex == -1; i++)
+            {
+                Continue();
+                GoTo(bone.Position, 20);
+                Face(bone.Position);
+                _game.Frames(2);
+            }
 
             // The skeleton may drop a potion too: whichever drop lies in front is picked up.
             TDEntity drop = Entities.Entities[Entities.SelectedIndex];
@@ -226,15 +240,33 @@ namespace Tests
         public void DyingShowsTheDeathScreenWhereReloadContinuesTheSavedGame()
         {
             ArmedInTheCellar("Victim");
-            Hero.Health.Value = 1;
-            for (int i = 0; i < 400 && ScreenKey() != "death"; i++)
+            Func<bool> lostOrDead = () => Hero.Inventory[5].Item == null || ScreenKey() == "death";
+            System.Action fight = () =>
             {
-                Continue();
-                TDEntity mob = Find("skeleton");
-                if (mob != null && State() == "Playing")
-                    GoTo(mob.Position, 45);
-                _game.Frames(10);
-            }
+                for (int i = 0; i < 400 && !lostOrDead(); i++)
+                {
+                    Continue();
+                    TDEntity mob = Find("skeleton");
+                    if (mob != null && State() == "Playing")
+                        GoTo(mob.Position, 45);
+                    _game.Frames(10);
+                }
+            };
+
+            // With the option on, the blow that would kill drinks the healing potion instead.
+            Options options = _game.Field<Options>("_gameOptions");
+            options.AutoHealingPot = true;
+            Hero.Inventory[5].Item = InventoryHelper.GetItemByName("Healing Potion", _game.Field<System.Collections.Generic.List<InventoryItem>>("_gameItems")).Clone();
+            Hero.Health.Value = 1;
+            fight();
+            Assert.Null(Hero.Inventory[5].Item);
+            Assert.NotEqual("death", ScreenKey());
+
+            options.AutoHealingPot = false;
+            Hero.Inventory[5].Item = InventoryHelper.GetItemByName("Healing Potion", _game.Field<System.Collections.Generic.List<InventoryItem>>("_gameItems")).Clone();
+            Hero.Health.Value = 1;
+            lostOrDead = () => ScreenKey() == "death";
+            fight();
             Assert.Equal("death", ScreenKey());
             Assert.True(Hero.DeathCount > 0);
 

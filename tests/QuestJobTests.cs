@@ -60,25 +60,28 @@ namespace Tests
             _game.RunUntil(() => State == "Playing");
         }
 
-        private TDEntity Elder
+        private TDEntity Actor(string name)
         {
-            get
-            {
-                foreach (TDEntity e in Entities.Entities)
-                    if (e.ActorName == "Elder")
-                        return e;
-                return null;
-            }
+            foreach (TDEntity e in Entities.Entities)
+                if (e != null && !e.Trashed && e.ActorName == name)
+                    return e;
+            return null;
         }
 
         /// <summary>
-        /// Stands the player one tile south of the elder, facing him, and taps USE once it shows.
+        /// Stands the player one tile south of the actor, facing him, and taps USE once it shows.
         /// </summary>
         private void TalkToElder()
         {
+            TalkTo("Elder");
+        }
+
+        private void TalkTo(string name)
+        {
             var player = _game.Field<TDEntity>("_playerEntity");
-            player.Position = new Vector3(Elder.Position.X, player.Position.Y, Elder.Position.Z + 50);
-            player.Direction = GameMath.PointToPointAngle3(player.Position, Elder.Position);
+            TDEntity actor = Actor(name);
+            player.Position = new Vector3(actor.Position.X, player.Position.Y, actor.Position.Z + 50);
+            player.Direction = GameMath.PointToPointAngle3(player.Position, actor.Position);
             _game.RunUntil(() => _game.Field<Screen>("_mainHud").GetControl("USE").Visible);
             _game.Tap(470, 410);
             _game.RunUntil(() => Screens.ActiveScreenKey == "interaction");
@@ -247,6 +250,13 @@ namespace Tests
         public void CashingInAQuestThatTurnsItsNpcHostileMakesItFightAndItsChainEndsWithItsDeath()
         {
             NewGame();
+            Give("Short Sword");
+            _game.Tap(60, 30);
+            _game.RunUntil(() => Screens.ActiveScreenKey == "inventory");
+            _game.Frames(30);
+            _game.Touch(new Vector2(394, 108), new Vector2(380, 115), new Vector2(300, 140), new Vector2(200, 165), new Vector2(172, 170));
+            _game.Key(Keys.Escape, 10);
+            _game.RunUntil(() => State == "Playing");
             Hero.CompletedQuests.Add("ZOMBIE1");
             TalkToElder();
             Assert.Equal("1. Is there anything else?", Question(1));
@@ -256,17 +266,36 @@ namespace Tests
             _game.RunUntil(() => State == "Playing");
 
             Give("Ruby");
-            TalkToElder();
+            Call("SwitchLevel", "dungeon");
+            for (int i = 0; i < 20 && State != "Playing"; i++)
+            {
+                _game.Frames(30);
+                _game.Tap(610, 412);
+            }
+            TalkTo("Prisoner");
             Assert.Equal("1. I found your ruby.", Question(1));
             Pick(1);
 
+            TDEntity prisoner = Actor("Prisoner");
             Assert.True(Hero.QuestIsCompleted("LPRISON"));
             Assert.Null(InventoryHelper.GetInventoryItemByName("Ruby", Hero.Inventory));
-            Assert.Equal(TDEntityType.Hostile, Elder.EntityType);
-            Assert.Equal(TDEntityMoveMode.SeekingTarget, Elder.MoveMode);
+            Assert.Equal(TDEntityType.Hostile, prisoner.EntityType);
+            Assert.Equal(TDEntityMoveMode.SeekingTarget, prisoner.MoveMode);
             Assert.True(Hero.QuestIsRunning("OVERLORD1"));
 
-            Call("DamageEntity", new Damage { Result = CombatResultType.Hit, Amout = 10000 }, Elder, false);
+            // On the cellar, a combat map, the hand fights him.
+            var player = _game.Field<TDEntity>("_playerEntity");
+            Screen hud = _game.Field<Screen>("_mainHud");
+            for (int i = 0; i < 300 && prisoner.Health.Value > 0; i++)
+            {
+                if (State != "Playing")
+                    _game.Tap(610, 412);
+                Hero.Health.Value = Hero.Health.MaxValue;
+                player.Direction = GameMath.PointToPointAngle3(player.Position, prisoner.Position);
+                if (hud.GetProgressValue("RIGHTHAND_COOLDOWN") == 0)
+                    _game.Tap(740, 200);
+                _game.Frames(5);
+            }
             Assert.True(Hero.QuestIsCompleted("OVERLORD1"));
         }
 
