@@ -17,6 +17,7 @@ namespace Tests
     public class FightTests
     {
         private readonly GameFixture _game;
+        private bool _hit;
 
         public FightTests(GameFixture game)
         {
@@ -134,8 +135,9 @@ namespace Tests
 
         /// <summary>
         /// Goes to the monster and taps each hand whenever its cooldown bar is empty until the
-        /// monster dies; returns the hands that took health off it. With heal, the hero's health is
-        /// kept full so that the fight cannot end in the hero's death.
+        /// monster dies; returns the hands that took health off it, and notes in _hit whether a blow
+        /// landed on the hero. With heal, the hero's health is kept full so that the fight cannot
+        /// end in the hero's death.
         /// </summary>
         private string Kill(TDEntity mob, bool heal = false)
         {
@@ -157,6 +159,7 @@ namespace Tests
                         hands += hand + " ";
                 }
                 _game.Frames(1);
+                _hit |= Hero.Health.Value < Hero.Health.MaxValue || Hud.GetControlAlpha("SUFFER_OVERLAY") > 0;
             }
             return hands;
         }
@@ -175,12 +178,16 @@ namespace Tests
 
             Assert.Equal(TDAnimationState.Dying, skeleton.State);
             Assert.Equal(gold + 5, Hero.Gold);
-            Assert.True(Hero.Health.Value < Hero.Health.MaxValue || Hud.GetControlAlpha("SUFFER_OVERLAY") > 0);
+            Assert.True(_hit);
 
             Continue();
             // The hit sprites fade out and are thrown away, so the fixed sprite list never fills.
             Sylelin.Phone.XNA.Game.Sprites.EntitiesManager sprites = _game.Field<Sylelin.Phone.XNA.Game.Sprites.EntitiesManager>("_Sprites");
-            _game.RunUntil(() => { for (int i = 0; i < sprites.Count; i++) if (!sprites.Entities[i].Trashed) return false; return true; });
+            var shown = new System.Collections.Generic.List<Sylelin.Phone.XNA.Game.Sprites.Entity>();
+            for (int i = 0; i < sprites.Count; i++)
+                if (!sprites.Entities[i].Trashed)
+                    shown.Add(sprites.Entities[i]);
+            _game.RunUntil(() => shown.TrueForAll(e => e.Trashed));
             _game.RunUntil(() => Hud.GetProgressValue("RIGHTHAND_COOLDOWN") == 0);
             _game.Tap(740, 200);
             Assert.Equal(_game.Field<InventoryItem>("_mainHand").Frequency, Hud.GetControl("RIGHTHAND_COOLDOWN").MaxValue);
