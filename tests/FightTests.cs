@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using DungeonStalker2FREE.Core;
 using Sylelin.Phone.XNA.Game;
 using Sylelin.Phone.XNA.Game.RPG;
@@ -78,17 +77,7 @@ namespace Tests
         /// </summary>
         private void ArmedInTheCellar(string name)
         {
-            _game.ToTitle();
-            for (int i = 0; i < 20 && ScreenKey() != "select_slot"; i++)
-                _game.Tap(105, 204);
-            _game.Tap(200, 100);
-            _game.RunUntil(() => ScreenKey() == "new_character");
-            Console.SetIn(new StringReader(name + "\n"));
-            _game.Tap(300, 85);
-            _game.RunUntil(() => Hero.NickName == name);
-            _game.Tap(100, 130);
-            _game.Tap(548, 413);
-            _game.RunUntil(() => State() == "Playing" || State() == "InteractingMessage", 2000);
+            _game.NewCharacter(name);
             Continue();
 
             _game.Tap(297, 413);

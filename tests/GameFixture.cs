@@ -92,6 +92,26 @@ namespace Tests
             Frames(2);
         }
 
+        /// <summary>
+        /// From the title screen: Play, the new-game row, the name typed, a portrait, Start; runs
+        /// until the first story message or play.
+        /// </summary>
+        public void NewCharacter(string name)
+        {
+            ToTitle();
+            var screens = Field<Sylelin.Phone.XNA.Game.Display.ViewportManager>("_viewPortManager");
+            for (int i = 0; i < 20 && screens.ActiveScreenKey != "select_slot"; i++)
+                Tap(105, 204);
+            Tap(200, 100);
+            RunUntil(() => screens.ActiveScreenKey == "new_character");
+            Console.SetIn(new System.IO.StringReader(name + "\n"));
+            Tap(300, 85);
+            RunUntil(() => screens.ActiveScreen.GetControlText("NICKNAME") == name);
+            Tap(100, 130);
+            Tap(548, 413);
+            RunUntil(() => Field<object>("_gameState").ToString() is "Playing" or "InteractingMessage", 3000);
+        }
+
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++)

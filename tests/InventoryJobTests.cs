@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using DungeonStalker2FREE.Core;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -37,30 +36,13 @@ namespace Tests
             return InventoryHelper.SpawnItemByKey(key, _game.Field<List<InventoryItem>>("_gameItems"), 1, new Random(1));
         }
 
-        private void TapUntil(float x, float y, Func<bool> condition)
-        {
-            for (int i = 0; i < 20 && !condition(); i++)
-            {
-                _game.Tap(x, y);
-                _game.Frames(10);
-            }
-            Assert.True(condition());
-        }
-
         /// <summary>
         /// A new character from the title screen, through the story messages, into the town,
         /// at its entrance facing the sword.
         /// </summary>
         private void EnterTown()
         {
-            _game.ToTitle();
-            TapUntil(100, 200, () => Screens.ActiveScreenKey == "select_slot");
-            TapUntil(200, 85, () => Screens.ActiveScreenKey == "new_character");
-            _game.Tap(80, 120);
-            Console.SetIn(new StringReader("Hero\n"));
-            TapUntil(250, 80, () => Screens.ActiveScreen.GetControlText("NICKNAME") == "Hero");
-            TapUntil(560, 410, () => State != "Titles");
-            _game.RunUntil(() => State == "InteractingMessage" || State == "Playing", 3000);
+            _game.NewCharacter("Hero");
             while (State != "Playing")
                 _game.Tap(610, 412);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using DungeonStalker2FREE;
@@ -46,17 +45,7 @@ namespace Tests
         /// </summary>
         private void NewGame()
         {
-            _game.ToTitle();
-            for (int i = 0; i < 20 && Screens.ActiveScreenKey != "select_slot"; i++)
-                _game.Tap(105, 204);
-            _game.Tap(200, 100);
-            _game.RunUntil(() => Screens.ActiveScreenKey == "new_character");
-            Console.SetIn(new StringReader("Mage\n"));
-            _game.Tap(300, 85);
-            _game.RunUntil(() => Active.GetControlText("NICKNAME") == "Mage");
-            _game.Tap(100, 130);
-            _game.Tap(548, 413);
-            _game.RunUntil(() => State == "Playing" || State == "InteractingMessage", 3000);
+            _game.NewCharacter("Mage");
             ContinueMessages();
         }
 

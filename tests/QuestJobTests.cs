@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using DungeonStalker2FREE;
 using DungeonStalker2FREE.Core;
@@ -38,20 +37,7 @@ namespace Tests
 
         private void NewGame()
         {
-            _game.ToTitle();
-            _game.RunUntil(() => Screens.ActiveScreenKey == "home");
-            _game.Frames(30);
-            _game.Tap(100, 203);
-            _game.RunUntil(() => Screens.ActiveScreenKey == "select_slot");
-            _game.Frames(30);
-            _game.Tap(200, 100);
-            _game.RunUntil(() => Screens.ActiveScreenKey == "new_character");
-            _game.Frames(30);
-            Console.SetIn(new StringReader("Hero\n"));
-            _game.Tap(300, 85);
-            _game.Frames(5);
-            _game.Tap(100, 130);
-            _game.Tap(545, 412);
+            _game.NewCharacter("Hero");
             for (int i = 0; i < 20 && State != "Playing"; i++)
             {
                 _game.Frames(30);

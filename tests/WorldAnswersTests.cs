@@ -1,6 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using DungeonStalker2FREE.Core;
@@ -46,16 +46,7 @@ namespace Tests
 
         private void NewGame()
         {
-            _game.ToTitle();
-            _game.Tap(100, 205);
-            _game.RunUntil(() => Screens.ActiveScreenKey == "select_slot");
-            _game.Tap(200, 90);
-            _game.RunUntil(() => Screens.ActiveScreenKey == "new_character");
-            _game.Tap(80, 110);
-            Console.SetIn(new StringReader("Hero\n"));
-            _game.Tap(260, 80);
-            _game.RunUntil(() => Screens.ActiveScreen.GetControlText("NICKNAME") == "Hero");
-            _game.Tap(545, 413);
+            _game.NewCharacter("Hero");
             _game.RunUntil(() => State == "InteractingMessage", 3000);
         }
 
