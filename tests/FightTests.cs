@@ -125,16 +125,15 @@ namespace Tests
         /// <summary>
         /// Goes to the monster and taps each hand whenever its cooldown bar is empty until the
         /// monster dies; returns the hands that took health off it, and notes in _hit whether a blow
-        /// landed on the hero. With heal, the hero's health is kept full so that the fight cannot
-        /// end in the hero's death.
+        /// landed on the hero (the red overlay, or health lost since it was last filled). The hero's
+        /// health is filled before each round so that the fight cannot end in the hero's death.
         /// </summary>
-        private string Kill(TDEntity mob, bool heal = false)
+        private string Kill(TDEntity mob)
         {
             string hands = "";
             for (int i = 0; i < 400 && mob.Health.Value > 0; i++)
             {
-                if (heal)
-                    Hero.Health.Value = Hero.Health.MaxValue;
+                Hero.Health.Value = Hero.Health.MaxValue;
                 Continue();
                 GoTo(mob.Position, 45);
                 Face(mob.Position);
@@ -204,7 +203,7 @@ namespace Tests
         public void AKilledMonsterDropsItsBoneWhichAFullBagRefusesAndAStackTakes()
         {
             ArmedInTheCellar("Looter");
-            Kill(Find("skeleton"), true);
+            Kill(Find("skeleton"));
             Continue();
             _game.RunUntil(() => Find("item_bone") != null);
             TDEntity bone = Find("item_bone");
