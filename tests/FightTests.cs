@@ -248,17 +248,19 @@ namespace Tests
                 }
             };
 
+            InventoryItem potion = InventoryHelper.GetItemByName("Healing Potion", _game.Field<System.Collections.Generic.List<InventoryItem>>("_gameItems"));
+
             // With the option on, the blow that would kill drinks the healing potion instead.
             Options options = _game.Field<Options>("_gameOptions");
             options.AutoHealingPot = true;
-            Hero.Inventory[5].Item = InventoryHelper.GetItemByName("Healing Potion", _game.Field<System.Collections.Generic.List<InventoryItem>>("_gameItems")).Clone();
+            Hero.Inventory[5].Item = potion.Clone();
             Hero.Health.Value = 1;
             fight();
             Assert.Null(Hero.Inventory[5].Item);
             Assert.NotEqual("death", ScreenKey());
 
             options.AutoHealingPot = false;
-            Hero.Inventory[5].Item = InventoryHelper.GetItemByName("Healing Potion", _game.Field<System.Collections.Generic.List<InventoryItem>>("_gameItems")).Clone();
+            Hero.Inventory[5].Item = potion.Clone();
             Hero.Health.Value = 1;
             lostOrDead = () => ScreenKey() == "death";
             fight();

@@ -38,6 +38,14 @@ namespace Tests
         private void NewGame()
         {
             _game.NewCharacter("Hero");
+            ContinueToPlay();
+        }
+
+        /// <summary>
+        /// Taps Continue through the messages shown until the game plays.
+        /// </summary>
+        private void ContinueToPlay()
+        {
             for (int i = 0; i < 20 && State != "Playing"; i++)
             {
                 _game.Frames(30);
@@ -57,11 +65,6 @@ namespace Tests
         /// <summary>
         /// Stands the player one tile south of the actor, facing him, and taps USE once it shows.
         /// </summary>
-        private void TalkToElder()
-        {
-            TalkTo("Elder");
-        }
-
         private void TalkTo(string name)
         {
             var player = _game.Field<TDEntity>("_playerEntity");
@@ -104,7 +107,7 @@ namespace Tests
         public void TalkingShowsValidQuestionsStepsLeavesAndRecordsTheActorAsMet()
         {
             NewGame();
-            TalkToElder();
+            TalkTo("Elder");
 
             Assert.Equal("Elder", Active.GetControlText("ACTOR_NAME"));
             Assert.StartsWith("Welcome, stranger.\r\n", Active.GetControlText("ACTOR_TEXT"));
@@ -133,7 +136,7 @@ namespace Tests
         public void AcceptedQuestIsListedDetailedAndAKillCompletesItStartsTheNextAndPays()
         {
             NewGame();
-            TalkToElder();
+            TalkTo("Elder");
             Pick(1);
             Assert.Equal("1. I will do it.", Question(1));
             Pick(1);
@@ -183,14 +186,14 @@ namespace Tests
             Hero.Quests.Add(new RunningQuest { Key = "BONES1" });
             Give("Skeleton Bone");
             Give("Skeleton Bone");
-            TalkToElder();
+            TalkTo("Elder");
             Assert.Equal("1. How can I help?", Question(1));
             Pick(2);
             Pick(2);
 
             Give("Skeleton Bone");
             Assert.True(Hero.QuestIsRunning("BONES1"));
-            TalkToElder();
+            TalkTo("Elder");
             Assert.Equal("1. I have the bones you asked for.", Question(1));
             Pick(1);
 
@@ -224,7 +227,7 @@ namespace Tests
                 _game.Key(Keys.Escape, 10);
 
             float gold = Hero.Gold;
-            TalkToElder();
+            TalkTo("Elder");
             Assert.Equal("1. I bring you a letter.", Question(1));
             Pick(1);
 
@@ -244,7 +247,7 @@ namespace Tests
             _game.Key(Keys.Escape, 10);
             _game.RunUntil(() => State == "Playing");
             Hero.CompletedQuests.Add("ZOMBIE1");
-            TalkToElder();
+            TalkTo("Elder");
             Assert.Equal("1. Is there anything else?", Question(1));
             Pick(1);
             Pick(1);
@@ -253,11 +256,7 @@ namespace Tests
 
             Give("Ruby");
             Call("SwitchLevel", "dungeon");
-            for (int i = 0; i < 20 && State != "Playing"; i++)
-            {
-                _game.Frames(30);
-                _game.Tap(610, 412);
-            }
+            ContinueToPlay();
             TalkTo("Prisoner");
             Assert.Equal("1. I found your ruby.", Question(1));
             Pick(1);
@@ -289,7 +288,7 @@ namespace Tests
         public void QuestionsShowOnlyWhenTheirConditionAndHideListsHold()
         {
             NewGame();
-            TalkToElder();
+            TalkTo("Elder");
             Func<PlayerQuestion, bool> valid = q => (bool)Call("QuestionIsValid", q);
             Func<ConditionType, string, int, bool> cond = (c, s, n) =>
                 valid(new PlayerQuestion { Condition = c, StringValue = s, IntValue = n });
