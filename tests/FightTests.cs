@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DungeonStalker2FREE.Core;
 using Sylelin.Phone.XNA.Game;
 using Sylelin.Phone.XNA.Game.RPG;
@@ -181,22 +182,26 @@ namespace Tests
             Assert.Equal(_game.Field<InventoryItem>("_mainHand").Frequency, Hud.GetControl("RIGHTHAND_COOLDOWN").MaxValue);
             Assert.True(Hud.GetProgressValue("RIGHTHAND_COOLDOWN") > 0);
 
-            int alive = CountAlive("skeleton");
-            for (int i = 0; i < 60 && CountAlive("skeleton") <= alive; i++)
+            var alive = Living("skeleton");
+            for (int i = 0; i < 60 && Living("skeleton").Count <= alive.Count; i++)
             {
                 Continue();
                 _game.Frames(30);
             }
-            Assert.True(CountAlive("skeleton") > alive);
+            // The new one comes from the killed one's spawn tile, and no two living ones share one.
+            var after = Living("skeleton");
+            Assert.True(after.Count > alive.Count);
+            Assert.Equal(skeleton.SpawnTile, after.Find(e => !alive.Contains(e)).SpawnTile);
+            Assert.Equal(after.Count, after.ConvertAll(e => e.SpawnTile).Distinct().Count());
         }
 
-        private int CountAlive(string key)
+        private System.Collections.Generic.List<TDEntity> Living(string key)
         {
-            int count = 0;
+            var living = new System.Collections.Generic.List<TDEntity>();
             for (int i = 0; i < Entities.Count; i++)
                 if (!Entities.Entities[i].Trashed && Entities.Entities[i].GetSourceKey() == key && Entities.Entities[i].Health.Value > 0)
-                    count++;
-            return count;
+                    living.Add(Entities.Entities[i]);
+            return living;
         }
     
         [Fact]

@@ -159,8 +159,9 @@ namespace Tests
 
             AskToLeave();
             Assert.True(MessageScreen.GetControlVisible("MESSAGE_YES"));
-            _game.Tap(640, 413);
+            _game.Tap(635, 410);
             Assert.Equal("Playing", State);
+            Assert.Equal(West, Player.Direction);
 
             AskToLeave();
             _game.Tap(440, 413);

@@ -650,6 +650,7 @@ namespace DungeonStalker2FREE
                             _viewPortManager.ActivateScreen("main_hud");
                             _currentMessageKey = string.Empty;
                             _gameState = GameState.Playing;
+                            _inputDrops = 2;
                         }
                         else if (c.Key == "MESSAGE_YES")
                         {

@@ -89,6 +89,7 @@ namespace DungeonStalker2FREE
                 // 75,175 in world space. Items, enemies and the player entrance all use the same
                 // 25-unit shift, so change it in every place or nothing lines up.
                 newEntity = _assetManager.StockEntities[key].Clone(new Vector2((entity.Position.X - 25.0f), (entity.Position.Y - 25.0f)), _randomGenerator, key);
+                newEntity.SpawnTile = entity.Position;
 
                 if (newEntity.EntityType == TDEntityType.enemy || newEntity.EntityType == TDEntityType.npc)
                 {

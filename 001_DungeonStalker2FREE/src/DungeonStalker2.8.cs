@@ -106,25 +106,12 @@ namespace DungeonStalker2FREE
         }
 
         /// <summary>
-        /// Brings back killed monsters: every spawn tile of an enemy gets a new one unless
-        /// enough of that kind are still alive (one per spawn tile). Only kinds already loaded for
-        /// this level come back, since nothing loads during play.
+        /// Brings back killed monsters: a spawn tile of an enemy gets a new one only when no living
+        /// monster of its kind came from that tile. Only kinds already loaded for this level come
+        /// back, since nothing loads during play.
         /// </summary>
         private void Respawn()
         {
-            Dictionary<string, int> alive = new Dictionary<string, int>();
-            for (int i = 0; i < _Entities.Count; i++)
-            {
-                TDEntity e = _Entities.Entities[i];
-                if (!e.Trashed && e.State != TDAnimationState.Dead)
-                {
-                    string key = e.GetSourceKey();
-                    int count;
-                    alive.TryGetValue(key, out count);
-                    alive[key] = count + 1;
-                }
-            }
-
             foreach (TileEntity t in _currentLevel.Tiles)
             {
                 if (t.SpawnKey.Length == 0 || !_assetManager.StockEntities.ContainsKey(t.SpawnKey))
@@ -134,14 +121,18 @@ namespace DungeonStalker2FREE
                 if (stock.EntityType != TDEntityType.enemy)
                     continue;
 
-                int living;
-                if (alive.TryGetValue(t.SpawnKey, out living) && living > 0)
+                bool living = false;
+                for (int i = 0; i < _Entities.Count && !living; i++)
                 {
-                    alive[t.SpawnKey] = living - 1;
-                    continue;
+                    TDEntity e = _Entities.Entities[i];
+                    living = !e.Trashed && e.State != TDAnimationState.Dead
+                        && e.SpawnTile == t.Position && e.GetSourceKey() == t.SpawnKey;
                 }
 
-                CreateEntity(t, t.SpawnKey);
+                if (!living)
+                {
+                    CreateEntity(t, t.SpawnKey);
+                }
             }
         }
 

@@ -105,6 +105,11 @@ namespace Sylelin.Phone.XNA.Game.Modelling
         public InventoryItem CarriedPackage;
         public string SourceKey = string.Empty;
         /// <summary>
+        /// Position of the map tile a monster was spawned on, so that tile gets no new one while
+        /// it lives.
+        /// </summary>
+        public Vector2 SpawnTile;
+        /// <summary>
         /// The attack made on the player this frame, null on the others.
         /// </summary>
         [XmlIgnore]
