@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Sylelin.Phone.XNA.Game;
 using Sylelin.Phone.XNA.Game.Display;
+using Sylelin.Phone.XNA.Game.RPG;
 using Xunit;
 using Action = Sylelin.Phone.XNA.Game.Display.Action;
 
@@ -97,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FullScreenFadeInRaisesTheScreenAlphaToItsEnd()
+        public void FullScreenFadesRunTheScreenAlphaToTheirEnds()
         {
             var screen = ScreenWith(Label("title"));
             screen.Carousel = CarouselStatus.Done;
@@ -110,6 +111,26 @@ namespace Tests
             Assert.Equal(0.8f, screen.Alpha, 4);
             Frame(screen);
             Assert.Equal(1f, screen.Alpha);
+
+            screen.Storyboards.Add(Board("out", new Action { ActionType = ActionType.FadeFullScreenOut, TargetKey = "title", StartAlpha = 1, AlphaStep = 0.4f, EndAlpha = 0 }));
+            screen.PlayStoryboard("out");
+            Frame(screen, 2);
+            Assert.Equal(0f, screen.Alpha);
+            Assert.Equal(StoryboardStatus.Ended, screen.Storyboards[1].Status);
+        }
+
+        [Fact]
+        public void EnginePlayRunsTheFirstStepOfAnAutoPlayStoryboard()
+        {
+            var title = Label("title");
+            var screen = ScreenWith(title);
+            var board = Board("hide", new Action { ActionType = ActionType.Hide, TargetKey = "title" });
+            board.AutoPlay = true;
+
+            screen.Play(board, 1);
+
+            Assert.False(title.Visible);
+            Assert.Equal(1, screen.EngineState);
         }
 
         [Fact]
@@ -204,8 +225,8 @@ namespace Tests
             Assert.Equal(-4f, screen.ShiftVector.Y, 4);
             Frame(screen, 20);
 
-            // -2 - 2 - 1.7 - 1.4 - 1.1 - 0.8 - 0.5 - 0.2 + 0.1, then the speed is zero.
-            Assert.Equal(-9.6f, screen.ShiftVector.Y, 3);
+            // -2 - 2 - 1.7 - 1.4 - 1.1 - 0.8 - 0.5 - 0.2, then the speed is zero.
+            Assert.Equal(-9.7f, screen.ShiftVector.Y, 3);
         }
 
         [Fact]
@@ -249,7 +270,7 @@ namespace Tests
             Assert.Equal("back", screen.TapTest(new Vector2(10, 10), null));
         }
 
-        private class Assets : IAssetsManager
+        internal class Assets : IAssetsManager
         {
             public Dictionary<string, Texture2D> Textures { get; set; } = new Dictionary<string, Texture2D>();
             public Dictionary<string, SpriteFont> Fonts { get; set; } = new Dictionary<string, SpriteFont>();
@@ -368,6 +389,59 @@ namespace Tests
             screen.SetInventorySlotState("SLOT0", "sword", 1, null);
             Assert.Equal("sword", screen.GetControlFistFrame("SLOT0"));
             Assert.True(screen.DragControl(new Vector2(10, 10), assets));
+        }
+    }
+
+    [Collection("Game")]
+    public class ControlDrawingTests
+    {
+        private readonly GameFixture _game;
+
+        public ControlDrawingTests(GameFixture game)
+        {
+            _game = game;
+        }
+
+        private Texture2D Flat(int width, int height, Color color)
+        {
+            var texture = new Texture2D(_game.Game.GraphicsDevice, width, height);
+            texture.SetData(Enumerable.Repeat(color, width * height).ToArray());
+            return texture;
+        }
+
+        [Fact]
+        public void TexturesCentreThemselvesAndSlotMarksFollowAScrolledView()
+        {
+            GraphicsDevice device = _game.Game.GraphicsDevice;
+            var assets = new DisplayTests.Assets();
+            assets.Textures["slot"] = assets.Textures["sword"] = Flat(50, 50, Color.White);
+            assets.Textures["unused_slot"] = Flat(8, 8, Color.Red);
+            var centred = new Control { ControlType = ControlDrawType.Texture, Frames = new[] { "slot" }, Position = new Vector2(0, 10) };
+            centred.ReCenter();
+            var slot = new Control { Key = "SLOT0", ControlType = ControlDrawType.InventorySlot, Frames = new[] { "slot" }, Position = new Vector2(100, 100) };
+            var screen = new Screen();
+            screen.AddControl(slot);
+            screen.SetInventorySlotState("SLOT0", "sword", 1, new Slot[1]);
+
+            var target = new RenderTarget2D(device, 800, 480);
+            var batch = new SpriteBatch(device);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Transparent);
+            batch.Begin();
+            centred.Draw(batch, assets, 1, Vector2.Zero, false, screen);
+            slot.Draw(batch, assets, 1, new Vector2(0, -40), false, screen);
+            batch.End();
+            device.SetRenderTarget(null);
+            var pixels = new Color[800 * 480];
+            target.GetData(pixels);
+            target.Dispose();
+            batch.Dispose();
+
+            Assert.Equal(new Vector2(375, 10), centred.Position);
+            // The slot is drawn 40 pixels up, at (100, 60), and its free-slot mark with it.
+            Assert.Equal(Color.White, pixels[70 * 800 + 110]);
+            Assert.Equal(Color.Red, pixels[100 * 800 + 140]);
+            Assert.Equal(Color.Transparent, pixels[140 * 800 + 140]);
         }
     }
 }

@@ -34,6 +34,17 @@ namespace Tests
         }
 
         [Fact]
+        public void CloneKeepsTheShieldChancesAndTheDropLevel()
+        {
+            var shield = new InventoryItem { FullShieldChance = 0.1f, RevertDamageChance = 0.2f, DoubleDamageChance = 0.3f, MinLevelDrop = 4 };
+
+            InventoryItem clone = shield.Clone();
+
+            Assert.Equal(new[] { 0.1f, 0.2f, 0.3f }, new[] { clone.FullShieldChance, clone.RevertDamageChance, clone.DoubleDamageChance });
+            Assert.Equal(4, clone.MinLevelDrop);
+        }
+
+        [Fact]
         public void CloneToLevelScalesPriceAndDamage()
         {
             var item = new InventoryItem { Price = 100, MinDamage = 4, MaxDamage = 10, LevelProjection = 0.5f };

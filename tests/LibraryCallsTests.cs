@@ -223,6 +223,30 @@ namespace Tests
         }
 
         [Fact]
+        public void SpritesKeepTheirStateUntilTheyAct()
+        {
+            var viewport = new ViewportManager();
+            var random = new Random(1);
+
+            // A chaser draws its random speed once, as it comes into view, not while it waits.
+            var chaser = new Entity { AnimationFrames = new[] { "a" }, MovementMode = MoveMode.RandomSpeedChase, Position = new Vector2(-300, 240), Speed = 10 };
+            var player = new Entity { Position = new Vector2(400, 240) };
+            for (int i = 0; i < 5; i++)
+                chaser.Animate(viewport, random, player, null, false);
+            Assert.Equal(10f, chaser.Speed);
+
+            // A sprite with no frames that has spent its shots just stops animating.
+            var spent = new Entity { MaxShots = 0 };
+            spent.AnimateFrames(null);
+            Assert.Null(spent.AnimationFrames);
+
+            // A clone plays the same periodic sound.
+            var bell = new Entity();
+            bell.Sounds.Periodic.Key = "bell";
+            Assert.Equal("bell", bell.Clone().Sounds.Periodic.Key);
+        }
+
+        [Fact]
         public void AnimationPlayerPosesAChildBoneFromTheClipOnItsParent()
         {
             var keyframes = new List<Keyframe>
@@ -258,6 +282,11 @@ namespace Tests
             player.Update(TimeSpan.FromSeconds(1), true, root);
             Assert.True(player.LoopIsDone);
             Assert.Equal(TimeSpan.Zero, player.CurrentTime);
+
+            // A clip with no length cannot be played.
+            typeof(AnimationClip).GetProperty("Keyframes").SetValue(clip, keyframes.Take(1).ToList());
+            player.StartClip(clip, false);
+            Assert.Throws<ArgumentOutOfRangeException>(() => player.Update(TimeSpan.FromSeconds(0.1), true, root));
         }
     }
 }

@@ -1,8 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Sylelin.Phone.XNA.Game.Maps;
+using Sylelin.Phone.XNA.Game.Modelling;
 using Xunit;
 
 namespace Tests
@@ -155,6 +157,29 @@ namespace Tests
             Assert.True(room.FloodSearch(40, 40));
             Assert.Equal(0, room.GetTile(40, 40).TileChaseValue);
             Assert.Equal(int.MaxValue, room.GetTile(10, 10).TileChaseValue);
+        }
+
+        [Fact]
+        public void LightsSpreadWithTheirOwnFalloffAndStopAtTheGridEdges()
+        {
+            var room = Room.GetDefaultRoom();
+            // Tile (30, 59), in the last row.
+            var torch = new TDEntity { Position = new Vector3(30 * 50 - 25, 0, 59 * 50 - 25) };
+            torch.Light0 = new TDEntityLight { IsLit = true, Intensity = 2, Direction = new Vector3(0, -1, 0) };
+
+            room.ApplyLights(torch);
+
+            TDEntityLight lit = room.GetTile(30, 58).Light0;
+            Assert.True(lit.IsLit);
+            Assert.Equal(1 + Math.Abs(lit.Direction.Y), lit.FallOffFactor);
+            Assert.Equal(0f, torch.Light0.FallOffFactor);
+            // Past the last row there is no tile: the next column's first row stays dark.
+            Assert.False(room.GetTile(31, 0).Light0.IsLit);
+
+            // Tile (59, 30), in the last column.
+            torch.Position = new Vector3(59 * 50 - 25, 0, 30 * 50 - 25);
+            room.ApplyLights(torch);
+            Assert.True(room.GetTile(58, 30).Light0.IsLit);
         }
 
         [Fact]

@@ -298,6 +298,23 @@ namespace Tests
         }
 
         [Fact]
+        public void PitOpensFromTheFloorAndClosesBackToTheFloorPose()
+        {
+            Room room = MakeRoom("0|prison_door|");
+            TileEntity pit = room.Tiles[0];
+            pit.Animated = true;
+            Run(room, 1);
+            Assert.Equal(TB.Pit, pit.TileType);
+            ModelAnimationClip clip = ((ModelData)pit.ModelInstance.Tag).ModelAnimationClips["Take 001"];
+            Assert.Equal(clip.Keyframes.Last().Transform, pit.Transformations[0]);
+
+            pit.Animated = true;
+            Run(room, 1);
+            Assert.Equal(TB.Floor, pit.TileType);
+            Assert.Equal(clip.Keyframes.First().Transform, pit.Transformations[0]);
+        }
+
+        [Fact]
         public void MinimapRevealsTheSquareAroundTheFacedCellInsideTheMap()
         {
             Room room = MakeRoom();

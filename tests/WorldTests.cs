@@ -7,6 +7,8 @@ using System.Reflection;
 using DungeonStalker2FREE;
 using DungeonStalker2FREE.Core;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Sylelin.Phone.XNA.Game.Audio;
@@ -135,6 +137,34 @@ namespace Tests
             Assert.Equal(new Vector3(425f, 30f, 175f), Player.Position);
             Assert.Equal(3.1416f, Player.Direction, 3);
             Assert.Equal(MediaState.Playing, MediaPlayer.State);
+        }
+
+        [Fact]
+        public void AssetsAreQueuedOnceByNameAndUnloadedVolatileTexturesLoadAgain()
+        {
+            _game.ToTitle();
+            Type type = typeof(DungeonStalker2).Assembly.GetType("DungeonStalker2FREE.Core.AssetsManager");
+            object assets = Activator.CreateInstance(type, new ContentManager(_game.Game.Services, "Content"));
+            type.GetField("VolatileContent").SetValue(assets, new ContentManager(_game.Game.Services, "Content"));
+            Func<string, object[], object> call = (method, args) => type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(assets, args);
+            System.Action load = () => { while ((bool)call("LoadNext", new object[0])) { } };
+            var textures = (Dictionary<string, Texture2D>)type.GetProperty("Textures").GetValue(assets);
+
+            // A room tile and a stock entity with the same model load it once.
+            call("EnqueueRoom", new object[] { Room.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(string.Join("^", Enumerable.Repeat("0|pulse_model|", 3600))))) });
+            call("AddStockEntity", new object[] { "teleport_pulse", "Enemies" });
+            load();
+            Assert.Contains("pulse_model", ((Dictionary<string, Model>)type.GetProperty("Models").GetValue(assets)).Keys);
+
+            // A volatile texture comes back after the unload that disposed it.
+            call("EnqueueAsset", new object[] { "temp__Screens/art/splash_progress" });
+            load();
+            Texture2D first = textures["splash_progress"];
+            call("UnloadVolatile", new object[0]);
+            Assert.True(first.IsDisposed);
+            call("EnqueueAsset", new object[] { "temp__Screens/art/splash_progress" });
+            load();
+            Assert.False(textures["splash_progress"].IsDisposed);
         }
 
         [Fact]

@@ -274,8 +274,7 @@ namespace DungeonStalker2FREE
 
         /// <summary>
         /// Steps every entity once per frame. The count is taken at the start, so entities added
-        /// during the loop wait until the next frame. An added entity also bumps i, skipping the
-        /// entity that follows.
+        /// during the loop, which go to the end of the list, wait until the next frame.
         /// </summary>
         private void UpdateUnits(GameTime gametime)
         {
@@ -295,9 +294,7 @@ namespace DungeonStalker2FREE
                     // An exploding entity is trashed before its explosion is handled, so the
                     // handler never treats it as a live target.
                     ent.Trashed = true;
-                    // HandleExplosion returns how many entities it added, 0 or 1, and that count
-                    // is added to the index.
-                    i += HandleExplosion(ent);
+                    HandleExplosion(ent);
 
                     continue;
                 }
@@ -321,8 +318,6 @@ namespace DungeonStalker2FREE
                         subent.EntityType = TDEntityType.Mob;
 
                         AddEntityToGame(subent);
-
-                        i++;
                     }
                 }
                 else
@@ -423,12 +418,6 @@ namespace DungeonStalker2FREE
 
                     _gameState = GameState.FadingOff;
                 }
-                else
-                {
-                    // The pitch offset is one of -0.3, -0.2, -0.1, 0, 0.1, 0.2, from Next(0, 6)
-                    // divided by 10 minus 0.3. The sound is suffer1 or suffer2.
-                    _soundManager.PlayFX("suffer" + _randomGenerator.Next(1, 3).ToString(), 1f, ((_randomGenerator.Next(0, 6) / 10f) - 0.3f));
-                }
             }
 
             if (attack.Result == CombatResultType.Default)
@@ -459,6 +448,8 @@ namespace DungeonStalker2FREE
             {
                 if (attack.Result == CombatResultType.Default)
                 {
+                    // The pitch offset is one of -0.3, -0.2, -0.1, 0, 0.1, 0.2, from Next(0, 6)
+                    // divided by 10 minus 0.3. The sound is suffer1 or suffer2.
                     _soundManager.PlayFX("suffer" + _randomGenerator.Next(1, 3).ToString(), 1f, ((_randomGenerator.Next(0, 6) / 10f) - 0.3f));
                 }
                 else if (attack.Result == CombatResultType.Blocked)
@@ -472,9 +463,9 @@ namespace DungeonStalker2FREE
 
         /// <summary>
         /// Resolves what an exploding entity hits and returns the number of entities added to
-        /// _Entities, which UpdateUnits adds to its index. An InteractEntity of -2 casts the spell
-        /// named by the source key, -3 uses the spell stored in the tag, -1 means no target, and
-        /// any other value is an index into _Entities.
+        /// _Entities. An InteractEntity of -2 casts the spell named by the source key, -3 uses the
+        /// spell stored in the tag, -1 means no target, and any other value is an index into
+        /// _Entities.
         /// </summary>
         private int HandleExplosion(TDEntity ent)
         {

@@ -391,9 +391,7 @@ namespace DungeonStalker2FREE
                                 }
                                 else
                                 {
-                                    // The "#,###" format prints nothing for 0, so a zero-armor
-                                    // item reads " Armor.".
-                                    screen.SetControlText("ITEMSPEC_ROW1", _selectedSlot.Item.MaxDamage.ToString("#,###") + " Armor.");
+                                    screen.SetControlText("ITEMSPEC_ROW1", _selectedSlot.Item.MaxDamage.ToString("#,##0") + " Armor.");
                                 }
                                 screen.SetControlText("ITEMSPEC_ROW2", string.Empty);
                                 break;
@@ -545,9 +543,8 @@ namespace DungeonStalker2FREE
                 return true;
             }
 
-            // A stackable item first adds one to any existing stack with the same ItemKey, before
-            // an empty slot is used. One pickup always counts as one, whatever the item's own
-            // Count.
+            // A stackable item first adds its Count to any existing stack with the same ItemKey,
+            // before an empty slot is used.
             if (item.Stackable)
             {
                 foreach (InventorySlot slot in _Hero.Inventory)
@@ -556,7 +553,7 @@ namespace DungeonStalker2FREE
                     {
                         if (slot.Item.ItemKey == item.ItemKey)
                         {
-                            slot.Item.Count = slot.Item.Count + 1;
+                            slot.Item.Count = slot.Item.Count + item.Count;
                             RefreshQuestsStatus(slot.Item.EffectKey);
                             return true;
                         }

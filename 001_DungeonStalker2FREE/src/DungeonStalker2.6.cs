@@ -207,15 +207,12 @@ namespace DungeonStalker2FREE
                     AddMessage("You used " + s.Item.Name + ".");
                     Use(s);
                 }
-                else
+                if (_Hero.Mana.Value < cost)
                 {
                     AddMessage("Not enough mana");
                     return false;
                 }
             }
-            // When the auto potion branch runs, the cost is still subtracted without checking mana
-            // again, so mana can go below the cost or below zero if the potion did not restore
-            // enough.
             _Hero.Mana.Value -= cost;
             return true;
         }
@@ -324,9 +321,8 @@ namespace DungeonStalker2FREE
             var seed = _randomGenerator.Next(0, 100);
             if (entity.DroppableItems == null || entity.DroppableItems.Length == 0)
             {
-                // The generic loot table is used only for mobs with no drop list. It needs more
-                // than one entry, so a table with a single item never drops anything.
-                if (seed < 40 && _lootTable.Count > 1)//40 is here to avoid too many loot
+                // The generic loot table is used only for mobs with no drop list.
+                if (seed < 40 && _lootTable.Count > 0)//40 is here to avoid too many loot
                 {                    
                     //looting system... pick up a random item from the loot table.
                     var item = _gameItems[_lootTable[_randomGenerator.Next(0, _lootTable.Count)]].CloneToLevel(_gameItems, _MapList[_Hero.MapIndex].BaseLevel, _randomGenerator);

@@ -120,7 +120,7 @@ namespace DungeonStalker2FREE.Core
 
 			// Model paths under an "art" folder are textures, not models, and fall through to the
 			// texture branch.
-			if (asset.ToLower().IndexOf("models") != -1 && asset.ToLower().IndexOf("art") == -1)
+			if (asset.ToLower().IndexOf("models") != -1 && asset.ToLower().IndexOf("/art/") == -1)
 			{
 				Models.Add(GetFile(asset), this.VolatileContent.Load<Microsoft.Xna.Framework.Graphics.Model>(asset));
 				return true;
@@ -183,12 +183,14 @@ namespace DungeonStalker2FREE.Core
 
 		/// <summary>
 		/// Clears only volatile caches: models and sound effects go even when they were loaded
-		/// through the long-lived manager, while textures and fonts stay. Textures loaded through
-		/// VolatileContent stay in the dictionary after the unload.
+		/// through the long-lived manager, while textures and fonts stay, except the textures
+		/// loaded through VolatileContent, which the unload disposes.
 		/// </summary>
 		public new void UnloadVolatile()
 		{
 			this.VolatileContent.Unload();
+			foreach (string key in _Textures.Where(t => t.Value.IsDisposed).Select(t => t.Key).ToList())
+				_Textures.Remove(key);
 			this.StockEntities.Clear();
 			this._Models.Clear();
 			this._SoundEffects.Clear();
@@ -227,7 +229,7 @@ namespace DungeonStalker2FREE.Core
 			// queue required assets for the entity
 			// model first
 			if(asset.ModelKey.Length != 0)
-				this.EnqueueAsset("Models//" + asset.ModelKey);
+				this.EnqueueAsset("Models/" + asset.ModelKey);
 
 			// now add the asset to the stock entity list
 			this.StockEntities.Add(entityname, asset);
@@ -264,7 +266,7 @@ namespace DungeonStalker2FREE.Core
 			if (StockEntities.ContainsKey(entityname)) return;
 
 			// hardcoded "models/"
-			this.EnqueueAsset("Models//" + entityname);
+			this.EnqueueAsset("Models/" + entityname);
 		}
 
 		public void EnqueueLevel(int level)

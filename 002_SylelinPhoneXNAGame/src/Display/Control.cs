@@ -227,13 +227,13 @@ namespace Sylelin.Phone.XNA.Game.Display
                 }
                 else if (Angle < 0)
                 {
-                    Angle = 6.28f - Angle;
+                    Angle = 6.28f + Angle;
                 }
             }
 
             // draw on resolution and with offset
             Vector2 pos = Position;
-            if (Position.X == -1 && HorizontalAutocenter)
+            if (Position.X == -1 && HorizontalAutocenter && ControlType == ControlDrawType.Text)
             {
                 Vector2 tmpsize = manager.Fonts[Frames[0]].MeasureString(Text);
                 // Centers on the 800-pixel base width, then stores the result, so the -1 sentinel
@@ -281,9 +281,8 @@ namespace Sylelin.Phone.XNA.Game.Display
 
                         if (DropShadow)
                         {
-                            Vector2 tmppos = Position;
-                            tmppos = new Vector2(tmppos.X + 3, tmppos.Y + 3);
-                            batch.Draw(manager.Textures[Frames[FrameIndex]], tmppos, null, Color.Black * 0.5f * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
+                            Rectangle tmpshadow = new Rectangle(tmprect.X + 3, tmprect.Y + 3, tmprect.Width, tmprect.Height);
+                            batch.Draw(manager.Textures[Frames[FrameIndex]], tmpshadow, null, Color.Black * 0.5f * globalalpha * localalpha, Angle, Center, SpriteEffects.None, Depth - 0.001f);
                         }
                     }
                     break;
@@ -363,8 +362,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                         // Slot pips start 12 pixels inside the bottom-right corner of the slot
                         // texture and step 10 pixels left for each slot, with used slots drawn
                         // first from the right.
-                        float totalsizex = Position.X + manager.Textures[Frames[FrameIndex]].Width - 12;
-                        float totalsizey = Position.Y + manager.Textures[Frames[FrameIndex]].Height - 12;
+                        float totalsizex = pos.X + manager.Textures[Frames[FrameIndex]].Width - 12;
+                        float totalsizey = pos.Y + manager.Textures[Frames[FrameIndex]].Height - 12;
                         for (int i = 0; i < _totalSlots; i++)
                         {
                             if (i < _usedSlots)
@@ -383,8 +382,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                     if (_itemsCount > 1)
                     {
                         // draw a background first
-                        float startx = Position.X + manager.Textures[Frames[FrameIndex]].Width - (12 * _itemsCount.ToString().Length);
-                        float starty = Position.Y + 3;
+                        float startx = pos.X + manager.Textures[Frames[FrameIndex]].Width - (12 * _itemsCount.ToString().Length);
+                        float starty = pos.Y + 3;
                         batch.DrawString(manager.Fonts["gamefonts"], _itemsCount.ToString(), new Vector2(startx + 2, starty + 2), Color.Black * Alpha * globalalpha * localalpha, Angle, Center, 0.5f, SpriteEffects.None, Depth + 0.01f);
                         batch.DrawString(manager.Fonts["gamefonts"], _itemsCount.ToString(), new Vector2(startx, starty), Color.White * Alpha * globalalpha * localalpha, Angle, Center, 0.5f, SpriteEffects.None, Depth + 0.02f);
                     }

@@ -233,11 +233,14 @@ namespace Sylelin.Phone.XNA.Game.Display
         {
             ShiftVector.X += XSpeed;
 
-            // A negative speed is raised by 0.3 with no snap to zero, so −0.5 becomes −0.2 and
-            // then 0.1, and from there the positive branch zeroes it on the next frame.
+            // A negative speed is raised by 0.3, and one above -0.3 snaps to zero, so −0.5
+            // becomes −0.2 and then 0.
             if (XSpeed < 0)
             {
-                XSpeed += 0.3f;
+                if (XSpeed > -0.3f)
+                    XSpeed = 0;
+                else
+                    XSpeed += 0.3f;
             }
             else
                 if (XSpeed > 0)
@@ -256,7 +259,10 @@ namespace Sylelin.Phone.XNA.Game.Display
 
             if (YSpeed < 0)
             {
-                YSpeed += 0.3f;
+                if (YSpeed > -0.3f)
+                    YSpeed = 0;
+                else
+                    YSpeed += 0.3f;
             }
             else
                 if (YSpeed > 0)

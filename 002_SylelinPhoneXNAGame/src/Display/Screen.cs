@@ -30,8 +30,8 @@ namespace Sylelin.Phone.XNA.Game.Display
         public void Play(Storyboard storyboard)
         {
             // The screen holds one storyboard at a time, and a new one replaces the current one.
-            // Storyboard.Play returns false until its Owner is set, which none of these methods
-            // do.
+            // Storyboard.Play returns false until its Owner is set, which only the engine overload
+            // below does.
             Storyboard = storyboard;
             Storyboard.Status = StoryboardStatus.Playing;
         }
@@ -45,6 +45,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         {
             Storyboard = storyboard;
             Storyboard.Status = StoryboardStatus.Playing;
+            Storyboard.Owner = this;
             
             //addition for controls
             this.EngineState = EngineState;

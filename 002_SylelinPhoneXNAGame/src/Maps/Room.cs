@@ -119,9 +119,8 @@ namespace Sylelin.Phone.XNA.Game.Maps
             {
                 for (int j = blocky; j < anchory; j++)
                 {
-                    // Only the upper bound is checked here; the negative guard above keeps
-                    // coordinates non-negative, but blockx can still be -1 for x under 50.
-                    if ((i) >= 60 || (j) >= 60) continue;
+                    // blockx or blocky is -1 for a coordinate under 0.5, so both bounds are checked.
+                    if ((i) >= 60 || (j) >= 60 || (i) < 0 || (j) < 0) continue;
                     tile = (Tiles[i * 60 + j]);
                     if ((tile.Position.X < x && tile.Position.Y < y) &&
                         (tile.Position.X + TilesWidth) > x && (tile.Position.Y + TilesHeight) > y)
@@ -142,9 +141,8 @@ namespace Sylelin.Phone.XNA.Game.Maps
             var itemx = (int)(x / TilesWidth);
             var itemy = (int)(y / TilesHeight);
             var looped = (itemx * 60) + itemy;
-            // Only the flat index is range-checked, so a y beyond the grid wraps into the next
-            // column instead of returning null.
-            if (looped < 0 || looped >= Tiles.Length) return null;
+            // A y outside the column gives null, so it does not wrap into the next column.
+            if (looped < 0 || looped >= Tiles.Length || itemy < 0 || itemy >= 60) return null;
             return Tiles[(itemx * 60) + itemy];
         }
 
@@ -710,9 +708,8 @@ namespace Sylelin.Phone.XNA.Game.Maps
             {
                 for (; basey < moveny; basey++)
                 {
-                    // Only negative coordinates are skipped; tiles past the far edge go straight
-                    // to GetTile.
-                    if (basex + tilex < 0 || basey + tiley < 0) continue;
+                    // Tiles off either edge of the 60 by 60 grid are skipped.
+                    if (basex + tilex < 0 || basey + tiley < 0 || basex + tilex >= 60 || basey + tiley >= 60) continue;
                     this.AddLight(basex, basey, this.GetTile(basex + tilex, basey + tiley), light);
                 }
 
@@ -814,8 +811,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
 
         private void FloodSearchMove(int basex, int basey, int x, int y, int depth)
         {
-            // Stops at 59, so the last row and column are never flooded.
-            if (x < 0 || y < 0 || x >= 59 || y >= 59) return;
+            if (x < 0 || y < 0 || x >= 60 || y >= 60) return;
             // Depth grows by at least 2 per step, so recursion is bounded and only tiles near the
             // target get a value.
             if (depth > 40) return;

@@ -175,7 +175,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     break;
                 case TileBlockType.Pit:
                     tile.TileType = TileBlockType.Floor;
-                    tile.AnimationPlayer.ResetClip(-1);
+                    tile.AnimationPlayer.ResetClip(1);
                     tile.Animated = false;
                     break;
                 case TileBlockType.Door:

@@ -138,8 +138,9 @@ namespace Sylelin.Phone.XNA.Game.Modelling
             {
                 time += currentTimeValue;
 
-                // If we reached the end, loop back to the start.
-                while (time >= currentClipValue.Duration)
+                // If we reached the end, loop back to the start. A zero Duration does not loop, so
+                // the check below throws.
+                while (time >= currentClipValue.Duration && currentClipValue.Duration > TimeSpan.Zero)
                     time -= currentClipValue.Duration;
             }
 

@@ -33,7 +33,7 @@ namespace Sylelin.Phone.XNA.Game.Modelling
             }
 
             // Adjusted Y of -0.5 gives 1.5; the factor is never below 1.
-            FallOffFactor = 1 + Math.Abs(anotherLight.Direction.Y);
+            anotherLight.FallOffFactor = 1 + Math.Abs(anotherLight.Direction.Y);
 
             return anotherLight;
         }

@@ -50,7 +50,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                     case "orange": return new Color(255, 150, 0, 255);
                     case "yellow": return new Color(255, 255, 0, 255);
                     case "dyellow": return new Color(180, 180, 0, 255);
-                    case "purple": return new Color(0, 255, 255, 255);
+                    case "purple": return new Color(255, 0, 255, 255);
                     case "lightblue": return new Color(150, 150, 255, 255);
                     case "lightgreen": return new Color(150, 255, 150, 255);
                     case "lightorange": return new Color(255, 180, 100, 255);
@@ -170,6 +170,10 @@ namespace Sylelin.Phone.XNA.Game.RPG
             item.EffectValueDisplay = this.EffectValueDisplay;
             item.CriticalStrike = this.CriticalStrike;
             item.DamageAbsorb = this.DamageAbsorb;
+            item.FullShieldChance = this.FullShieldChance;
+            item.RevertDamageChance = this.RevertDamageChance;
+            item.DoubleDamageChance = this.DoubleDamageChance;
+            item.MinLevelDrop = this.MinLevelDrop;
             item.ItemLevel = this.ItemLevel;
             item.Count = this.Count;
 

@@ -20,7 +20,8 @@ namespace Sylelin.Phone.XNA.Game.Sprites
         {
             var result = new EntitySounds();
             result.PeriodInterval = this.PeriodInterval;
-            // Spawn is rebuilt field by field so the clone holds its own Sound instance.
+            // Spawn and Periodic are rebuilt field by field so the clone holds its own Sound
+            // instances.
             result.Spawn = new Sound()
             {
                 Key = this.Spawn.Key,
@@ -28,7 +29,13 @@ namespace Sylelin.Phone.XNA.Game.Sprites
                 Pitch = this.Spawn.Pitch,
                 Volume = this.Spawn.Volume
             };
-            // Periodic is not copied; the clone keeps the new default Sound from its initialiser.
+            result.Periodic = new Sound()
+            {
+                Key = this.Periodic.Key,
+                Pan = this.Periodic.Pan,
+                Pitch = this.Periodic.Pitch,
+                Volume = this.Periodic.Volume
+            };
             return result;
         }
     }

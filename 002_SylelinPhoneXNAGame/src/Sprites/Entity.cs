@@ -377,13 +377,15 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 		{
 			if (this.MovementMode == MoveMode.Path)
 				return;
-			if (this.MovementMode == MoveMode.RandomSpeedChase && !this.ChaseStarted)
-				this.Speed = (float)random.Next(1, (int)this.Speed);
 
 			//check if sprite is moving pro in-game
 			if ((this.Position.X > 0 && this.Position.Y > 0 && this.Position.X < 800f && this.Position.Y < 480f) || parentroom != null)
 				if (!this.ChaseStarted)
+				{
+					if (this.MovementMode == MoveMode.RandomSpeedChase)
+						this.Speed = (float)random.Next(1, (int)this.Speed);
 					this.ChaseStarted = true;
+				}
 			//check viewport for outside
 			if (parentroom == null)
 				if (this.Position.X < -2000f || this.Position.X > 2000f || this.Position.Y < -2000f || this.Position.Y > 2000f)
@@ -1135,7 +1137,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 			// stops animating unless it is in a dying mode.
 			if (this.MaxShots == 0 && this.MaxShotsReset == Int32.MinValue)
 			{
-				if (AnimationMode != AnimateMode.SingleCycleAndDie)
+				if (AnimationMode != AnimateMode.SingleCycleAndDie && AnimationFrames != null)
 					CurrentTexture = AnimationFrames[0];
 				if (AnimationMode != AnimateMode.ScaleToSizeAndFadeAndDie && AnimationMode != AnimateMode.SingleCycleAndDie)
 					return;
@@ -1253,11 +1255,11 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 		public void UpdateToAngleFrame(float angle, float tolerance)
 		{
 			// Picks a frame suffix from the angle. Example: angle 1.0 with tolerance 0.25 gives 4
-			// - 1 = 3. The remainder test never passes, because angle % tolerance is always
-			// smaller than tolerance, so only a negative index is raised by one.
+			// - 1 = 3, and any remainder past a whole step, or a negative index, raises it by one,
+			// so angles above 0.75 up to 1.0 give 3.
 			int num = (int)(angle / tolerance) - 1;
 			float a_m = angle % tolerance;
-			if (a_m > tolerance || num < 0)
+			if (a_m > 0 || num < 0)
 				num++;
 			this.CurrentTexture = this.BaseTextureKey + num;
 		}
@@ -1515,6 +1517,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 			returned.AngleSpeed = this.AngleSpeed;
 			returned.Score = this.Score;
 			returned.FallBehind = this.FallBehind;
+			returned.FallBehindDistance = this.FallBehindDistance;
 			returned.Tint = this.Tint;
 			returned.Scale = this.Scale;
 			returned.ScaleFactor = this.ScaleFactor;
