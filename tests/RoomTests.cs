@@ -45,7 +45,7 @@ namespace Tests
             return string.Join("^", entries) + "^";
         }
 
-        private static Room LoadText(string text)
+        internal static Room LoadText(string text)
         {
             return Room.Load(new MemoryStream(Encoding.UTF8.GetBytes(text)));
         }

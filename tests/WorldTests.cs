@@ -151,7 +151,7 @@ namespace Tests
             var textures = (Dictionary<string, Texture2D>)type.GetProperty("Textures").GetValue(assets);
 
             // A room tile and a stock entity with the same model load it once.
-            call("EnqueueRoom", new object[] { Room.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(string.Join("^", Enumerable.Repeat("0|pulse_model|", 3600))))) });
+            call("EnqueueRoom", new object[] { RoomTests.LoadText(string.Join("^", Enumerable.Repeat("0|pulse_model|", 3600))) });
             call("AddStockEntity", new object[] { "teleport_pulse", "Enemies" });
             load();
             Assert.Contains("pulse_model", ((Dictionary<string, Model>)type.GetProperty("Models").GetValue(assets)).Keys);
