@@ -43,12 +43,12 @@ namespace Tests
             Damage critical = Combat.PhysicalAttack(sword, null, stats, null, new Rolls(6, 0.5, 0.09));
 
             Assert.Equal(CombatResultType.Hit, hit.Result);
-            Assert.Equal(6, hit.Amout);
+            Assert.Equal(6, hit.Amount);
             Assert.False(hit.Critical);
             Assert.Equal(CombatResultType.Miss, miss.Result);
             Assert.True(critical.Critical);
-            Assert.Equal(12, critical.Amout);
-            Assert.Equal(9, Combat.PhysicalAttack(sword, null, strong, null, new Rolls(6, 0.5, 0.5)).Amout);
+            Assert.Equal(12, critical.Amount);
+            Assert.Equal(9, Combat.PhysicalAttack(sword, null, strong, null, new Rolls(6, 0.5, 0.5)).Amount);
             Assert.Equal(CombatResultType.Unarmed, Combat.PhysicalAttack(null, null, null, null, new Rolls()).Result);
         }
 
@@ -57,7 +57,7 @@ namespace Tests
         {
             var stats = new CombatStats { Dodge = 10, Parry = 20, Armor = 100 };
             var shield = new InventoryItem { ItemType = "shield" };
-            Func<Damage> blow = () => new Damage { Amout = 40, Result = CombatResultType.Hit };
+            Func<Damage> blow = () => new Damage { Amount = 40, Result = CombatResultType.Hit };
 
             Assert.Equal(CombatResultType.Dodge, Combat.PhysicalDefend(blow(), null, null, stats, null, null, new Rolls(0.09)).Result);
             Assert.Equal(CombatResultType.Parry, Combat.PhysicalDefend(blow(), null, null, stats, null, null, new Rolls(0.5, 0.19)).Result);
@@ -65,7 +65,7 @@ namespace Tests
 
             Damage landed = Combat.PhysicalDefend(blow(), null, null, stats, null, null, new Rolls(0.5, 0.5));
             Assert.Equal(CombatResultType.Hit, landed.Result);
-            Assert.Equal(20, landed.Amout);
+            Assert.Equal(20, landed.Amount);
 
             var missed = new Damage { Result = CombatResultType.Miss };
             Assert.Same(missed, Combat.PhysicalDefend(missed, null, null, stats, null, null, new Rolls()));

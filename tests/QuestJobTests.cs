@@ -99,7 +99,7 @@ namespace Tests
             var stock = (Dictionary<string, TDEntity>)assets.GetType().GetField("StockEntities").GetValue(assets);
             TDEntity skeleton = stock["skeleton"].Clone(new Vector2(player.Position.X, player.Position.Z), new Random(1), "skeleton");
             Call("AddEntityToGame", skeleton);
-            Call("DamageEntity", new Damage { Result = CombatResultType.Hit, Amout = 10000 }, skeleton, false);
+            Call("DamageEntity", new Damage { Result = CombatResultType.Hit, Amount = 10000 }, skeleton, false);
             return skeleton;
         }
 

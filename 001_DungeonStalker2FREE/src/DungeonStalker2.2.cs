@@ -347,7 +347,7 @@ namespace DungeonStalker2FREE
                     {
                         if (ent.Effects[t].ApplyEffect(ent.Health, null) && ent.Effects[t].Effect == EffectType.BleedingWound)
                         {
-                            DisplayDamage(new Damage() { Amout = ent.Effects[t].Amount, Result = CombatResultType.Default }, ent, true);
+                            DisplayDamage(new Damage() { Amount = ent.Effects[t].Amount, Result = CombatResultType.Default }, ent, true);
                             if (ent.Health.Value <= 0)
                             {
                                 MobDeath(ent);
@@ -435,7 +435,7 @@ namespace DungeonStalker2FREE
                     _mainHud.SetControlAlpha("SUFFER_OVERLAY", 0.5f);
                     floatingNumber.Position = new Vector2(250.0f, 33f);
                 }
-                floatingNumber.Text = attack.Amout.ToString("#,##0");
+                floatingNumber.Text = attack.Amount.ToString("#,##0");
             }
             else
             {

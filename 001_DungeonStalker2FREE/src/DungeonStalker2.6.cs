@@ -153,7 +153,7 @@ namespace DungeonStalker2FREE
                                                            _Hero.Skills,
                                                            _randomGenerator,
                                                            _Hero.Level);
-                    _Hero.RecoverHealth((int)spelldamage.Amout);
+                    _Hero.RecoverHealth((int)spelldamage.Amount);
                     break;
                 case "INFIRE":
                     if (_Hero.Health.Percent < 30f)
@@ -236,7 +236,7 @@ namespace DungeonStalker2FREE
                 //attack
                 result = Combat.MagicalAttack(spell, _Hero.FullStats, _Hero.Skills, _randomGenerator, _Hero.Level);
                 if (_Hero.Health.Percent <= 30f)
-                    result.Amout = SkillsHelper.ApplySkillPercent("NEVER", result.Amout, _Hero.Skills);
+                    result.Amount = SkillsHelper.ApplySkillPercent("NEVER", result.Amount, _Hero.Skills);
                 //defend
                 result = Combat.MagicalDefend(result, spell, target.Stats, _Hero.Skills, null, _randomGenerator);
                 if (result.Result == CombatResultType.Hit && _randomGenerator.NextDouble() * 100 < SkillsHelper.GetSkillValue("RETRI", _Hero.Skills))
@@ -267,7 +267,7 @@ namespace DungeonStalker2FREE
                         case "DEATH":
                             // Setting the amount to the target's full health makes a hit kill it
                             // outright, but only if the defence roll still produced a hit.
-                            result.Amout = target.Health.Value;
+                            result.Amount = target.Health.Value;
                             didEffect = true;
                             break;
 
@@ -278,7 +278,7 @@ namespace DungeonStalker2FREE
                 if (spell.Interval == 0)
                     DamageEntity(result, target, didEffect);
                 else
-                    target.Effects.Add(new SkillEffect() { Amount = result.Amout, 
+                    target.Effects.Add(new SkillEffect() { Amount = result.Amount, 
                                                                      Interval = spell.Interval,
                                                                      Effect = EffectType.DOT,
                                                                      TickCount = spell.TickCount});
@@ -373,12 +373,12 @@ namespace DungeonStalker2FREE
                         xdam = SkillsHelper.GetSkillValue("PURE", _Hero.Skills);
                         if (xdam != 0f)
                         {
-                            result.Amout += result.Amout * (xdam / 100f);
-                            result.Amout = (float)Math.Round(result.Amout, 0);
+                            result.Amount += result.Amount * (xdam / 100f);
+                            result.Amount = (float)Math.Round(result.Amount, 0);
                         }
                     }
                     if (_Hero.Health.Percent <= 30f)
-                        result.Amout = SkillsHelper.ApplySkillPercent("NEVER", result.Amout, _Hero.Skills);
+                        result.Amount = SkillsHelper.ApplySkillPercent("NEVER", result.Amount, _Hero.Skills);
                     //defend
                     result = Combat.PhysicalDefend(result, null,
                                                            null,
@@ -400,7 +400,7 @@ namespace DungeonStalker2FREE
                             {
                                 _Entities.Entities[facing].Effects.Add(new SkillEffect()
                                 {
-                                    Amount = result.Amout * (SkillsHelper.GetSecondarySkillValue("PREC", _Hero.Skills) / 100f),
+                                    Amount = result.Amount * (SkillsHelper.GetSecondarySkillValue("PREC", _Hero.Skills) / 100f),
                                     Interval = 80,
                                     Effect = EffectType.DOT,
                                     TickCount = 3
@@ -418,14 +418,14 @@ namespace DungeonStalker2FREE
                                 // hit that keeps only UNSTO% of the rolled amount. For example, 40
                                 // damage at UNSTO 25 becomes 10.
                                 result.Result = CombatResultType.Hit;
-                                result.Amout = result.Amout * (xdam / 100f);
+                                result.Amount = result.Amount * (xdam / 100f);
                             }
                         }
                     }
 
                     // Returning null here also covers a parry or dodge that has no UNSTO
                     // conversion, because those results carry no damage amount.
-                    if (result.Amout == 0)
+                    if (result.Amount == 0)
                         return null;
 
                     DamageEntity(result, _Entities.Entities[facing], false);
@@ -440,7 +440,7 @@ namespace DungeonStalker2FREE
             if (result.Result == CombatResultType.Hit)
             {
                 //damage!
-                tDEntity.Health.Value -= result.Amout;
+                tDEntity.Health.Value -= result.Amount;
                 if (tDEntity.Health.Value <= 0)
                 {
                     MobDeath(tDEntity);
@@ -466,7 +466,7 @@ namespace DungeonStalker2FREE
             {
                 // The "#,##0" format rounds the fractional damage for display and adds thousands
                 // separators, for example 1234.6 shows as "1,235".
-                damageentity.FireEntities[0].Text = result.Amout.ToString("#,##0");
+                damageentity.FireEntities[0].Text = result.Amount.ToString("#,##0");
                 if (result.Critical)
                     ((Sylelin.Phone.XNA.Game.Sprites.BasicSprite)damageentity.FireEntities[0]).Scale = 2f;
                 if (isdot)

@@ -340,7 +340,7 @@ namespace DungeonStalker2FREE.Core
             // result leaves health unchanged.
             if (attack.Result == default(CombatResultType))
             {
-                Health.Value -= attack.Amout;
+                Health.Value -= attack.Amount;
                 // Health is clamped at zero and never goes negative.
                 if (Health.Value < 0)
                     Health.Value = 0;

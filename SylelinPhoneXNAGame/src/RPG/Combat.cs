@@ -63,7 +63,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
             if (damage.Result != CombatResultType.Hit)
                 return damage;
 
-            Damage result = new Damage() { Amout = damage.Amout, Result = CombatResultType.Hit };
+            Damage result = new Damage() { Amount = damage.Amount, Result = CombatResultType.Hit };
 
             if (random.NextDouble() * 100 < stats.Dodge)
             {
@@ -83,9 +83,9 @@ namespace Sylelin.Phone.XNA.Game.RPG
             if (offweapon != null)
                 absorb += offweapon.DamageAbsorb;
 
-            float amount = result.Amout * (100f / (100f + stats.Armor));
+            float amount = result.Amount * (100f / (100f + stats.Armor));
             amount -= amount * (absorb / 100f);
-            result.Amout = (float)Math.Round(amount, 0);
+            result.Amount = (float)Math.Round(amount, 0);
 
             return result;
         }
@@ -111,7 +111,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
             if (damage.Result != CombatResultType.Hit)
                 return damage;
 
-            Damage result = new Damage() { Amout = damage.Amout, Result = CombatResultType.Hit };
+            Damage result = new Damage() { Amount = damage.Amount, Result = CombatResultType.Hit };
 
             if (random.NextDouble() * 100 < stats.Spirit / 2f)
             {
@@ -120,7 +120,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
             }
 
             result.Critical = damage.Critical;
-            result.Amout = (float)Math.Round(result.Amout * (100f / (100f + stats.Wisdom)), 0);
+            result.Amount = (float)Math.Round(result.Amount * (100f / (100f + stats.Wisdom)), 0);
 
             return result;
         }
@@ -136,7 +136,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                 amount *= 2;
             }
 
-            damage.Amout = (float)Math.Round(amount, 0);
+            damage.Amount = (float)Math.Round(amount, 0);
             damage.Result = CombatResultType.Hit;
 
             return damage;

@@ -8,12 +8,12 @@ namespace Sylelin.Phone.XNA.Game.RPG
         public override string ToString()
         {
             // "#,###" prints 0 as an empty string, so zero damage shows as "Damage= ".
-            return "Damage=" + this.Amout.ToString("#,###") + " (Critical=" + this.Critical.ToString() + ") ==> " + this.Result.ToString();
+            return "Damage=" + this.Amount.ToString("#,###") + " (Critical=" + this.Critical.ToString() + ") ==> " + this.Result.ToString();
         }
         /// <summary>
         /// amount of damage
         /// </summary>
-        public float Amout;
+        public float Amount;
 
         /// <summary>
         /// is it a critical attack
