@@ -387,7 +387,7 @@ namespace Tests
             Assert.False(screen.DragControl(new Vector2(10, 10), assets));
 
             screen.SetInventorySlotState("SLOT0", "sword", 1, null);
-            Assert.Equal("sword", screen.GetControlFistFrame("SLOT0"));
+            Assert.Equal("sword", screen.GetControlFirstFrame("SLOT0"));
             Assert.True(screen.DragControl(new Vector2(10, 10), assets));
         }
     }

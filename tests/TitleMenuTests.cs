@@ -149,7 +149,7 @@ namespace Tests
             Control start = screen.GetControl("START_GAME");
 
             _game.Tap(100, 130);
-            Assert.Equal("hero1", screen.GetControlFistFrame("PORTRAIT"));
+            Assert.Equal("hero1", screen.GetControlFirstFrame("PORTRAIT"));
             Assert.False(start.Visible);
 
             Func<string> shown = () => string.Join(",", new[] { "STA", "STR", "DEX", "INT", "SPI", "WIS" }
@@ -190,7 +190,7 @@ namespace Tests
             // hero1 .. hero16, then round again to hero1.
             for (int i = 0; i < 17; i++)
                 _game.Tap(100, 130);
-            Assert.Equal("hero1", screen.GetControlFistFrame("PORTRAIT"));
+            Assert.Equal("hero1", screen.GetControlFirstFrame("PORTRAIT"));
             Assert.True(start.Visible);
 
             _game.Key(Keys.Escape);

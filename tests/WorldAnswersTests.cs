@@ -133,7 +133,7 @@ namespace Tests
             _game.Tap(610, 413);
             Assert.True(MessageScreen.GetControlVisible("IMAGE"));
             Assert.False(MessageScreen.GetControlVisible("MESSAGE_TEXT"));
-            Assert.Equal("cellar_drawing", MessageScreen.GetControlFistFrame("IMAGE"));
+            Assert.Equal("cellar_drawing", MessageScreen.GetControlFirstFrame("IMAGE"));
             Continue();
             int entities = _game.Field<TDEntitiesManager>("_Entities").Count;
             Stand(22, 2, East);

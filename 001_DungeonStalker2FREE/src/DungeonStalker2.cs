@@ -546,7 +546,7 @@ namespace DungeonStalker2FREE
 			{
 				// START_GAME stays hidden until a portrait other than hero0 is chosen and the name
 				// is changed from its placeholder. HandleTitlesClick repeats the same checks.
-				if ((_viewPortManager.ActiveScreen.GetControlFistFrame("PORTRAIT") == "hero0") || _viewPortManager.ActiveScreen.GetControlText("NICKNAME") == "<Character Name>")
+				if ((_viewPortManager.ActiveScreen.GetControlFirstFrame("PORTRAIT") == "hero0") || _viewPortManager.ActiveScreen.GetControlText("NICKNAME") == "<Character Name>")
 				{
 					_viewPortManager.ActiveScreen.SetControlVisibility("START_GAME", false);
 				}
@@ -637,13 +637,13 @@ namespace DungeonStalker2FREE
 					RandomStartStats(_viewPortManager.ActiveScreen);
 					break;
 				case "START_GAME":
-					if (_viewPortManager.ActiveScreen.GetControlFistFrame("PORTRAIT") == "hero0")
+					if (_viewPortManager.ActiveScreen.GetControlFirstFrame("PORTRAIT") == "hero0")
 						return;
 					
 					if (_viewPortManager.ActiveScreen.GetControlText("NICKNAME") == "<Character Name>")
 						return;
 
-					_Hero.AvatarImage = _viewPortManager.ActiveScreen.GetControlFistFrame("PORTRAIT");
+					_Hero.AvatarImage = _viewPortManager.ActiveScreen.GetControlFirstFrame("PORTRAIT");
 					_viewPortManager.ActivateScreen("loading");
 					break;
                 case "NICKNAME"://Name keyboard

@@ -838,7 +838,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         /// <summary>
         /// Returns null when no control has the key.
         /// </summary>
-        public string GetControlFistFrame(string key)
+        public string GetControlFirstFrame(string key)
         {
             foreach (Control c in Controls)
             {
