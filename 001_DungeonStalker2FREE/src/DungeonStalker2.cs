@@ -352,7 +352,7 @@ namespace DungeonStalker2FREE
 
 			//Event Wiring
 			_viewPortManager.BeforeScreenActivation += new EventHandler(OnBeforeScreenActivation);
-			_viewPortManager.UnandledControlTap += new EventHandler(OnUnhandledControlTap);
+			_viewPortManager.UnhandledControlTap += new EventHandler(OnUnhandledControlTap);
 
 			//Drag & Drop Wiring
 			_viewPortManager.GetScreen("inventory").DragDropFinished += new DropFinishedEventHandler(OnInventoryDropCompleted);

@@ -42,7 +42,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         private Dictionary<string, string> _LazyScreens = new Dictionary<string, string>();
 
         public event EventHandler ControlTap;
-        public event EventHandler UnandledControlTap;
+        public event EventHandler UnhandledControlTap;
         public event EventHandler BeforeScreenActivation;
 
         /// <summary>
@@ -188,9 +188,9 @@ namespace Sylelin.Phone.XNA.Game.Display
             {
                 ActivateContent(found.TargetScreenOnClick, found.Key);
             }
-            else if (UnandledControlTap != null)
+            else if (UnhandledControlTap != null)
             {
-                UnandledControlTap.Invoke(found, null);
+                UnhandledControlTap.Invoke(found, null);
             }
 
             return found;
