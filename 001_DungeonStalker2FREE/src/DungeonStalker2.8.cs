@@ -200,7 +200,7 @@ namespace DungeonStalker2FREE
                     continue;
 
                 Vector2 position = sprite.Position;
-                if (sprite.IsFollowingaModel)
+                if (sprite.IsFollowingAModel)
                 {
                     // Sprites attached to a 3D entity are drawn where it shows on screen, and not
                     // at all when it is behind the far plane.

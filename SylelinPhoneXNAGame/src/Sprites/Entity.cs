@@ -356,7 +356,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 					}
 					// Projectiles inherit the 3D model, so ProjectToModel can place them relative
 					// to the same model as their shooter.
-					if (this.IsFollowingaModel)
+					if (this.IsFollowingAModel)
 						foreach (Entity e in _fired_entities)
 						{
 							e.SetParentModel(this._parentModel);
@@ -1402,7 +1402,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 			return proj.Z < 1.0f;
 		}
 
-		public bool IsFollowingaModel
+		public bool IsFollowingAModel
 		{
 			get
 			{
