@@ -440,7 +440,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         /// <summary>
         /// Replaces only the first frame, on the first control with the key.
         /// </summary>
-        public void SetControlChecked(string key, bool ischecked, string checked_frame, string unckeced_frame)
+        public void SetControlChecked(string key, bool ischecked, string checked_frame, string unchecked_frame)
         {
             foreach (Control c in Controls)
             {
@@ -453,7 +453,7 @@ namespace Sylelin.Phone.XNA.Game.Display
                     }
                     else
                     {
-                        c.Frames[0] = unckeced_frame;
+                        c.Frames[0] = unchecked_frame;
                         break;
                     }
                 }

@@ -246,7 +246,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
             Save(stream, null);
         }
 
-        public void Save(FileStream stream, FileStream minimappstream)
+        public void Save(FileStream stream, FileStream minimapstream)
         {
             // Each tile is written as type|frames|shadow followed by optional fields, and
             // terminated by '^'; the order must match what ParseEntity reads back.
@@ -338,9 +338,9 @@ namespace Sylelin.Phone.XNA.Game.Maps
             // Closing the writer also closes the passed stream.
             writer.Close();
 
-            if (this.MinimapState != null && minimappstream != null)
+            if (this.MinimapState != null && minimapstream != null)
             {
-                writer = new StreamWriter(minimappstream);
+                writer = new StreamWriter(minimapstream);
                 for (int i = 0; i < this.MinimapState.Length; i++)
                 {
                     // Each state is written as one digit with no separator; Load reads back one

@@ -1385,13 +1385,13 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 			this._parentModel = parentmodel;
 		}
 
-		public bool ProjectToModel(GraphicsDevice device, TDEntity viewer, Matrix proejction)
+		public bool ProjectToModel(GraphicsDevice device, TDEntity viewer, Matrix projection)
 		{
 			// The model's target distance is scaled against 64 units. Example: a TargetDistance of
 			// 128 gives a ratio of 2, so offsets shrink by half. _parentModel must be set before
 			// this call.
 			this._ratio = this._parentModel.TargetDistance / 64f;
-			Vector3 proj = device.Viewport.Project(new Vector3(this._parentModel.Position.X, 0, this._parentModel.Position.Z), proejction, viewer.View, Matrix.Identity);
+			Vector3 proj = device.Viewport.Project(new Vector3(this._parentModel.Position.X, 0, this._parentModel.Position.Z), projection, viewer.View, Matrix.Identity);
 			// ToDirection sprites sit 320/ratio pixels above the model. Others map their 800x480
 			// screen position around the model, with (400,600) as the anchor.
 			if (this.MovementMode == MoveMode.ToDirection)
