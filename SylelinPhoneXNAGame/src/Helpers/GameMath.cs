@@ -21,7 +21,7 @@ namespace Sylelin.Phone.XNA.Game.Helpers
 		/// Angle from point 1 to point 2 in radians, in [0, 2π). Identical points give 0. Example:
 		/// (0,0) to (-1,1) gives atan(-1) + π = 3π/4.
 		/// </summary>
-		public static float PointToPointAngleCoors( float p1x, float p1y, float p2x, float p2y ) {
+		public static float PointToPointAngleCoords( float p1x, float p1y, float p2x, float p2y ) {
 			float pxb = p2x - p1x;
 			float pxd = p2y - p1y;
 			float output = 0;
