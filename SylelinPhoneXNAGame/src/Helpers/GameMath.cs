@@ -22,31 +22,31 @@ namespace Sylelin.Phone.XNA.Game.Helpers
 		/// (0,0) to (-1,1) gives atan(-1) + π = 3π/4.
 		/// </summary>
 		public static float PointToPointAngleCoords( float p1x, float p1y, float p2x, float p2y ) {
-			float pxb = p2x - p1x;
-			float pxd = p2y - p1y;
+			float dx = p2x - p1x;
+			float dy = p2y - p1y;
 			float output = 0;
 			float PI = (float)Math.PI;
 			
-			if (pxb == 0) {
-				if( pxd == 0 ) {
+			if (dx == 0) {
+				if( dy == 0 ) {
 					output = 0;
-				} else if (pxd > 0) { 
+				} else if (dy > 0) { 
 					output = PI/2;
 				} else { 
 					output = PI*3/2;
 				}
-			} else if (pxd == 0) {
-				if( pxb > 0 ) {
+			} else if (dy == 0) {
+				if( dx > 0 ) {
 					output = 0;
 				} else { 
 					output = PI;
 				}
-			} else if (pxb < 0) {
-				output = (float)Math.Atan(pxd/pxb) + PI;
-			} else if (pxd < 0) {
-				output = (float)Math.Atan(pxd/pxb) + 2*PI;
+			} else if (dx < 0) {
+				output = (float)Math.Atan(dy/dx) + PI;
+			} else if (dy < 0) {
+				output = (float)Math.Atan(dy/dx) + 2*PI;
 			} else { 
-				output = (float)Math.Atan(pxd/pxb);
+				output = (float)Math.Atan(dy/dx);
 			}
 			
 			return output;
@@ -57,42 +57,42 @@ namespace Sylelin.Phone.XNA.Game.Helpers
 		/// Example: from 6.0 to 0.5 gives -5.5 + 2π ≈ 0.78.
 		/// </summary>
 		public static float ShortestArc( float angle1, float angle2 ) {
-			float Pix = (float)Math.PI;
-			if (Math.Abs(angle2-angle1) < Pix) {
+			float PI = (float)Math.PI;
+			if (Math.Abs(angle2-angle1) < PI) {
 				return (angle2-angle1);
 			} else if (angle2>angle1) {
-				return (angle2-angle1) - Pix*2;
+				return (angle2-angle1) - PI*2;
 			} else {
-				return (angle2-angle1) + Pix*2;
+				return (angle2-angle1) + PI*2;
 			}
 		}
 
 		public static float PointToPointAngle3( Vector3 p1, Vector3 p2 ) {
-			float pxb = p2.X - p1.X;
-			float pxd = p2.Z - p1.Z;
+			float dx = p2.X - p1.X;
+			float dz = p2.Z - p1.Z;
 			float output = 0;
 			float PI = (float)Math.PI;
 			
-			if (pxb == 0) {
-				if( pxd == 0 ) {
+			if (dx == 0) {
+				if( dz == 0 ) {
 					output = 0;
-				} else if (pxd > 0) { 
+				} else if (dz > 0) { 
 					output = PI/2;
 				} else { 
 					output = PI*3/2;
 				}
-			} else if (pxd == 0) {
-				if( pxb > 0 ) {
+			} else if (dz == 0) {
+				if( dx > 0 ) {
 					output = 0;
 				} else { 
 					output = PI;
 				}
-			} else if (pxb < 0) {
-				output = (float)Math.Atan(pxd/pxb) + PI;
-			} else if (pxd < 0) {
-				output = (float)Math.Atan(pxd/pxb) + 2*PI;
+			} else if (dx < 0) {
+				output = (float)Math.Atan(dz/dx) + PI;
+			} else if (dz < 0) {
+				output = (float)Math.Atan(dz/dx) + 2*PI;
 			} else { 
-				output = (float)Math.Atan(pxd/pxb);
+				output = (float)Math.Atan(dz/dx);
 			}
 			
 			return output;
@@ -119,31 +119,31 @@ namespace Sylelin.Phone.XNA.Game.Helpers
         /// </summary>
         public static float AngleRAD(Vector2 p1, Vector2 p2)
         {
-            float pxb = p2.X - p1.X;
-            float pxd = p2.Y - p1.Y;
+            float dx = p2.X - p1.X;
+            float dy = p2.Y - p1.Y;
             float output = 0;
 			float PI = (float)Math.PI;
 			
-			if (pxb == 0) {
-				if( pxd == 0 ) {
+			if (dx == 0) {
+				if( dy == 0 ) {
 					output = 0;
-				} else if (pxd > 0) { 
+				} else if (dy > 0) { 
 					output = PI/2;
 				} else { 
 					output = PI*3/2;
 				}
-			} else if (pxd == 0) {
-				if( pxb > 0 ) {
+			} else if (dy == 0) {
+				if( dx > 0 ) {
 					output = 0;
 				} else { 
 					output = PI;
 				}
-			} else if (pxb < 0) {
-				output = (float)Math.Atan(pxd/pxb) + PI;
-			} else if (pxd < 0) {
-				output = (float)Math.Atan(pxd/pxb) + 2*PI;
+			} else if (dx < 0) {
+				output = (float)Math.Atan(dy/dx) + PI;
+			} else if (dy < 0) {
+				output = (float)Math.Atan(dy/dx) + 2*PI;
 			} else { 
-				output = (float)Math.Atan(pxd/pxb);
+				output = (float)Math.Atan(dy/dx);
 			}
 			
 
