@@ -226,7 +226,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 						return null;
 				if (this.FireEntities.Count != 0)
 				{
-					List<Entity> _fired_entities = new List<Entity>();
+					List<Entity> fired_entities = new List<Entity>();
 					foreach (Entity a in this.FireEntities)
 					{
 						// FireDelay is decremented on every call, even when MaxShots then skips
@@ -302,7 +302,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 									a.Velocity.X = (float)Math.Cos(p) * a.Speed;
 									a.Velocity.Y = (float)Math.Sin(p) * a.Speed;
 									a.RenderAngle = GameMath.AngleRAD(a.Position, a.Position + a.Velocity);
-									_fired_entities.Add(a.Clone());
+									fired_entities.Add(a.Clone());
 								}
 							}
 							else if (a.MovementMode == MoveMode.RotationPulse && a.AngleSpeed != 0)
@@ -315,7 +315,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 								a.RenderAngle += a.AngleSpeed;
 								Entity p = a.Clone();
 								p.RenderAngle = GameMath.AngleRAD(a.Position, a.Position + a.Velocity);
-								_fired_entities.Add(p);
+								fired_entities.Add(p);
 								if (a.RenderAngle >= 6.2) //360 degrees = 0 angle
 									a.RenderAngle = 0.0f;
 							}
@@ -324,7 +324,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 								// A salvo emits MaxShots identical clones at once. Each clone is
 								// given its own random spread later, in Move.
 								for (int p = a.MaxShots; p > 0; p--)
-									_fired_entities.Add(a.Clone());
+									fired_entities.Add(a.Clone());
 							}
 							else
 							{
@@ -345,24 +345,24 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 								}
 								if (a.MovementMode == MoveMode.InLine)
 								{
-									float y = RenderAngle + random_angle;
-									a.RenderAngle = y;
-									a.Velocity.X = (float)Math.Cos(y) * a.Speed;
-									a.Velocity.Y = (float)Math.Sin(y) * a.Speed;
+									float shot_angle = RenderAngle + random_angle;
+									a.RenderAngle = shot_angle;
+									a.Velocity.X = (float)Math.Cos(shot_angle) * a.Speed;
+									a.Velocity.Y = (float)Math.Sin(shot_angle) * a.Speed;
 								}
-								_fired_entities.Add(a.Clone());
+								fired_entities.Add(a.Clone());
 							}
 						}
 					}
 					// Projectiles inherit the 3D model, so ProjectToModel can place them relative
 					// to the same model as their shooter.
 					if (this.IsFollowingAModel)
-						foreach (Entity e in _fired_entities)
+						foreach (Entity e in fired_entities)
 						{
 							e.SetParentModel(this._parentModel);
 						}
-					if (_fired_entities.Count != 0)
-						return _fired_entities;
+					if (fired_entities.Count != 0)
+						return fired_entities;
 					return null;
 				}
 				else
@@ -609,30 +609,30 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 					}
 					else if (this.MovementMode == MoveMode.ChaseLoose)
 					{
-						float new_a = GameMath.AngleRAD(Position, main_reference.Position);
+						float target_angle = GameMath.AngleRAD(Position, main_reference.Position);
 						angle = this.RenderAngle;
-						if (angle != new_a)
+						if (angle != target_angle)
 						{
 							// ChaseLoose turns at most AngleSpeed per frame and moves at half
 							// speed while turning. It regains full speed once aligned. Angles are
 							// compared without wrapping, so a turn across ±π goes the long way
 							// round.
 							this_speed /= 2;
-							if (angle > new_a)
+							if (angle > target_angle)
 							{
 								angle -= this.AngleSpeed;
-								if (angle < new_a)
+								if (angle < target_angle)
 								{
-									angle = new_a;
+									angle = target_angle;
 									this_speed = this.Speed;
 								}
 							}
-							else if (angle < new_a)
+							else if (angle < target_angle)
 							{
 								angle += this.AngleSpeed;
-								if (angle > new_a)
+								if (angle > target_angle)
 								{
-									angle = new_a;
+									angle = target_angle;
 									this_speed = this.Speed;
 								}
 							}
@@ -641,9 +641,9 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 					else if (this.MovementMode == MoveMode.ChaseAndDesistProportional)
 						if (new_x > 0 && new_y > 0 && new_x < 800f && new_y < 480f)
 						{
-							float a = (main_reference.Position - Position).Length();
-							if (a < this.FallBehindDistance)
-								this_speed = (a / this.FallBehindDistance) * this.Speed;
+							float distance = (main_reference.Position - Position).Length();
+							if (distance < this.FallBehindDistance)
+								this_speed = (distance / this.FallBehindDistance) * this.Speed;
 							else
 								this_speed = this.Speed;
 						}
@@ -1257,11 +1257,11 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 			// Picks a frame suffix from the angle. Example: angle 1.0 with tolerance 0.25 gives 4
 			// - 1 = 3, and any remainder past a whole step, or a negative index, raises it by one,
 			// so angles above 0.75 up to 1.0 give 3.
-			int num = (int)(angle / tolerance) - 1;
-			float a_m = angle % tolerance;
-			if (a_m > 0 || num < 0)
-				num++;
-			this.CurrentTexture = this.BaseTextureKey + num;
+			int frame = (int)(angle / tolerance) - 1;
+			float remainder = angle % tolerance;
+			if (remainder > 0 || frame < 0)
+				frame++;
+			this.CurrentTexture = this.BaseTextureKey + frame;
 		}
 
 		public InventoryItem CarriedPackage
