@@ -383,7 +383,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 				if (!this.ChaseStarted)
 				{
 					if (this.MovementMode == MoveMode.RandomSpeedChase)
-						this.Speed = (float)random.Next(1, (int)this.Speed);
+						this.Speed = random.Next(1, (int)this.Speed);
 					this.ChaseStarted = true;
 				}
 			//check viewport for outside
@@ -459,7 +459,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 					}
 					if (viewport.ScrollDirection.Y != 0)
 					{
-						if (this.Position.Y < (int)-this.BoundingRect.Height && viewport.ScrollDirection.Y < 0)
+						if (this.Position.Y < -this.BoundingRect.Height && viewport.ScrollDirection.Y < 0)
 						{
 							if (this.AutoReplace)
 								this.Position.Y = viewport.ViewHeight + this.BoundingRect.Height;
@@ -598,8 +598,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 						// this.Speed.
 						if (new_x > 0 && new_y > 0 && new_x < 800f && new_y < 480f)
 						{
-							Vector2 dist_vec = main_reference.Position - Position;
-							if (dist_vec.Length() < this.FallBehindDistance)
+							if ((main_reference.Position - Position).Length() < this.FallBehindDistance)
 							{
 								this.Speed--;
 								if (this.Speed < this.FallBehind)
@@ -1100,9 +1099,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 					y = (float)Math.Sin(adjust_angle) * (this.Speed * 1.5f);
 				}
 
-			float new_x = this.Position.X + x;
-			float new_y = this.Position.Y + y;
-			return new Vector2(new_x, new_y);
+			return new Vector2(this.Position.X + x, this.Position.Y + y);
 		}
 
 		/// <summary>
@@ -1111,13 +1108,10 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 		/// <param name="adjust_angle">angle in RAD units</param>
 		private Vector2 ProjectToPointSide(float adjust_angle)
 		{
-			float x = 0, y = 0;
-			x = (float)Math.Cos(adjust_angle) * this.Speed;
-			y = (float)Math.Sin(adjust_angle) * this.Speed;
+			float x = (float)Math.Cos(adjust_angle) * this.Speed;
+			float y = (float)Math.Sin(adjust_angle) * this.Speed;
 
-			float new_x = this.Position.X + x;
-			float new_y = this.Position.Y + y;
-			return new Vector2(new_x, new_y);
+			return new Vector2(this.Position.X + x, this.Position.Y + y);
 		}
 
 		/// <summary>
@@ -1125,7 +1119,7 @@ namespace Sylelin.Phone.XNA.Game.Sprites
 		/// </summary>
 		public void AnimateFrames(Entity main_reference)
 		{
-			if (!(string.IsNullOrEmpty(this.CurrentTexture) == true))
+			if (!string.IsNullOrEmpty(this.CurrentTexture))
 			{
 				// Sprites without a texture always animate. Otherwise a disabled or dormant entity
 				// freezes. With ActivationRadius 0 the sprite still animates at distance 0 and
