@@ -111,13 +111,13 @@ namespace Sylelin.Phone.XNA.Game.Maps
             // tried.
             var blockx = (int)(System.Math.Round(x) / TilesWidth - 1);
             var blocky = (int)(System.Math.Round(y) / TilesHeight - 1);
-            var anchorx = blockx + 2;
-            var anchory = blocky + 2;
+            var endx = blockx + 2;
+            var endy = blocky + 2;
 
             var tile = (TileEntity)null;
-            for (int i = blockx; i < anchorx; i++)
+            for (int i = blockx; i < endx; i++)
             {
-                for (int j = blocky; j < anchory; j++)
+                for (int j = blocky; j < endy; j++)
                 {
                     // blockx or blocky is -1 for a coordinate under 0.5, so both bounds are checked.
                     if ((i) >= 60 || (j) >= 60 || (i) < 0 || (j) < 0) continue;
@@ -138,12 +138,12 @@ namespace Sylelin.Phone.XNA.Game.Maps
         {
             // Grid index is column-major with 60 rows per column: tile (x, y) lives at x * 60 + y,
             // so a point at (120, 70) maps to index 2 * 60 + 1 = 121.
-            var itemx = (int)(x / TilesWidth);
-            var itemy = (int)(y / TilesHeight);
-            var looped = (itemx * 60) + itemy;
+            var tilex = (int)(x / TilesWidth);
+            var tiley = (int)(y / TilesHeight);
+            var index = (tilex * 60) + tiley;
             // A y outside the column gives null, so it does not wrap into the next column.
-            if (looped < 0 || looped >= Tiles.Length || itemy < 0 || itemy >= 60) return null;
-            return Tiles[(itemx * 60) + itemy];
+            if (index < 0 || index >= Tiles.Length || tiley < 0 || tiley >= 60) return null;
+            return Tiles[(tilex * 60) + tiley];
         }
 
         public TileEntity GetTile(int tilex, int tiley)
@@ -188,18 +188,18 @@ namespace Sylelin.Phone.XNA.Game.Maps
             // (1200, 600) gives zone 2 * 6 + 1 = 13.
             var zonex = (int)(System.Math.Round(vector.X) / this.ZoneWidth);
             var zoney = (int)(System.Math.Round(vector.Y) / this.ZoneWidth);
-            var looped = (zonex * this.ZoneCols) + zoney;
+            var zoneid = (zonex * this.ZoneCols) + zoney;
 
 
             // Returns -1 before InitZones has run or for a position outside the zone grid;
             // RemoveOccupant treats -1 as no zone.
             if (Zones == null) return -1;
 
-            if (looped < 0 || looped >= Zones.Length) return -1;
+            if (zoneid < 0 || zoneid >= Zones.Length) return -1;
 
-            Zones[looped].SetOccupant(occupantid, pos, radius, missileonlycollision, isitem);
+            Zones[zoneid].SetOccupant(occupantid, pos, radius, missileonlycollision, isitem);
 
-            return looped;
+            return zoneid;
         }
 
         public void RemoveOccupant(int zoneid, int occupantid)
@@ -570,35 +570,35 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 current++;
                 for (; current < cols.Length; current++)
                 {
-                    var local = cols[current].Split(':');
-                    switch (local[0])
+                    var field = cols[current].Split(':');
+                    switch (field[0])
                     {
                         case "B":
                             {
                                 // Parsed with the current culture while Direction uses en-US.
-                                result.BoundingRectShrink = float.Parse(local[1]);
+                                result.BoundingRectShrink = float.Parse(field[1]);
                                 break;
                             }
                         case "D":
                             {
                                 var ci = new CultureInfo("en-US");
-                                result.Direction = new Vector3(float.Parse(local[1], ci), float.Parse(local[2], ci), float.Parse(local[3], ci));
+                                result.Direction = new Vector3(float.Parse(field[1], ci), float.Parse(field[2], ci), float.Parse(field[3], ci));
                                 break;
                             }
                         case "M":
                             {
-                                result.SpecificModel = local[1];
+                                result.SpecificModel = field[1];
                                 break;
                             }
                         case "O":
                             {
-                                result.OperatorKey = local[1];
+                                result.OperatorKey = field[1];
                                 break;
                             }
                         default:
                             // Any untagged field is the tile key; if several are present the last
                             // one wins.
-                            result.TileKey = local[0];
+                            result.TileKey = field[0];
                             break;
                     }
                 }
@@ -612,7 +612,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
             var currentx = 0;
             var currenty = 0;
             // Keeps the starting row so each new template column returns to it.
-            var orizontaly = targety;
+            var starty = targety;
             var lines = reader.ReadToEnd().Split('^');
             foreach (var line in lines)
             {
@@ -630,7 +630,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 if (currenty == 60)
                 {
                     currenty = 0;
-                    targety = orizontaly;
+                    targety = starty;
                     currentx++;
                     targetx++;
                     if (currentx == 60) break;
@@ -702,11 +702,11 @@ namespace Sylelin.Phone.XNA.Game.Maps
             // covers 5 by 5.
             var basex = (-light.Intensity);
             var basey = (-light.Intensity);
-            var movenx = light.Intensity + 1;
-            var moveny = light.Intensity + 1;
-            for (; basex < movenx; basex++)
+            var endx = light.Intensity + 1;
+            var endy = light.Intensity + 1;
+            for (; basex < endx; basex++)
             {
-                for (; basey < moveny; basey++)
+                for (; basey < endy; basey++)
                 {
                     // Tiles off either edge of the 60 by 60 grid are skipped.
                     if (basex + tilex < 0 || basey + tiley < 0 || basex + tilex >= 60 || basey + tiley >= 60) continue;
@@ -727,7 +727,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
 
             // Non-floor, non-door tiles get their light direction skewed by the offset from the
             // emitter times this factor.
-            var lvalue = 1.4f;
+            var skew = 1.4f;
 
             // Each tile holds up to three lights, filled in order; a fourth light on a tile is
             // dropped.
@@ -745,7 +745,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                         if (current.TileType != TileBlockType.Floor && current.TileType != TileBlockType.Door
                             && current.TileType != TileBlockType.ShutDoor && current.TileType != TileBlockType.OpenedDoor)
                         {
-                            current.Light2.Direction = new Vector3(-current.Light2.Direction.Y * lvalue * x, 0.0f, -current.Light2.Direction.Y * lvalue * y);
+                            current.Light2.Direction = new Vector3(-current.Light2.Direction.Y * skew * x, 0.0f, -current.Light2.Direction.Y * skew * y);
                         }
                     }
                 }
@@ -755,7 +755,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     if (current.TileType != TileBlockType.Floor && current.TileType != TileBlockType.Door
                         && current.TileType != TileBlockType.ShutDoor && current.TileType != TileBlockType.OpenedDoor)
                     {
-                        current.Light1.Direction = new Vector3(-current.Light1.Direction.Y * lvalue * x, 0.0f, -current.Light1.Direction.Y * lvalue * y);
+                        current.Light1.Direction = new Vector3(-current.Light1.Direction.Y * skew * x, 0.0f, -current.Light1.Direction.Y * skew * y);
                     }
                 }
             }
@@ -765,7 +765,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 if (current.TileType != TileBlockType.Floor && current.TileType != TileBlockType.Door
                     && current.TileType != TileBlockType.ShutDoor && current.TileType != TileBlockType.OpenedDoor)
                 {
-                    current.Light0.Direction = new Vector3(-current.Light0.Direction.Y * lvalue * x, 0.0f, -current.Light0.Direction.Y * lvalue * y);
+                    current.Light0.Direction = new Vector3(-current.Light0.Direction.Y * skew * x, 0.0f, -current.Light0.Direction.Y * skew * y);
                 }
             }
 
@@ -817,28 +817,28 @@ namespace Sylelin.Phone.XNA.Game.Maps
             if (depth > 40) return;
 
             var target = (x * 60) + y;
-            var ttile = this.Tiles[target];
+            var tile = this.Tiles[target];
             // A tile already holding a value is not revisited, so the first path to reach it
             // decides its value, not the shortest.
-            if (ttile.TileChaseValue != int.MaxValue) return;
+            if (tile.TileChaseValue != int.MaxValue) return;
 
             // Only walkable types carry the flood; any other type stops it and stays at
             // int.MaxValue.
-            if (ttile.TileType != TileBlockType.Floor && ttile.TileType != TileBlockType.OpenedDoor
-                    && ttile.TileType != TileBlockType.LevelEntrance && ttile.TileType != TileBlockType.LevelExit
-                    && ttile.TileType != TileBlockType.MessageTrigger && ttile.TileType != TileBlockType.SpawnPoint)
+            if (tile.TileType != TileBlockType.Floor && tile.TileType != TileBlockType.OpenedDoor
+                    && tile.TileType != TileBlockType.LevelEntrance && tile.TileType != TileBlockType.LevelExit
+                    && tile.TileType != TileBlockType.MessageTrigger && tile.TileType != TileBlockType.SpawnPoint)
             {
-                ttile.TileChaseValue = int.MaxValue;
+                tile.TileChaseValue = int.MaxValue;
                 return;
             }
 
             // Values are Manhattan distance from the target, with depth added as a penalty once
             // more than 10 deep and 2 or more tiles away.
             var d = System.Math.Abs(x - basex) + System.Math.Abs(y - basey);
-            ttile.TileChaseValue = d;
+            tile.TileChaseValue = d;
             if (d >= 2 && depth > 10)
             {
-                ttile.TileChaseValue += depth;
+                tile.TileChaseValue += depth;
             }
             depth++;
 
