@@ -114,14 +114,14 @@ namespace Sylelin.Phone.XNA.Game.Maps
             var endx = blockx + 2;
             var endy = blocky + 2;
 
-            var tile = (TileEntity)null;
+            TileEntity tile = null;
             for (int i = blockx; i < endx; i++)
             {
                 for (int j = blocky; j < endy; j++)
                 {
                     // blockx or blocky is -1 for a coordinate under 0.5, so both bounds are checked.
-                    if ((i) >= 60 || (j) >= 60 || (i) < 0 || (j) < 0) continue;
-                    tile = (Tiles[i * 60 + j]);
+                    if (i >= 60 || j >= 60 || i < 0 || j < 0) continue;
+                    tile = Tiles[i * 60 + j];
                     if ((tile.Position.X < x && tile.Position.Y < y) &&
                         (tile.Position.X + TilesWidth) > x && (tile.Position.Y + TilesHeight) > y)
                     {
@@ -149,8 +149,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
         public TileEntity GetTile(int tilex, int tiley)
         {
             // No bounds check; callers must pass coordinates inside the 60 by 60 grid.
-            var looped = (tilex * 60) + tiley;
-            return Tiles[looped];
+            return Tiles[(tilex * 60) + tiley];
         }
 
         public TileEntity GetTileAtCoords(int x, int y)
@@ -216,8 +215,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
         {
             var zonex = (int)(System.Math.Round(vector.X) / this.ZoneWidth);
             var zoney = (int)(System.Math.Round(vector.Y) / this.ZoneWidth);
-            var looped = (zonex * this.ZoneCols) + zoney;
-            return looped;
+            return (zonex * this.ZoneCols) + zoney;
         }
 
         public void ScrollToPoint(Vector2 point)
@@ -511,7 +509,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 {
                     var frames = cols[1].Split(new[] { '$' }, System.StringSplitOptions.RemoveEmptyEntries);
                     result.AnimationDelay = int.Parse(frames[0]);
-                    result.Animated = frames[1] == "1" ? true : false;
+                    result.Animated = frames[1] == "1";
                     result.AnimationFrames = new string[frames.Length - 2];
                     for (var i = 0; i < result.AnimationFrames.Length; i++)
                     {
