@@ -87,12 +87,12 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     AnimationPlayer = new RigidAnimationPlayer(ModelInstance.Bones.Count);
                     AnimationPlayer.Completed += new EventHandler(OnTileAnimationCompleted);
 
-                    var twkTransformations = new Matrix[ModelInstance.Bones.Count];
-                    ModelInstance.CopyAbsoluteBoneTransformsTo(twkTransformations);
+                    var pose = new Matrix[ModelInstance.Bones.Count];
+                    ModelInstance.CopyAbsoluteBoneTransformsTo(pose);
 
                     // Only the clip named "Take 001" is used, so an animated model must export its
                     // animation under that name.
-                    AnimationPlayer.ParseClip(((ModelData)ModelInstance.Tag).ModelAnimationClips["Take 001"], 1f, TimeSpan.Zero, twkTransformations, 1);                    
+                    AnimationPlayer.ParseClip(((ModelData)ModelInstance.Tag).ModelAnimationClips["Take 001"], 1f, TimeSpan.Zero, pose, 1);                    
                 }
 
                 // set coherent light vectors
@@ -100,16 +100,16 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 {
                     // we have a wide tile
                     var widthpart = RuntimeModel.Substring(RuntimeModel.IndexOf("_wx") + 1).Replace("wx", string.Empty);
-                    // A name holding "_wx2_wy3" leaves "2_3" here, giving prt1=2 and prt2=3, so
+                    // A name holding "_wx2_wy3" leaves "2_3" here, giving wx=2 and wy=3, so
                     // the far corner is 50 along X and 75 along Z at 25 units per cell.
                     widthpart = widthpart.Replace("wy", string.Empty);
 
-                    var prt1 = int.Parse(widthpart.Substring(0, widthpart.IndexOf("_")));
-                    var prt2 = int.Parse(widthpart.Substring(widthpart.IndexOf("_") + 1).ToString());
+                    var wx = int.Parse(widthpart.Substring(0, widthpart.IndexOf("_")));
+                    var wy = int.Parse(widthpart.Substring(widthpart.IndexOf("_") + 1).ToString());
 
-                    V3Position2 = new Vector3(V3Position.X + prt1 * 25, V3Position.Y, V3Position.Z);
-                    V3Position3 = new Vector3(V3Position.X + prt1 * 25, V3Position.Y, V3Position.Z + prt2 * 25);
-                    V3Position4 = new Vector3(V3Position.X, V3Position.Y, V3Position.Z + prt2 * 25);
+                    V3Position2 = new Vector3(V3Position.X + wx * 25, V3Position.Y, V3Position.Z);
+                    V3Position3 = new Vector3(V3Position.X + wx * 25, V3Position.Y, V3Position.Z + wy * 25);
+                    V3Position4 = new Vector3(V3Position.X, V3Position.Y, V3Position.Z + wy * 25);
                 }
             }
 
@@ -432,9 +432,9 @@ namespace Sylelin.Phone.XNA.Game.Maps
                 sourceposition,
                 testpoint);
 
-            var sv = Helpers.GameMath.ShortestArc(angle, sourcedirection);
+            var arc = Helpers.GameMath.ShortestArc(angle, sourcedirection);
             // Visible when the arc between facing and target is under 0.95 in either direction.
-            return (sv < 0.95f && sv > -0.95f);
+            return (arc < 0.95f && arc > -0.95f);
         }
 
         public TileEntity()
