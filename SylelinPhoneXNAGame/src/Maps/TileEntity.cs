@@ -105,7 +105,7 @@ namespace Sylelin.Phone.XNA.Game.Maps
                     widthpart = widthpart.Replace("wy", string.Empty);
 
                     var wx = int.Parse(widthpart.Substring(0, widthpart.IndexOf("_")));
-                    var wy = int.Parse(widthpart.Substring(widthpart.IndexOf("_") + 1).ToString());
+                    var wy = int.Parse(widthpart.Substring(widthpart.IndexOf("_") + 1));
 
                     V3Position2 = new Vector3(V3Position.X + wx * 25, V3Position.Y, V3Position.Z);
                     V3Position3 = new Vector3(V3Position.X + wx * 25, V3Position.Y, V3Position.Z + wy * 25);
