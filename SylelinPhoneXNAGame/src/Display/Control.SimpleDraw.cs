@@ -25,9 +25,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                     {
                         // Rotated drawing turns around the point (TargetWidth / 2, TargetHeight /
                         // 2), placed at Position.
-                        Rectangle? dr = SourceRectangle;
                         batch.Draw(assets.Textures[Frames[0]],
-                          Position, dr, _Tint,
+                          Position, SourceRectangle, _Tint,
                           Angle, new Vector2(this.TargetRectangle.Width / 2, this.TargetRectangle.Height / 2), 1.0f,
                           SpriteEffects.None,
                           this.Depth);
@@ -43,9 +42,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                     {
                         // Even in rectangle mode, a rotated control is drawn at Position, not at
                         // TargetRectangle, and is flipped on both axes.
-                        Rectangle? dr = SourceRectangle;
                         batch.Draw(assets.Textures[Frames[0]],
-                          Position, dr, _Tint,
+                          Position, SourceRectangle, _Tint,
                           Angle, new Vector2(this.TargetRectangle.Width / 2, this.TargetRectangle.Height / 2), 1.0f,
                           SpriteEffects.FlipHorizontally | SpriteEffects.FlipVertically,
                           this.Depth);

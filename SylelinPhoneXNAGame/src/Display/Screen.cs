@@ -90,9 +90,8 @@ namespace Sylelin.Phone.XNA.Game.Display
             }
              set
             {
-                float alpha = value;
                 // Out-of-range values are ignored, not clamped: setting 1.2 keeps the old alpha.
-                if (alpha >= 0 && alpha <= 1) _alpha = alpha;
+                if (value >= 0 && value <= 1) _alpha = value;
             }
         }
         #endregion

@@ -79,13 +79,13 @@ namespace Sylelin.Phone.XNA.Game.Display
             {
                 StoryIndex = 0;
                 // Listeners receive the new story index as the sender, with null event args.
-                if (_storyboardProgressChanged != null) _storyboardProgressChanged((Object)StoryIndex, null);
+                if (_storyboardProgressChanged != null) _storyboardProgressChanged(StoryIndex, null);
             }
             // A story that reports done hands over to the next story on the following call.
             if (!Stories[StoryIndex].Play(Owner))
             {
                 StoryIndex++;
-                if (_storyboardProgressChanged != null) _storyboardProgressChanged((Object)StoryIndex, null);
+                if (_storyboardProgressChanged != null) _storyboardProgressChanged(StoryIndex, null);
             }
             
             if (StoryIndex == Stories.Count)
