@@ -332,8 +332,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                             batch.DrawString(manager.Fonts[Frames[0]], picked, pos, Tint * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth);
                             if (DropShadow && Alpha != 0)
                             {
-                                Vector2 poss = new Vector2(pos.X + (2 * Scale), pos.Y + (2 * Scale));
-                                batch.DrawString(manager.Fonts[Frames[0]], picked, poss, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
+                                Vector2 shadowpos = new Vector2(pos.X + (2 * Scale), pos.Y + (2 * Scale));
+                                batch.DrawString(manager.Fonts[Frames[0]], picked, shadowpos, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
                             }
                             pos = new Vector2(pos.X, pos.Y + (pickedsize.Y * Scale));
                             // Skips the break character and trims the leading spaces of the
@@ -348,8 +348,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                         batch.DrawString(manager.Fonts[Frames[0]], Text, pos, Tint * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth);
                         if (DropShadow && Alpha != 0)
                         {
-                            Vector2 poss = new Vector2(pos.X + (2 * Scale), pos.Y + (2 * Scale));
-                            batch.DrawString(manager.Fonts[Frames[0]], Text, poss, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
+                            Vector2 shadowpos = new Vector2(pos.X + (2 * Scale), pos.Y + (2 * Scale));
+                            batch.DrawString(manager.Fonts[Frames[0]], Text, shadowpos, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, Angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
                         }
                     }
                     break;
@@ -591,20 +591,20 @@ namespace Sylelin.Phone.XNA.Game.Display
         /// </summary>
         public Control Clone(bool rename)
         {
-            var clon = new Control();
-            clon.Alpha = Alpha;
-            clon.Angle = Angle;
-            clon.AssetFolder = AssetFolder;
-            clon.Center = Center;
-            clon.ControlType = ControlType;
-            clon.Depth = Depth;
-            clon.Enabled = Enabled;
-            clon.DropShadow = DropShadow;
-            clon.AutoFixPosition = AutoFixPosition;
-            clon.Value = Value;
-            clon.MaxValue = MaxValue;
-            clon.AngleSpeed = AngleSpeed;
-            clon.DisableTapTest = DisableTapTest;
+            var clone = new Control();
+            clone.Alpha = Alpha;
+            clone.Angle = Angle;
+            clone.AssetFolder = AssetFolder;
+            clone.Center = Center;
+            clone.ControlType = ControlType;
+            clone.Depth = Depth;
+            clone.Enabled = Enabled;
+            clone.DropShadow = DropShadow;
+            clone.AutoFixPosition = AutoFixPosition;
+            clone.Value = Value;
+            clone.MaxValue = MaxValue;
+            clone.AngleSpeed = AngleSpeed;
+            clone.DisableTapTest = DisableTapTest;
 
             // copy array
             var tmpframes = new List<string>();
@@ -614,25 +614,25 @@ namespace Sylelin.Phone.XNA.Game.Display
             {
                 tmpframes.Add(frame);
             }
-            clon.Frames = tmpframes.ToArray();
+            clone.Frames = tmpframes.ToArray();
 
-            clon.FramesDelay = FramesDelay;
-            clon.HorizontalAutocenter = HorizontalAutocenter;
-            clon.TargetScreenOnClick = TargetScreenOnClick;
+            clone.FramesDelay = FramesDelay;
+            clone.HorizontalAutocenter = HorizontalAutocenter;
+            clone.TargetScreenOnClick = TargetScreenOnClick;
             if (rename)
             {
-                clon.Key = Key + "_clone";
+                clone.Key = Key + "_clone";
             }
             else
             {
-                clon.Key = Key;
+                clone.Key = Key;
             }
-            clon.Position = Position;
-            clon.Scale = Scale;
-            clon.Text = Text;
-            clon.Tint = Tint;
-            clon.Visible = Visible;
-            return clon;
+            clone.Position = Position;
+            clone.Scale = Scale;
+            clone.Text = Text;
+            clone.Tint = Tint;
+            clone.Visible = Visible;
+            return clone;
         }
 
         /// <summary>

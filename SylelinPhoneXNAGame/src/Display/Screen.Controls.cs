@@ -992,7 +992,7 @@ namespace Sylelin.Phone.XNA.Game.Display
                 return;
 
 
-            Rectangle sourcecontrol = DraggedControl.GetControlRect(manager);
+            Rectangle sourcerect = DraggedControl.GetControlRect(manager);
             Control destinationfound = null;
             float lastdistance = float.MaxValue;
 
@@ -1012,14 +1012,14 @@ namespace Sylelin.Phone.XNA.Game.Display
                                 {
                                     Rectangle target = targetcontrol.GetControlRect(manager);
 
-                                    if (sourcecontrol.Intersects(target))
+                                    if (sourcerect.Intersects(target))
                                     {
 
 
 
                                         //Compute where are closer: Source or Target ? Closer
                                         //No return, because could be 2 items overplayed... So get the closer!
-                                        float dist = (new Vector2(sourcecontrol.X + (sourcecontrol.Width / 2), sourcecontrol.Y + (sourcecontrol.Height / 2)) - new Vector2(target.X + (target.Width / 2), target.Y + (target.Height / 2))).Length();
+                                        float dist = (new Vector2(sourcerect.X + (sourcerect.Width / 2), sourcerect.Y + (sourcerect.Height / 2)) - new Vector2(target.X + (target.Width / 2), target.Y + (target.Height / 2))).Length();
 
                                         //may came up with negative numbers
                                         if (dist < 0)

@@ -153,7 +153,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         {
            
             bool result = false;
-            int jmActions = 0;
+            int justMoveActions = 0;
             int actions = 0;
            
             foreach (Action act in _Actions)
@@ -162,12 +162,12 @@ namespace Sylelin.Phone.XNA.Game.Display
                 {
                     result = true;
                     actions++;
-                    if (act.ActionType == ActionType.JustMove) jmActions++;
+                    if (act.ActionType == ActionType.JustMove) justMoveActions++;
                     
                 }
             }
 
-            if (jmActions == actions) return false;
+            if (justMoveActions == actions) return false;
             return result;
         }
     }

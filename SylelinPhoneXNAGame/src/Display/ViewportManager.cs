@@ -74,9 +74,9 @@ namespace Sylelin.Phone.XNA.Game.Display
         {
             // Derives the key from the file name: a path ending in "\\town.xml" registers the key
             // "town". A duplicate key throws from Dictionary.Add.
-            var tmpinfo = source.Substring(source.LastIndexOf("\\") + 1);
-            tmpinfo = tmpinfo.Replace(".xml", string.Empty);
-            AddLazyScreen(tmpinfo, source);
+            var key = source.Substring(source.LastIndexOf("\\") + 1);
+            key = key.Replace(".xml", string.Empty);
+            AddLazyScreen(key, source);
         }
 
         public void AddLazyScreen(string key, string source)
