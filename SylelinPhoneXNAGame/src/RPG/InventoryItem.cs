@@ -217,16 +217,16 @@ namespace Sylelin.Phone.XNA.Game.RPG
                     {
                         // Each slot is rebuilt from the world item with that effect key, with its
                         // MaxDamage as the base value.
-                        InventoryItem slot = InventoryHelper.GetInventoryListItemByEffect(worlditems, cloneditem.Slots[cc].Key);
+                        InventoryItem effectitem = InventoryHelper.GetInventoryListItemByEffect(worlditems, cloneditem.Slots[cc].Key);
 
 
                         cloneditem.Slots[cc] = new Slot()
                         {
-                            Key = slot.EffectKey,
-                            EffectTint = slot.EffectTintColor,
-                            Value = slot.MaxDamage,
-                            ValueDescription = slot.EffectDescription,
-                            ValueDisplay = slot.EffectValueDisplay
+                            Key = effectitem.EffectKey,
+                            EffectTint = effectitem.EffectTintColor,
+                            Value = effectitem.MaxDamage,
+                            ValueDescription = effectitem.EffectDescription,
+                            ValueDisplay = effectitem.EffectValueDisplay
                         };
 
                         //Just Projects on sword, god and wear/buff items
@@ -234,7 +234,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
                         {
                             // Level 1 leaves the value unchanged; base 10, projection 0.2, level 4
                             // gives 10 + 6 = 16.
-                            cloneditem.Slots[cc].Value += (cloneditem.Slots[cc].Value * (slot.LevelProjection * (projectionlevel - 1)));
+                            cloneditem.Slots[cc].Value += (cloneditem.Slots[cc].Value * (effectitem.LevelProjection * (projectionlevel - 1)));
                             cloneditem.Slots[cc].Value = (float)Math.Round(cloneditem.Slots[cc].Value, 0);
 
                         }
