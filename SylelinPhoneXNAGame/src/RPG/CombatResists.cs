@@ -38,9 +38,7 @@ namespace Sylelin.Phone.XNA.Game.RPG
 
         internal CombatResists Clone()
         {
-            var clone = (CombatResists)this.MemberwiseClone();
-
-            return clone;
+            return (CombatResists)this.MemberwiseClone();
         }
     }
 }

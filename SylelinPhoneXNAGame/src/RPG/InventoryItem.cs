@@ -163,7 +163,6 @@ namespace Sylelin.Phone.XNA.Game.RPG
             item.MaxDamage = this.MaxDamage;
             item.UseSound = this.UseSound;
             item.EquipSound = this.EquipSound;
-            item.Slots = this.Slots;
             item.EffectKey = this.EffectKey;
             item.EffectDescription = this.EffectDescription;
             item.EffectTint = this.EffectTint;
