@@ -49,8 +49,8 @@ namespace Sylelin.Phone.XNA.Game.Maps
         AltarOff = 8388608,
         AltarOn = 16777216,
         /// <summary>
-        /// This is the highest bit, 1 &lt;&lt; 25. New values must take further powers of two to
-        /// stay distinct.
+        /// This is bit 1 &lt;&lt; 25; Slide and Stairs take the next two. New values must take further
+        /// powers of two to stay distinct.
         /// </summary>
         Empty = 33554432,
         /// <summary>

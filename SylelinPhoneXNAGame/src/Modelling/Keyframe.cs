@@ -10,7 +10,7 @@ namespace Sylelin.Phone.XNA.Game.Modelling
     public class Keyframe
     {
         /// <summary>
-        /// Tweened time kept apart from Time; no code here sets it.
+        /// Tweened time kept apart from Time; AnimationPlayer.StartClip sets it.
         /// </summary>
         public TimeSpan TweenedTime = TimeSpan.Zero; //TWEENING
 

@@ -3,7 +3,7 @@ namespace Sylelin.Phone.XNA.Game.Modelling
     public enum TDEntityMoveMode
     {
         /// <summary>
-        /// None is the last value here, not the default.
+        /// None comes after the moving modes, so it is not the default.
         /// </summary>
         Chase,
         SmartChase,
