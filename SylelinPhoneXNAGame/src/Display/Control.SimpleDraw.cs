@@ -8,7 +8,7 @@ namespace Sylelin.Phone.XNA.Game.Display
     public partial class Control
     {
         /// <summary>
-        /// Does nothing when batch or assets is null. TextureKey must exist in assets.Textures.
+        /// Does nothing when batch or assets is null. Frames[0] must exist in assets.Textures.
         /// </summary>
         public void Draw(SpriteBatch batch, IAssetsManager assets)
         {

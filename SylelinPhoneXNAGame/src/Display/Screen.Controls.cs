@@ -27,7 +27,7 @@ namespace Sylelin.Phone.XNA.Game.Display
         /// </summary>
         public CarouselInfo CarouselData = new CarouselInfo();
         /// <summary>
-        /// Taps are ignored while this is None or Doing, so a screen must reach Done before
+        /// Taps are ignored while this is NotDone or Doing, so a screen must reach Done before
         /// ControlTapTest returns anything.
         /// </summary>
         public CarouselStatus Carousel = CarouselStatus.NotDone;
