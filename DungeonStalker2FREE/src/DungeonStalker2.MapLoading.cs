@@ -26,15 +26,13 @@ namespace DungeonStalker2FREE
     public partial class DungeonStalker2 : Game
     {
 
-        private void CreateEntity(TileEntity entity, string spwankey)
+        private void CreateEntity(TileEntity entity, string key)
         {
 
             TDEntity newEntity = null;
-
-            string key = spwankey;
             
 
-            // The branch is chosen by the tile's own SpawnKey, but the lookup uses spwankey, so
+            // The branch is chosen by the tile's own SpawnKey, but the lookup uses key, so
             // the two must agree on whether this is an item.
             if (entity.SpawnKey.IndexOf("item_") != -1)
             {
