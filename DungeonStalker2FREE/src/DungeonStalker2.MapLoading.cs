@@ -26,7 +26,7 @@ namespace DungeonStalker2FREE
     public partial class DungeonStalker2 : Game
     {
 
-        private void CreateEntity(TileEntity entity, string key)
+        private void CreateEntity(TileEntity tile, string key)
         {
 
             TDEntity newEntity = null;
@@ -34,7 +34,7 @@ namespace DungeonStalker2FREE
 
             // The branch is chosen by the tile's own SpawnKey, but the lookup uses key, so
             // the two must agree on whether this is an item.
-            if (entity.SpawnKey.IndexOf("item_") != -1)
+            if (tile.SpawnKey.IndexOf("item_") != -1)
             {
                 // The item must exist in _gameItems. A missing key leaves item without a value and
                 // the next line fails.
@@ -51,17 +51,17 @@ namespace DungeonStalker2FREE
                     newEntity.SpecificTexture = item.SpecificTexture;
                 }
 
-                if (entity.TileType == TileBlockType.itemBelow || entity.TileType == TileBlockType.itemAbove)
+                if (tile.TileType == TileBlockType.itemBelow || tile.TileType == TileBlockType.itemAbove)
                 {
                     //We need to center the Y on the point if we want it to non-solid ( items ).
-                    newEntity.Position = new Vector3((entity.Position.X - 25.0f), 19.7f, (entity.Position.Y - 25.0f));
+                    newEntity.Position = new Vector3((tile.Position.X - 25.0f), 19.7f, (tile.Position.Y - 25.0f));
                     newEntity.YAdjust = 19.7f;
                 }
                 else
                 {
                     // Solid items rest on the floor with a random lift of 0 to 0.1. This keeps
                     // overlapping flat models from flickering against each other.
-                    newEntity.Position = new Vector3((entity.Position.X - 25.0f), (float)((_randomGenerator.NextDouble())/10), (entity.Position.Y - 25.0f));
+                    newEntity.Position = new Vector3((tile.Position.X - 25.0f), (float)((_randomGenerator.NextDouble())/10), (tile.Position.Y - 25.0f));
                 }
                 
 
@@ -86,8 +86,8 @@ namespace DungeonStalker2FREE
                 // Entity positions are stored offset by half a tile: tile origin 100,200 becomes
                 // 75,175 in world space. Items, enemies and the player entrance all use the same
                 // 25-unit shift, so change it in every place or nothing lines up.
-                newEntity = _assetManager.StockEntities[key].Clone(new Vector2((entity.Position.X - 25.0f), (entity.Position.Y - 25.0f)), _randomGenerator, key);
-                newEntity.SpawnTile = entity.Position;
+                newEntity = _assetManager.StockEntities[key].Clone(new Vector2((tile.Position.X - 25.0f), (tile.Position.Y - 25.0f)), _randomGenerator, key);
+                newEntity.SpawnTile = tile.Position;
 
                 if (newEntity.EntityType == TDEntityType.enemy || newEntity.EntityType == TDEntityType.npc)
                 {
