@@ -173,19 +173,19 @@ namespace DungeonStalker2FREE
                         return;
                     //moves the current BUFFn till BUFF3
                     //then adds the new one to the BUFF0 slot
-                    var itemuse0 = InventoryHelper.GetSlot("BUFF0", null, _Hero.Equipment);
-                    var itemuse1 = InventoryHelper.GetSlot("BUFF1", null, _Hero.Equipment);
-                    var itemuse2 = InventoryHelper.GetSlot("BUFF2", null, _Hero.Equipment);
-                    var itemuse3 = InventoryHelper.GetSlot("BUFF3", null, _Hero.Equipment);
+                    var buff0 = InventoryHelper.GetSlot("BUFF0", null, _Hero.Equipment);
+                    var buff1 = InventoryHelper.GetSlot("BUFF1", null, _Hero.Equipment);
+                    var buff2 = InventoryHelper.GetSlot("BUFF2", null, _Hero.Equipment);
+                    var buff3 = InventoryHelper.GetSlot("BUFF3", null, _Hero.Equipment);
                     // The shifts run from the oldest slot to the newest so each slot copies its
                     // neighbour before that neighbour is overwritten. Whatever was in BUFF3 is
                     // lost.
-                    itemuse3.Item = itemuse2.SafeItemClone();
-                    itemuse2.Item = itemuse1.SafeItemClone();
-                    itemuse1.Item = itemuse0.SafeItemClone();
-                    itemuse0.Item = item.CloneToLevel(_gameItems, _Hero.Level, _randomGenerator);
+                    buff3.Item = buff2.SafeItemClone();
+                    buff2.Item = buff1.SafeItemClone();
+                    buff1.Item = buff0.SafeItemClone();
+                    buff0.Item = item.CloneToLevel(_gameItems, _Hero.Level, _randomGenerator);
                     // A new buff always starts with a Count of 60.
-                    itemuse0.Item.Count = 60;
+                    buff0.Item.Count = 60;
                     UpdatePlayerStatus();
                     break;
 
@@ -318,11 +318,11 @@ namespace DungeonStalker2FREE
 
             // A single roll from 0 to 99 decides both the generic loot and every entry in the drop
             // list.
-            var seed = _randomGenerator.Next(0, 100);
+            var roll = _randomGenerator.Next(0, 100);
             if (entity.DroppableItems == null || entity.DroppableItems.Length == 0)
             {
                 // The generic loot table is used only for mobs with no drop list.
-                if (seed < 40 && _lootTable.Count > 0)//40 is here to avoid too many loot
+                if (roll < 40 && _lootTable.Count > 0)//40 is here to avoid too many loot
                 {                    
                     //looting system... pick up a random item from the loot table.
                     var item = _gameItems[_lootTable[_randomGenerator.Next(0, _lootTable.Count)]].CloneToLevel(_gameItems, _MapList[_Hero.MapIndex].BaseLevel, _randomGenerator);
@@ -338,10 +338,10 @@ namespace DungeonStalker2FREE
                 // finished.
                 if (!(InventoryHelper.GetInventoryListItem(_gameItems, entity.DroppableItems[i]).EquipSlots == "QUEST") || _Hero.QuestIsRunning(InventoryHelper.GetInventoryListItem(_gameItems, entity.DroppableItems[i]).EffectKey))
                 {
-                    // One roll (seed) is shared by every drop entry. The first entry that passes
+                    // One roll is shared by every drop entry. The first entry that passes
                     // and whose chance is not 100 ends the loop, so at most one such item drops,
                     // while every chance-100 entry that comes before it also drops.
-                    if (entity.DroppableChances[i] >= seed || entity.DroppableChances[i] == 100)
+                    if (entity.DroppableChances[i] >= roll || entity.DroppableChances[i] == 100)
                     {
                         var item = InventoryHelper.GetInventoryListItem(_gameItems, entity.DroppableItems[i]).CloneToLevel(_gameItems, _MapList[_Hero.MapIndex].BaseLevel, _randomGenerator);
                         Drop(item);
@@ -358,7 +358,7 @@ namespace DungeonStalker2FREE
 
         private Damage Attack(InventoryItem mainweapon, InventoryItem offweapon)
         {
-            float xdam = 0;
+            float skillpercent = 0;
             int facing = _playerEntity.GetFacingEnemy(_Entities);
             if (facing != -1 && !_Entities.Entities[facing].Trashed && _Entities.Entities[facing].Health.Value > 0)
             {
@@ -370,10 +370,10 @@ namespace DungeonStalker2FREE
                     // damage at PURE 20 becomes 60.
                     if (_Hero.Mana.Value == _Hero.Mana.MaxValue)
                     {
-                        xdam = SkillsHelper.GetSkillValue("PURE", _Hero.Skills);
-                        if (xdam != 0f)
+                        skillpercent = SkillsHelper.GetSkillValue("PURE", _Hero.Skills);
+                        if (skillpercent != 0f)
                         {
-                            result.Amount += result.Amount * (xdam / 100f);
+                            result.Amount += result.Amount * (skillpercent / 100f);
                             result.Amount = (float)Math.Round(result.Amount, 0);
                         }
                     }
@@ -411,14 +411,14 @@ namespace DungeonStalker2FREE
                     {
                         if (mainweapon != null && mainweapon.Hands == 2)
                         {
-                            xdam = SkillsHelper.GetSkillValue("UNSTO", _Hero.Skills);
-                            if (xdam != 0f)
+                            skillpercent = SkillsHelper.GetSkillValue("UNSTO", _Hero.Skills);
+                            if (skillpercent != 0f)
                             {
                                 // With a two-handed weapon and UNSTO, a parry or dodge becomes a
                                 // hit that keeps only UNSTO% of the rolled amount. For example, 40
                                 // damage at UNSTO 25 becomes 10.
                                 result.Result = CombatResultType.Hit;
-                                result.Amount = result.Amount * (xdam / 100f);
+                                result.Amount = result.Amount * (skillpercent / 100f);
                             }
                         }
                     }
@@ -435,27 +435,27 @@ namespace DungeonStalker2FREE
             return null;
         }
 
-        private void DamageEntity(Damage result, TDEntity tDEntity, bool fx)
+        private void DamageEntity(Damage result, TDEntity target, bool fx)
         {
             if (result.Result == CombatResultType.Hit)
             {
                 //damage!
-                tDEntity.Health.Value -= result.Amount;
-                if (tDEntity.Health.Value <= 0)
+                target.Health.Value -= result.Amount;
+                if (target.Health.Value <= 0)
                 {
-                    MobDeath(tDEntity);
+                    MobDeath(target);
                 }
                 else
                 {
                     // This does not switch an attacking mob into the suffer animation, so its
                     // attack keeps playing.
-                    if (tDEntity.State != TDAnimationState.Attack && tDEntity.State != TDAnimationState.Suffer)
-                        tDEntity.State = TDAnimationState.Suffer;
-                    tDEntity.RelapseAttack();
+                    if (target.State != TDAnimationState.Attack && target.State != TDAnimationState.Suffer)
+                        target.State = TDAnimationState.Suffer;
+                    target.RelapseAttack();
                 }
             }
             //visual effect.                
-            DisplayDamage(result, tDEntity, fx);
+            DisplayDamage(result, target, fx);
         }
 
         private void DisplayDamage(Damage result, TDEntity target, bool isdot)

@@ -330,10 +330,10 @@ namespace DungeonStalker2FREE
             }
         }
 
-        private void UseTile(TileEntity _frontTile)
+        private void UseTile(TileEntity tile)
         {
-            _frontTile.Animated = true;
-            _currentLevel.FireSoundRequired(_frontTile);
+            tile.Animated = true;
+            _currentLevel.FireSoundRequired(tile);
             _canInteract = false;
         }
 
@@ -915,9 +915,9 @@ namespace DungeonStalker2FREE
         {
             // The entity count is read once before the loop, so entities added during drawing are
             // not drawn until the next frame.
-            int cicles = _Entities.Count;
+            int count = _Entities.Count;
             TDEntity e = null;
-            for (int i = 0; i < cicles; i++)
+            for (int i = 0; i < count; i++)
             {
                 e = _Entities.Entities[i];
                 if (!e.Trashed && e.CurrentModel != null)

@@ -156,7 +156,7 @@ namespace DungeonStalker2FREE
             
             string mapFullName = "";
             
-            GameSlot sl = GetPlayerSlot();
+            GameSlot slot = GetPlayerSlot();
 
             IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication();
 
@@ -167,10 +167,10 @@ namespace DungeonStalker2FREE
 
             // A saved copy of this map in the player's slot takes priority over the bundled level.
             // A saved map needs its ".minimap" file next to it.
-            if (isf.FileExists(String.Format("{0}/{1}", sl.ID, _MapList[_Hero.MapIndex].FullMapName)))
+            if (isf.FileExists(String.Format("{0}/{1}", slot.ID, _MapList[_Hero.MapIndex].FullMapName)))
             {
 
-                mapFullName = String.Format("{0}/{1}", sl.ID, _MapList[_Hero.MapIndex].FullMapName);
+                mapFullName = String.Format("{0}/{1}", slot.ID, _MapList[_Hero.MapIndex].FullMapName);
                 _currentLevel = Room.Load(isf.OpenFile(mapFullName, FileMode.Open), isf.OpenFile(mapFullName + ".minimap", FileMode.Open));
                 
             }
@@ -441,20 +441,20 @@ namespace DungeonStalker2FREE
                     // A skill the hero has never learned is added at level 1. A known skill goes
                     // up one level. In both cases the values come from the definition at the new
                     // level.
-                    PlayerSkill pl = SkillsHelper.GetSkill(skill_up, _Hero.Skills);
+                    PlayerSkill skill = SkillsHelper.GetSkill(skill_up, _Hero.Skills);
 
-                    if (pl == null)
+                    if (skill == null)
                     {
-                        pl = new PlayerSkill() { EffectKey = skill_up, Level = 1 };
-                        _Hero.Skills.Add(pl);
+                        skill = new PlayerSkill() { EffectKey = skill_up, Level = 1 };
+                        _Hero.Skills.Add(skill);
                     }
                     else
                     {
-                        pl.Level++;
+                        skill.Level++;
                     }
                     
-                    pl.Value  = sd.GetFirstValue(pl.Level);
-                    pl.SecondaryValue = sd.GetSecondValue(pl.Level);
+                    skill.Value  = sd.GetFirstValue(skill.Level);
+                    skill.SecondaryValue = sd.GetSecondValue(skill.Level);
                     // This method does not check that the hero has points left. SkillPoints can
                     // drop below zero unless the caller checks first.
                     _Hero.SkillPoints--;

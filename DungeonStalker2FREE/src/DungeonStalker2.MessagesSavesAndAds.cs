@@ -96,11 +96,11 @@ namespace DungeonStalker2FREE
 			{
 				// now accept the next quest in the chain
 				this._Hero.AcceptQuest(quest.NextInChain);
-				var nextqiest = QuestHelper.GetQuest(this._Quests, quest.NextInChain);
+				var nextquest = QuestHelper.GetQuest(this._Quests, quest.NextInChain);
 
-				if (nextqiest.ImmediateItem.Length != 0)
+				if (nextquest.ImmediateItem.Length != 0)
 				{
-					Pickup(InventoryHelper.GetItemByName(nextqiest.ImmediateItem, this._gameItems));
+					Pickup(InventoryHelper.GetItemByName(nextquest.ImmediateItem, this._gameItems));
 				}
 			}
 

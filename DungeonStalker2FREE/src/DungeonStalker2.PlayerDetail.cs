@@ -496,21 +496,21 @@ namespace DungeonStalker2FREE
             return pretext + item.Description;
         }
 
-        private void SetStatText(Screen screen, string basecontrolkey, float basevalue, float fullvalue, string um)
+        private void SetStatText(Screen screen, string basecontrolkey, float basevalue, float fullvalue, string unit)
         {
-            screen.SetControlText(basecontrolkey + "_VALUE", fullvalue.ToString("#,##0.##") + um);
+            screen.SetControlText(basecontrolkey + "_VALUE", fullvalue.ToString("#,##0.##") + unit);
             // The bracketed buff shows the gap between the full and base stat. For example, base
             // 10 and full 14 show "(+4)" in green, and a negative gap is shown in red. A zero gap
             // hides the control.
             if (fullvalue - basevalue > 0)
             {
                 screen.SetControlTint(basecontrolkey + "_BUFF", new Color(100, 255, 100));
-                screen.SetControlText(basecontrolkey + "_BUFF", "(+" + (fullvalue - basevalue).ToString("#,##0.##") + um + ")");
+                screen.SetControlText(basecontrolkey + "_BUFF", "(+" + (fullvalue - basevalue).ToString("#,##0.##") + unit + ")");
             }
             else if (fullvalue - basevalue < 0)
             {
                 screen.SetControlTint(basecontrolkey + "_BUFF", new Color(255, 100, 100));
-                screen.SetControlText(basecontrolkey + "_BUFF", "(" + (fullvalue - basevalue).ToString("#,##0.##") + um + ")");
+                screen.SetControlText(basecontrolkey + "_BUFF", "(" + (fullvalue - basevalue).ToString("#,##0.##") + unit + ")");
             }
 
             screen.SetControlVisibility(basecontrolkey + "_BUFF", (fullvalue - basevalue) != 0);

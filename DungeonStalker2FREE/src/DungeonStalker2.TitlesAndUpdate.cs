@@ -544,20 +544,20 @@ namespace DungeonStalker2FREE
         private void UpdateSprites()
         {
             int count = _Sprites.Count;
-            Entity currsprt;
+            Entity sprite;
 
             for (int i = 0; i < count; i++)
             {
-                currsprt = _Sprites.Entities[i];
+                sprite = _Sprites.Entities[i];
 
-                if (currsprt.AutoTrashed)
+                if (sprite.AutoTrashed)
                 {
-                    currsprt.Trashed = true;
+                    sprite.Trashed = true;
                 }
 
-                if (!currsprt.Trashed && currsprt.Visible)
+                if (!sprite.Trashed && sprite.Visible)
                 {
-                    List<Entity> result = currsprt.Animate(_viewPortManager, _randomGenerator, null);
+                    List<Entity> result = sprite.Animate(_viewPortManager, _randomGenerator, null);
 
                     if (result != null && result.Count > 0)
                     {

@@ -307,24 +307,24 @@ namespace DungeonStalker2FREE.Core
             RefreshEquipementAndSkillsStats();
 
             // For example, Level 1 with Stamina 5 gives 35 + 4 + 25 = 64 before SURV is applied.
-            float _maxhealth = 35 + (Level * 4) + (FullStats.Stamina * 5);
-            float _maxmana = 35 + (Level * 4) + (FullStats.Intelligence * 5);
-            _maxhealth = SkillsHelper.ApplySkillPercent("SURV", _maxhealth, Skills);
-            _maxmana = SkillsHelper.ApplySkillPercent("SMART", _maxmana, Skills);
+            float maxhealth = 35 + (Level * 4) + (FullStats.Stamina * 5);
+            float maxmana = 35 + (Level * 4) + (FullStats.Intelligence * 5);
+            maxhealth = SkillsHelper.ApplySkillPercent("SURV", maxhealth, Skills);
+            maxmana = SkillsHelper.ApplySkillPercent("SMART", maxmana, Skills);
 
             // Shield detection compares the left-hand item's Description with the exact string
             // "Shield".
             if (Equipment[5].Item != null && Equipment[5].Item.Description == "Shield")
-                _maxhealth = SkillsHelper.ApplySkillPercent("WALL", _maxhealth, Skills);
+                maxhealth = SkillsHelper.ApplySkillPercent("WALL", maxhealth, Skills);
 
             // A new hero has no maxima yet: the first call fills both pools.
             if (Health.MaxValue == 0)
             {
-                Health.Value = _maxhealth;
-                Mana.Value = _maxmana;
+                Health.Value = maxhealth;
+                Mana.Value = maxmana;
             }
-            Health.MaxValue = _maxhealth;
-            Mana.MaxValue = _maxmana;
+            Health.MaxValue = maxhealth;
+            Mana.MaxValue = maxmana;
 
             // Lowering a maximum, such as by unequipping, clamps the current values down to it.
             if (Health.Value > Health.MaxValue)
