@@ -443,7 +443,7 @@ namespace DungeonStalker2FREE
                         // Storing the Id rather than the TouchLocation matters because later
                         // frames deliver new TouchLocation values for the same finger. Only moves
                         // and releases with this Id continue the drag.
-                        _holdCounter = tl.Id;//Use Id, tl is a Token of the circular chained buffer and could 
+                        _holdTouchId = tl.Id;//Use Id, tl is a Token of the circular chained buffer and could 
                         //be discarded anytime by the system
                         _previousDrag = tl.Position;
 
@@ -479,7 +479,7 @@ namespace DungeonStalker2FREE
                             }
 
                         }
-                        else if (tl.Id == _holdCounter)
+                        else if (tl.Id == _holdTouchId)
                         {
                             // A drag only begins or updates after the finger has moved at least 10
                             // pixels on either axis from the press point. Smaller jitter still
@@ -491,15 +491,15 @@ namespace DungeonStalker2FREE
                                     Control t = _viewPortManager.ActiveScreen.ControlTapTest(tl.Position, _assetManager);
                                     if (t != null)
                                     {
-                                        // Setting _holdCounter to 0 ends tracking for this touch.
+                                        // Setting _holdTouchId to 0 ends tracking for this touch.
                                         // The release then neither taps nor ends a drag.
                                         if(t.Frames[0] == "square_slot")
                                         {//protection for the EnchantCrystal slot
-                                            _holdCounter = 0;//Just stop the drag if we don't tap directly on an item
+                                            _holdTouchId = 0;//Just stop the drag if we don't tap directly on an item
                                         }
                                         else if (!_viewPortManager.ActiveScreen.DragControl(tl.Position, _assetManager))
                                         {
-                                            _holdCounter = 0;//Just stop the drag if we don't tap directly on an item
+                                            _holdTouchId = 0;//Just stop the drag if we don't tap directly on an item
                                         }
                                     }
                                 }
@@ -517,9 +517,9 @@ namespace DungeonStalker2FREE
                         // The release is only handled for the finger that started the press. With
                         // no dragged control the release counts as a tap and opens a detail
                         // screen. Otherwise it drops the dragged item.
-                        if (tl.Id == _holdCounter)
+                        if (tl.Id == _holdTouchId)
                         {
-                            _holdCounter = 0;
+                            _holdTouchId = 0;
                             if (_viewPortManager.ActiveScreen.DraggedControl == null)
                             {
                                 Control r = _viewPortManager.Tap(tl.Position, _assetManager);

@@ -142,7 +142,7 @@ namespace DungeonStalker2FREE
 		private float _walkPitch;
 		private TileEntity _frontTile;
 		private float _frontDistance;
-		private int _holdCounter;
+		private int _holdTouchId;
 
 		private Vector2 _previousDrag = Vector2.Zero;
 		private bool _mapCentered = false;
