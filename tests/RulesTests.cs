@@ -102,7 +102,7 @@ namespace Tests
             Assert.True((bool)Call(magic, "AddRune", "A"));
             Assert.False((bool)Call(magic, "AddRune", "A"));
             Assert.True((bool)Call(magic, "AddRune", "B"));
-            Assert.False((bool)Call(magic, "CheckIfItsImpossibile", spells));
+            Assert.False((bool)Call(magic, "CheckIfItsImpossible", spells));
             Assert.False(magic.CheckIfIsASpell(spells));
             Assert.False(magic.Done);
 
@@ -114,7 +114,7 @@ namespace Tests
             magic.Reset();
             Call(magic, "AddRune", "A");
             Call(magic, "AddRune", "D");
-            Assert.True((bool)Call(magic, "CheckIfItsImpossibile", spells));
+            Assert.True((bool)Call(magic, "CheckIfItsImpossible", spells));
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace DungeonStalker2FREE
 
             // Once the rune sequence can no longer become any known spell, the cast ends right
             // away and no beam is drawn to the last rune.
-            if(_magicCasting.CheckIfItsImpossibile(_availableSpells))
+            if(_magicCasting.CheckIfItsImpossible(_availableSpells))
             {
                 AddMessage("You mumble some meaningless words...");
                 _magicCasting.Done = true;

@@ -61,7 +61,7 @@ namespace DungeonStalker2FREE.Core
             }
             return false;
         }
-        internal bool CheckIfItsImpossibile(List<Spell> spells)
+        internal bool CheckIfItsImpossible(List<Spell> spells)
         {
             // Zero or one rune is never reported as impossible. After that, the sequence stays
             // possible while it is a prefix of at least one spell's Sequence.
