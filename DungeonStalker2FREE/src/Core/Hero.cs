@@ -190,7 +190,7 @@ namespace DungeonStalker2FREE.Core
                     Equipment[index].Item = null;
             }
         }
-        private void RefreshEquipementAndSkillsStats()
+        private void RefreshEquipmentAndSkillsStats()
         {
             // The filter is matched with IndexOf, so any item type or gem key that is a substring
             // of this list is counted. For example, "ring" also matches "RIGHTRING"-style keys if
@@ -304,7 +304,7 @@ namespace DungeonStalker2FREE.Core
         public void UpdateStatsEffects()
         {
             // FullStats must be current before max health and mana are derived from it.
-            RefreshEquipementAndSkillsStats();
+            RefreshEquipmentAndSkillsStats();
 
             // For example, Level 1 with Stamina 5 gives 35 + 4 + 25 = 64 before SURV is applied.
             float maxhealth = 35 + (Level * 4) + (FullStats.Stamina * 5);
