@@ -468,14 +468,14 @@ namespace DungeonStalker2FREE
                 // separators, for example 1234.6 shows as "1,235".
                 damageentity.FireEntities[0].Text = result.Amount.ToString("#,##0");
                 if (result.Critical)
-                    ((Sylelin.Phone.XNA.Game.Sprites.BasicSprite)damageentity.FireEntities[0]).Scale = 2f;
+                    damageentity.FireEntities[0].Scale = 2f;
                 if (isdot)
-                    ((Sylelin.Phone.XNA.Game.Sprites.BasicSprite)damageentity.FireEntities[0]).Tint = new Color(10, 255, 10);
+                    damageentity.FireEntities[0].Tint = new Color(10, 255, 10);
             }
             else
             {
                 damageentity.FireEntities[0].Text = "*" + result.Result.ToString() + "*";
-                ((Sylelin.Phone.XNA.Game.Sprites.BasicSprite)damageentity.FireEntities[0]).Tint = new Color(100, 255, 100);
+                damageentity.FireEntities[0].Tint = new Color(100, 255, 100);
             }
             _Sprites.Add(damageentity);
         }

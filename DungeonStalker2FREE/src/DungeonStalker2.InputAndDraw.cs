@@ -567,7 +567,7 @@ namespace DungeonStalker2FREE
                 _viewPortManager.ActiveScreen.SetControlText("PAGE_TITLE", _MapList[_Hero.MapIndex].Name + " - " + _MapList[_Hero.MapIndex].Description);
                 // The scroll is set from the tile row at 9 pixels per row, minus 90. A player on
                 // row 20 gives 20 * 9 - 90 = 90.
-                _minimapScrollY = (int)((int)currentTile.TileY * 9);
+                _minimapScrollY = currentTile.TileY * MINIMAP_CELL;
                 _minimapScrollY -= 90;
                 _mapCentered = true;
             }
@@ -877,7 +877,7 @@ namespace DungeonStalker2FREE
                             // LoadCounterFlag 200 and 50 assets queued, that is 50 / 2 = 25, so
                             // 75% is shown. LoadNext returning false means the queue is finished,
                             // and only then is the level entered.
-                            float perc = 100 - ((float)_assetManager.QueuedAssets.Count / (_assetManager.LoadCounterFlag / 100f));
+                            float perc = 100 - (_assetManager.QueuedAssets.Count / (_assetManager.LoadCounterFlag / 100f));
                             _viewPortManager.ActiveScreen.SetControlText("PERCENT", perc.ToString("0") + "%");
                             _viewPortManager.ActiveScreen.SetProgressBarValues("LOADPERC", perc, 100);
                         }

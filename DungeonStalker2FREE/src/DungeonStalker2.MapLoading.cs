@@ -116,7 +116,7 @@ namespace DungeonStalker2FREE
                 
                 // Each tile is run backwards with zero elapsed time and one hour of total time.
                 // This puts animated tiles into their resting state before play starts.
-                t.ReverseOperateTile(_assetManager, new GameTime(TimeSpan.FromMilliseconds(0), TimeSpan.FromHours(1))); ;
+                t.ReverseOperateTile(_assetManager, new GameTime(TimeSpan.FromMilliseconds(0), TimeSpan.FromHours(1)));
                 
             }
 

@@ -141,7 +141,7 @@ namespace DungeonStalker2FREE
         /// </summary>
         private void DrawSplash()
         {
-            float perc = 100 - ((float)_assetManager.QueuedAssets.Count / (_assetManager.LoadCounterFlag / 100f));
+            float perc = 100 - (_assetManager.QueuedAssets.Count / (_assetManager.LoadCounterFlag / 100f));
             Texture2D progress = _assetManager.Textures["splash_progress"];
 
             GraphicsDevice.Clear(Color.Black);

@@ -120,7 +120,7 @@ namespace DungeonStalker2FREE
                         ctls["SLOT_NAME_NEW"].Key = "CHAR_" + slot.ID.ToString();
                         // Clearing the target screen keeps a tap on a row from navigating; the tap
                         // is handled by the "CHAR_<id>" key instead.
-                        ctls["SLOT_NAME_NEW"].TargetScreenOnClick = string.Empty; ;
+                        ctls["SLOT_NAME_NEW"].TargetScreenOnClick = string.Empty;
 
                         ctls["SLOT_ICON_NEW"].Frames[0] = slot.Icon;
                         ctls["SLOT_ICON_NEW"].Alpha = 1.0f;

@@ -186,7 +186,7 @@ namespace DungeonStalker2FREE.Core
 		/// through the long-lived manager, while textures and fonts stay, except the textures
 		/// loaded through VolatileContent, which the unload disposes.
 		/// </summary>
-		public new void UnloadVolatile()
+		public void UnloadVolatile()
 		{
 			this.VolatileContent.Unload();
 			foreach (string key in _Textures.Where(t => t.Value.IsDisposed).Select(t => t.Key).ToList())
@@ -374,9 +374,9 @@ namespace DungeonStalker2FREE.Core
 			// there's only sprite tiles and model tiles
 			foreach (var tile in room.Tiles)
 			{
-				// Tiles of type 2048 are skipped; every other tile takes its first animation frame
+				// Nothing tiles are skipped; every other tile takes its first animation frame
 				// as its model name, so AnimationFrames must not be empty.
-				if ((int)tile.TileType != 2048)
+				if (tile.TileType != Sylelin.Phone.XNA.Game.Maps.TileBlockType.Nothing)
 				{
 					this.EnqueueAsset("Models/" + tile.AnimationFrames[0]);
 					tile.RuntimeModel = tile.AnimationFrames[0];

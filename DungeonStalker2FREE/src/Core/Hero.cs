@@ -336,9 +336,9 @@ namespace DungeonStalker2FREE.Core
 
         internal void SufferDamage(Damage attack)
         {
-            // Only an attack whose Result is the enum's default value deals damage. Any other
-            // result leaves health unchanged.
-            if (attack.Result == default(CombatResultType))
+            // Only an attack whose Result is Hit deals damage. Any other result leaves health
+            // unchanged.
+            if (attack.Result == CombatResultType.Hit)
             {
                 Health.Value -= attack.Amount;
                 // Health is clamped at zero and never goes negative.
