@@ -155,8 +155,6 @@ namespace DungeonStalker2FREE
 
 		private int _updateCounter = 0;
 
-		private static Func<GameSlot, DateTime> slotDateSelector;
-		
 		private float red = 1f;
 		private float redgo = -0.1f;
 
