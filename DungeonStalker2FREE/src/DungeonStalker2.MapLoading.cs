@@ -231,7 +231,6 @@ namespace DungeonStalker2FREE
                                 _playerEntity.Direction = t.Direction.X;
 
                                 // Matrices are refreshed before the player is put on this tile.
-                                // The shown code does not show what depends on them.
                                 t.UpdateMatrices(_currentLevel);
 
                                 _playerEntity.Position = new Vector3((t.Position.X - 25.0f), DEFAULT_VIEW_HEIGHT, (t.Position.Y - 25.0f));
