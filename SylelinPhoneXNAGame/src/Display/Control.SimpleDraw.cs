@@ -23,8 +23,8 @@ namespace Sylelin.Phone.XNA.Game.Display
                     }
                     else
                     {
-                        // Rotated drawing turns around the point (TargetWidth / 2, TargetHeight /
-                        // 2), placed at Position.
+                        // Rotated drawing turns around the point (TargetRectangle.Width / 2,
+                        // TargetRectangle.Height / 2), placed at Position.
                         batch.Draw(assets.Textures[Frames[0]],
                           Position, SourceRectangle, _Tint,
                           Angle, new Vector2(this.TargetRectangle.Width / 2, this.TargetRectangle.Height / 2), 1.0f,

@@ -3,7 +3,7 @@ namespace Sylelin.Phone.XNA.Game.Modelling
     public enum TDEntityMoveMode
     {
         /// <summary>
-        /// None comes after the moving modes, so it is not the default.
+        /// None is not the first value here, so it is not the default.
         /// </summary>
         Chase,
         SmartChase,
