@@ -445,8 +445,8 @@ namespace Sylelin.Phone.XNA.Game.Display
 
             if (DropShadow)
             {
-                Vector2 tmppos = new Vector2(position.X + 3, position.Y + 3);
-                batch.Draw(manager.Textures[Frames[FrameIndex]], tmppos, null, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
+                Vector2 shadowpos = new Vector2(position.X + 3, position.Y + 3);
+                batch.Draw(manager.Textures[Frames[FrameIndex]], shadowpos, null, Color.Black * SHADOW_ALPHA * Alpha * globalalpha * localalpha, angle, Center, Scale, SpriteEffects.None, Depth - 0.001f);
             }
 
             if (!string.IsNullOrEmpty(OverlayTexture))
